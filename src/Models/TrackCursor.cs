@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace LocoSim.Models;
 
 public struct TrackCursor

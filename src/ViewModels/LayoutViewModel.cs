@@ -5,18 +5,6 @@ using LocoSim.Models;
 
 namespace LocoSim.ViewModels;
 
-public enum Tool
-{
-    Select,
-    Track,
-    Flex,
-    Signal,
-    Scenery,
-    Terrain,
-    Train,
-    Run
-}
-
 /// <summary>
 /// The model behind the railway table: the layout itself, the tools and how to use them, and
 /// everything the cards around the edges say. The table window shows it and handles the mouse;

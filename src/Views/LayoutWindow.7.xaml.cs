@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using LocoSim.Models;
 using LocoSim.Rendering;
-using LocoSim.Rendering.Paint;
 using LocoSim.Services;
 using LocoSim.ViewModels;
 
@@ -38,12 +37,10 @@ public partial class LayoutWindow : Window
     private void EndWalkthrough_Click(object sender, RoutedEventArgs e) => EndWalkthrough();
 
     /// <summary>
-    /// Hide defaults to Nothing, so a stage hides nothing unless it names a layer.
+    /// Hide defaults to None, so a stage hides nothing unless it names a layer.
     /// </summary>
     private sealed record TestStage(string Name, double Hour, WeatherKind Weather,
-        Hidden Hide = Hidden.Nothing);
-
-    private enum Hidden { Nothing, NightLights, Lamps, TrainLights, Signals, Falling }
+        Hidden Hide = Hidden.None);
 
     private static readonly int[] TrialWarnings = [5, 1];
 
