@@ -201,7 +201,7 @@ public sealed class AppLicence
             using var key = hive.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             machine = key?.GetValue("MachineGuid") as string;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or PlatformNotSupportedException)
         {
             // No registry here: the machine name stands in.
         }
