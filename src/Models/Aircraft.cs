@@ -34,8 +34,8 @@ public sealed class Aircraft
 	/// </summary>
 	public bool Airborne => Altitude > 0.5;
 	/// <summary>
-	/// This is true from Lineup onward. At the gate it is true only from stage 2, since &amp;&amp;
+	/// This is true from LineUp onward. At the gate it is true only from stage 2, since &amp;&amp;
 	/// binds tighter than ||.
 	/// </summary>
-	public bool Departing => Phase >= FlightPhase.Lineup || Phase == FlightPhase.AtGate && Stage >= 2;
+	public bool Departing => Phase >= FlightPhase.LineUp || Phase == FlightPhase.AtGate && Stage >= 2;
 }

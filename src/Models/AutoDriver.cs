@@ -53,7 +53,7 @@ public static class AutoDriver
     /// <summary>The cruising speed in metres a second. It is a fraction of
     /// the train's top speed that depends on the kind of locomotive.</summary>
     public static double CruiseSpeed(Train train) =>
-        train.MaxSpeed * (train.Kind == LocoKind.Diesel ? 0.6 : 0.5);
+        train.MaxSpeed * (train.Kind == TrainKind.Diesel ? 0.6 : 0.5);
 
     /// <summary>Drives one move. It looks ahead as far as the braking
     /// distance plus a margin and finds the nearest stop from signals,

@@ -13,7 +13,7 @@ public sealed class DayEvent
     public PlacedTrack? Piece { get; set; }                 // engineering works
     public int Count { get; set; }                          // crowd size / wagons
     public int Baseline { get; set; }
-    public EventState State { get; set; } = EventState.Pending;
+    public EventState State { get; set; } = EventState.Coming;
     /// <summary>
     /// Start and End are hours of the day, the values that Clock formats.
     /// </summary>

@@ -178,7 +178,7 @@ namespace LocoSim.Models
                     // Progress is read before State changes. After Missed, Progress returns Final.
                     e.Final = Progress(layout, e);   // what was delivered is still on the scoreboard
                     // Works cannot be met or missed. At their end they just finish.
-                    e.State = e.Kind == EventKind.Works ? EventState.Fizzled : EventState.Missed;
+                    e.State = e.Kind == EventKind.Works ? EventState.Over : EventState.Missed;
                     Version++;
                     if (e.Kind == EventKind.Works)
                     {
@@ -214,7 +214,7 @@ namespace LocoSim.Models
                 string name = e.Name(layout);
                 return e.State switch
                 {
-                    EventState.Coming => new Goal(name, $"from {DayEvent.Clock(e.Start)}"),
+                    EventState.Coming => new Goal(name, $"from {DayEvent.Clock(e.Start)}", 0),
                     EventState.Met => new Goal(name, "done", 1, false),
                     EventState.Missed => new Goal(name, "not in time", Progress(layout, e), true),
                     _ => new Goal(name,

@@ -19,7 +19,7 @@ public static class Halts
     {
         // Midpoints of every switch and turntable on the whole layout, not just this line; a
         // candidate piece closer than 260 to any of them is skipped.
-        var pieces = layout.Pieces.Where(p => p.Def.IsSwitch || p.Def.IsTurntable).Select(p => p.Sample(0, p.Def.Routes[0].Length / 2).Pos).ToList();
+        var pieces = layout.Pieces.Where(p => p.Def.IsSwitch || p.Def.IsTurntable).Select(p => p.Sample(0, p.Def.Routes[0].Length / 2).At).ToList();
         (Point Pos, double Heading, double Score)? best = null;
 
         foreach (var piece in line)
@@ -51,7 +51,7 @@ public static class Halts
                 if (over == null || over.Value.Item1 == null || over.Value.Item1 != piece) continue;
                 // Samples at -50, 0 and 50 across the platform's facing, each at its own local
                 // height, so a partly covered spot is rejected too.
-                if (new[] { -50.0, 0, 50 }.Any(o => layout.IsCovered(pos + Geo.Dir(heading + 90) * o, layout.HeightAt(pos + Geo.Dir(heading + 90) * o))))
+                if (new[] { -50.0, 0, 50 }.Any(o => layout.IsCovered(pos + Geo.Dir(heading + 90) * o, layout.GroundHeight(pos + Geo.Dir(heading + 90) * o))))
                     continue;
                 if (!free(pos)) continue;
 
@@ -90,7 +90,7 @@ public static class Halts
             && !layout.Terrain.Any(t => t.Kind == TerrainKind.Lake ? t.Reach(p) < 1.4 : t.HeightAt(p) > 0)
             // Nothing built may stand within reach of the station's footprint.
             && !layout.Scenery.Any(s => !IsNature(s) && (s.Pos - p).Length < s.Radius + size + 4),
-            piece => (piece.Sample(0, 0).Pos - at).Length);
+            piece => (piece.Sample(0, 0).At - at).Length);
         if (pick == null) return false;
 
         // Nature items overlapping the new footprint are cleared first; built items already made

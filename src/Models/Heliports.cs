@@ -137,7 +137,7 @@ public sealed class Heliports
                     // Hospital pads always get ambulances; terminal pads get an ambulance one time
                     // in five.
                     var kind = pad.Owner.Kind == SceneryKind.Hospital || _random.NextDouble() < 0.2
-                        ? HeliKind.Ambulance : HeliKind.Charter;
+                        ? HeliKind.AirAmbulance : HeliKind.Charter;
                     // Starts OffTable away on a random bearing, already at cruise height and speed
                     // with rotors at full.
                     var start = pad.Pos + Geo.Dir(_random.NextDouble() * 360) * OffTable;
@@ -156,7 +156,7 @@ public sealed class Heliports
     }
 
     private string CallsignFor(HeliKind kind) =>
-        $"{(kind == HeliKind.Ambulance ? AmbulanceCalls : CharterCalls)[_random.Next(4)]} {_random.Next(1, 30)}";
+        $"{(kind == HeliKind.AirAmbulance ? AmbulanceCalls : CharterCalls)[_random.Next(4)]} {_random.Next(1, 30)}";
 
     private Helipad? FreePad(List<Helipad> pads, SceneryItem? except)
     {
@@ -215,10 +215,10 @@ public sealed class Heliports
                     heli.Phase = HeliPhase.OnPad;
                     // Ambulances at a hospital wait 30 seconds and others 18, plus a random extra
                     // of up to RotorSpan.
-                    heli.Timer = (heli.Kind == HeliKind.Ambulance && pad.Owner.Kind == SceneryKind.Hospital ? 30 : 18) + _random.NextDouble() * RotorSpan;
+                    heli.Timer = (heli.Kind == HeliKind.AirAmbulance && pad.Owner.Kind == SceneryKind.Hospital ? 30 : 18) + _random.NextDouble() * RotorSpan;
                     // Counts the landing once, at the moment of touchdown, flagging
                     // ambulance-at-hospital landings separately.
-                    layout.Ledger.HeliLanded(heli.Kind == HeliKind.Ambulance && pad.Owner.Kind == SceneryKind.Hospital);
+                    layout.Ledger.HeliLanded(heli.Kind == HeliKind.AirAmbulance && pad.Owner.Kind == SceneryKind.Hospital);
                     Version++;
                 }
                 break;

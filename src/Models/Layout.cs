@@ -97,7 +97,7 @@ public sealed class Layout
     /// <summary>
     /// The ends of track that nothing is joined to yet.
     /// </summary>
-    public IEnumerable<(PlacedTrack piece, int connector, Point pos, double heading, int level)> OpenConnectors()
+    public IEnumerable<(PlacedTrack Piece, int Connector, Point At, double Angle, int Level)> OpenConnectors()
     {
         foreach (PlacedTrack p in Pieces)
             for (int i = 0; i < p.Def.Connectors.Count; i++)
@@ -135,7 +135,7 @@ public sealed class Layout
     public bool IsRaised(Point p, double height) => height > GroundHeight(p) + 4;
 
     /// <summary>The nearest stretch of track within reach of a point.</summary>
-    public (PlacedTrack piece, int route, double offset, double distance)? NearestTrack(
+    public (PlacedTrack piece, int connector, double s, double distance)? NearestTrack(
         Point p, double within, Func<PlacedTrack, bool>? filter = null, bool setOnly = false)
     {
         (PlacedTrack, int, double, double)? best = null;
@@ -158,7 +158,7 @@ public sealed class Layout
                 // and the distance may be up to 1.5 over the true nearest.
                 for (double o = 0; o <= len; o += 3)
                 {
-                    double d = (piece.Sample(r, o).location - p).Length;
+                    double d = (piece.Sample(r, o).At - p).Length;
                     if (d < bestD) { bestD = d; best = (piece, r, o, d); }
                 }
             }

@@ -103,7 +103,7 @@ public sealed class Signalling
     /// <summary>Underground track is a subway or a tram tunnel – not the main line's own cutting.</summary>
     internal static bool Underground(PlacedTrack piece)
         => piece.Level + piece.Def.MaxOffset < 0 && !piece.Def.IsTurntable
-           && piece.Style is TrackStyle.Subway or TrackStyle.Tram;
+           && piece.Style is TrackStyle.Classic or TrackStyle.Tram;
 
     /// <summary>Rail track at or above ground, not road.</summary>
     private static bool OnRail(PlacedTrack piece) => AboveGround(piece) && !Layout.IsRoad(piece.Style);

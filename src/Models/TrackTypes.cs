@@ -167,7 +167,7 @@ public sealed class PlacedTrack
     public bool Turning => BridgeLag != 0;
 
     /// <summary>World point and heading of a route at mileage s, swung into play and raised to its level.</summary>
-    public (Point Pos, double Heading, double Level) Sample(int route, double s)
+    public (Point At, double Heading, double Level) Sample(int route, double s)
     {
         var r = Def.Routes[route];
         var (pos, heading) = r.At(s);

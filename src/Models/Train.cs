@@ -122,7 +122,7 @@ public sealed class Train
     public static bool RunsOn(TrainKind kind, TrackStyle style) =>
         kind == TrainKind.Monorail ? style == TrackStyle.Monorail
         : OnStreet(kind) ? style == TrackStyle.Tram
-        : style is TrackStyle.Classic or TrackStyle.Fine;
+        : style is TrackStyle.Classic or TrackStyle.HighSpeed;
 
     /// <summary>Its consist: a cab or engine at the front, then the cars behind it.</summary>
     public static List<CarKind> Consist(TrainKind kind, int cars, TrainRole role = TrainRole.Passenger)
@@ -155,7 +155,7 @@ public sealed class Train
                 train.Add(CarKind.DieselLoco);
                 for (int i = 0; i < cars - 1; i++)
                 {
-                    train.Add(role == TrainRole.Goods ? CarKind.Boxcar : CarKind.Gondola);
+                    train.Add(role == TrainRole.Goods ? CarKind.Boxcar : CarKind.Coach);
                 }
                 break;
             case TrainKind.Steam:
@@ -177,9 +177,9 @@ public sealed class Train
                         for (int i = 0; i < cars - 2; i++)
                         {
                             // Every third car behind the tender is a boxcar: 7 cars give tender,
-                            // gondola, gondola, boxcar, gondola, gondola, then a caboose, 8 in
+                            // coach, coach, boxcar, coach, coach, then a caboose, 8 in
                             // all.
-                            train.Add((i % 3) == 2 ? CarKind.Boxcar : CarKind.Gondola);
+                            train.Add((i % 3) == 2 ? CarKind.Boxcar : CarKind.Coach);
                         }
 
                         // The caboose comes on top of the count, and a two-car passenger steam
@@ -531,6 +531,6 @@ public sealed class Train
     }
 
     /// <summary>Every wheel on the running rail, for the drawing.</summary>
-    public IEnumerable<(Point at, double angle)> BogiePoints() =>
+    public IEnumerable<(Point At, double Level)> BogiePoints() =>
             Cars.SelectMany(c => new[] { c.Front.Sample(), c.Rear.Sample() }).Select(s => (s.Item1, s.Item3));
 }

@@ -207,4 +207,61 @@ public static partial class Turntables
 
         return Turn(table, StepsToMeet(table, stall), layout) == null;
     }
+
+    /// <summary>How long, in seconds, a table stays lined up for a train that doesn't come on to it.</summary>
+    public const double HoldFor = 60;
+
+    /// <summary>
+    /// Swings each turning bridge on towards where it is set, speeding up by SpinUp a second to
+    /// TurnRate, and lets a table go once the train it was lined up for has been on and left, has
+    /// gone, is driven by hand or hasn't come within HoldFor. True when a bridge moved.
+    /// </summary>
+    public static bool Step(Layout layout, double dt)
+    {
+        bool moved = false;
+        foreach (PlacedTrack table in layout.Pieces.Where(p => p.Def.IsTurntable))
+        {
+            if (table.Turning)
+            {
+                table.BridgeSpin = System.Math.Min(TurnRate, table.BridgeSpin + SpinUp * dt);
+                double swing = table.BridgeSpin * dt;
+                table.BridgeLag = System.Math.Abs(table.BridgeLag) <= swing
+                    ? 0 : table.BridgeLag - System.Math.Sign(table.BridgeLag) * swing;
+                if (!table.Turning)
+                {
+                    table.BridgeSpin = 0;
+                }
+
+                moved = true;
+            }
+
+            if (table.LinedUpFor is not { } train)
+            {
+                continue;
+            }
+
+            bool? on = On(train, table);
+            if (on.HasValue)
+            {
+                table.LinedUpBoarded = true;
+            }
+            else
+            {
+                table.LinedUpWait += dt;
+            }
+
+            if (!layout.Trains.Contains(train) || !train.Auto || (table.LinedUpBoarded && !on.HasValue)
+                || table.LinedUpWait > HoldFor)
+            {
+                table.LinedUpFor = null;
+                table.LinedUpBoarded = false;
+                table.LinedUpWait = 0;
+            }
+        }
+        return moved;
+    }
+
+    /// <summary>Whether another train stands on the table, so lining it up for this one would carry that one off.</summary>
+    private static bool Blocks(Train other, Train train, PlacedTrack table) =>
+        !ReferenceEquals(other, train) && On(other, table).HasValue;
 }

@@ -300,7 +300,7 @@ public sealed class Walkthrough
             case WalkthroughStep.Signals:
                 // A signal place already holding a signal within SignalNear of it is dropped, so
                 // the spots shrink as signals are added and are empty once both are down.
-                return SignalPlaces(layout).Where(at => !layout.Signals.Any(s => (s.Piece.ConnectorAt(s.Connector).At - at).Length < SignalNear)).ToList();
+                return SignalPlaces(layout).Where(at => !layout.Signals.Any(s => (s.Piece.ConnectorAt(s.Connector).Pos - at).Length < SignalNear)).ToList();
 
             case WalkthroughStep.Station:
                 Point? side = Side(layout, true);
@@ -390,8 +390,8 @@ public sealed class Walkthrough
             PlacedTrack? end = layout.Pieces.FirstOrDefault(p => p.Def.IsSwitch && (Middle(p) - under.Value).Length < MovingSpeed);
             if (end != null)
             {
-                Point at = end.ConnectorAt(0).At;
-                double angle = end.ConnectorAt(0).Angle;
+                Point at = end.ConnectorAt(0).Pos;
+                double angle = end.ConnectorAt(0).Heading;
                 // The signal stands SignalFromMiddle out from the switch's connector 0, along that
                 // connector's heading.
                 yield return at + Geo.Dir(angle) * SignalFromMiddle;

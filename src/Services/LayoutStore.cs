@@ -385,6 +385,34 @@ public static partial class LayoutStore
         return name.Trim();
     }
 
+    /// <summary>
+    /// Writes a file whole or not at all: the text goes to a file beside it, which then takes its
+    /// place. A file held by something else (a virus scanner, an indexer) is tried again up to
+    /// ReplaceTries times, ReplaceWaitMs apart, before the failure is passed on.
+    /// </summary>
+    static void WriteSafely(string path, string text)
+    {
+        var temp = path + ".tmp";
+        File.WriteAllText(temp, text);
+        for (int tries = 1; ; tries++)
+        {
+            try
+            {
+                File.Move(temp, path, overwrite: true);
+                return;
+            }
+            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && tries < ReplaceTries)
+            {
+                Thread.Sleep(ReplaceWaitMs);
+            }
+            catch
+            {
+                try { File.Delete(temp); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+                throw;
+            }
+        }
+    }
+
     static void Write(string path, Layout layout, string backdrop)
     {
         var text = Serialise(layout, backdrop);

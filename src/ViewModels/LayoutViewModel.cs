@@ -833,8 +833,8 @@ public sealed partial class LayoutViewModel : ObservableObject
     /// <summary>Where an engine shed put at a point would stand: on the rail track under it, along it.</summary>
     public (Point Pos, double Rotation)? ShedOver(Point at)
     {
-        // Only a standard or narrow track piece within 40, not a turntable, lines up a shed.
-        var hit = Layout.NearestTrack(at, 40, p => !p.Def.IsTurntable && p.Style is TrackStyle.Standard or TrackStyle.Narrow, false);
+        // Only a classic or high-speed track piece within 40, not a turntable, lines up a shed.
+        var hit = Layout.NearestTrack(at, 40, p => !p.Def.IsTurntable && p.Style is TrackStyle.Classic or TrackStyle.HighSpeed, false);
         if (hit is not ({ } piece, var segment, var along, _))
             return null;
         var (pos, rotation, _) = piece.Sample(segment, along);
@@ -1745,7 +1745,7 @@ public sealed partial class LayoutViewModel : ObservableObject
     [ObservablePropertyAttribute]
     private bool _timePasses;
     [ObservablePropertyAttribute]
-    private (double Day, double Night) _night;
+    private (double Night, double Warmth) _night;
 
     [ObservablePropertyAttribute]
     private bool _timetableOn;
