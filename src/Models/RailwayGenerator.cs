@@ -29,7 +29,7 @@ public static class RailwayGenerator
         int most = (int)((area.Width - 2 * Margin - 2 * R) / Unit);
         if (most < 1 || area.Height < 2 * R + Margin)
             throw new InvalidOperationException("There isn't room on the table for the main line: it needs a space about 640 wide and 520 high.");
-        bool roomForYard = area.Width >= 2 * Margin + 2 * R + 7 * Unit + 420 && area.Height >= 2 * R + 200;
+        bool roomForYard = area.Width >= 2 * Margin + 2 * R + 7 * Unit + 420 && area.Height >= 2 * R + 150;
         int k = Math.Min(most, plan.EngineYard && roomForYard ? LoopUnits + 3 : LoopUnits + 2);
         bool loops = k >= LoopUnits + 2;
         bool topLoop = loops && (plan.Station || plan.GoodsYard), goodsLoop = loops && plan.GoodsYard;
@@ -41,8 +41,6 @@ public static class RailwayGenerator
         bool beside = area.Width >= 2 * Margin + 2 * R + k * Unit + 440;
         double xs = beside ? area.Left + Margin + R : area.Left + (area.Width - k * Unit) / 2;
         double cy = area.Top + area.Height / 2;
-        // The turntable sits above the top of the oval, so the oval moves down to make room for it.
-        if (yard) cy = Math.Min(area.Bottom - R - 20, Math.Max(cy, area.Top + R + 150));
         double xe = xs + k * Unit;
 
         string[] top = Enumerable.Repeat("straight", k).ToArray(), bottom = top.ToArray();
@@ -53,18 +51,20 @@ public static class RailwayGenerator
         int rightApex = k + 2, rightEnd = k + 5, leftApex = 2 * k + 8, leftEnd = 2 * k + 11;
         foreach (int i in new[] { rightApex, rightEnd, leftApex, leftEnd }) AddSignal(layout, main[i]);
 
-        SceneryItem? station = null;
+        SceneryItem? station = null, barn = null, factory = null;
         if (topLoop)
         {
             List<Laid> road = Loop(layout, main[0].Piece, main[LoopUnits + 1].Piece);
-            AddSignal(layout, road[^1]);
-            AddSignal(layout, main[LoopUnits]);
+            // The two ways out of a loop are signalled a piece short of where they meet, so a train
+            // waiting on one stands clear of the other, and neither signal's way starts at the meeting.
+            AddSignal(layout, road[^2]);
+            AddSignal(layout, main[LoopUnits - 1]);
             if (plan.Station)
                 station = Beside(layout, SceneryKind.Station, Middle(road.Skip(1).SkipLast(1)), 0, Halts.Back, lamps: true);
             // The farm stands by the main road of the loop, so wagons left there leave the
             // platform road free.
             if (plan.GoodsYard)
-                Beside(layout, SceneryKind.Barn, Middle(main.Skip(1).Take(LoopUnits)), 0, -42);
+                barn = Beside(layout, SceneryKind.Barn, Middle(main.Skip(1).Take(LoopUnits)), 0, -42);
         }
         else
         {
@@ -75,11 +75,22 @@ public static class RailwayGenerator
         if (goodsLoop)
         {
             List<Laid> road = Loop(layout, main[k + 6].Piece, main[k + 6 + LoopUnits + 1].Piece);
-            AddSignal(layout, road[^1]);
-            AddSignal(layout, main[k + 6 + LoopUnits]);
-            Beside(layout, SceneryKind.Factory, Middle(road.Skip(1).SkipLast(1)), 0, 52);
+            AddSignal(layout, road[^2]);
+            AddSignal(layout, main[k + 6 + LoopUnits - 1]);
+            factory = Beside(layout, SceneryKind.Factory, Middle(road.Skip(1).SkipLast(1)), 0, 52);
         }
         else AddSignal(layout, main[2 * k + 5]);
+        // The second station faces the first across the oval, outside the bottom run, so people have
+        // somewhere to travel; where that's off the table, as far along the line as it will go.
+        bool second = false;
+        if (station != null)
+        {
+            var (at, heading) = Middle(main.Skip(goodsLoop ? k + 7 : k + 6).Take(goodsLoop ? LoopUnits : k));
+            var pos = at - Geo.Right(heading) * Halts.Back;
+            double size = SceneryItem.RadiusOf(SceneryKind.Station);
+            second = area.Contains(new Rect(pos.X - size, pos.Y - size, 2 * size, 2 * size));
+            if (second) Beside(layout, SceneryKind.Station, at, heading, -Halts.Back, lamps: true);
+        }
 
         if (plan.Hills) layout.Terrain.Add(new TerrainPatch(TerrainKind.Mountain, new Point(xs - R + 20, cy), 100, 150));
         if (plan.Lake) layout.Terrain.Add(new TerrainPatch(TerrainKind.Lake, new Point(xe + R, cy), 100, 150));
@@ -147,8 +158,10 @@ public static class RailwayGenerator
         int[] spots = [leftEnd, rightApex, leftApex];
         for (int i = 0; kinds.Count > 0 && i < busy; i++)
             Put(layout, main, spots[i], kinds[i % kinds.Count], 5, TrainRole.Passenger);
-        if (goodsLoop)
-            Put(layout, main, rightEnd, plan.Diesel ? TrainKind.Diesel : TrainKind.Steam, plan.Diesel ? 4 : 5, TrainRole.Goods);
+        // The goods train calls only at the farm and the factory, so it takes the roads past them
+        // rather than the ones past the platforms.
+        if (goodsLoop && Put(layout, main, rightEnd, plan.Diesel ? TrainKind.Diesel : TrainKind.Steam, plan.Diesel ? 4 : 5, TrainRole.Goods) is { } goods)
+            goods.CallsAt = new HashSet<SceneryItem> { factory!, barn! };
         if (fast != null)
             for (int i = 0; i < others; i++) Put(layout, fast, fast.Count - 1 - i * fast.Count / 2, TrainKind.HighSpeed, 4, TrainRole.Passenger);
         if (beam != null)
@@ -220,8 +233,7 @@ public static class RailwayGenerator
         for (int i = 0; i < (int)(area.Width * area.Height / 12000); i++)
             Put1(nature[random.Next(nature.Length)], new Point(area.Left + random.NextDouble() * area.Width, area.Top + random.NextDouble() * area.Height), random.Next(360), building: false);
 
-        // A second station, as far along the main line as it will go, so people have somewhere to travel.
-        if (station != null && !Halts.AddFarthest(layout, area)) leftOut.Add("the second station");
+        if (station != null && !second && !Halts.AddFarthest(layout, area)) leftOut.Add("the second station");
 
         string backdrop = plan.Setting switch { RailwaySetting.Winter => "Winter", RailwaySetting.Desert => "Desert", _ => "Meadow" };
         return new GeneratedRailway(layout, backdrop, leftOut);
@@ -287,12 +299,14 @@ public static class RailwayGenerator
     }
 
     /// <summary>
-    /// The turntable off the trailing end of the top: a lead out past the oval, the table, three stall
+    /// The turntable off the far end of the top: a lead swinging out and back past the oval, the table, three stall
     /// roads of one piece and a buffer each, and the shed over the first. Gives back how far right it reaches.
     /// </summary>
     private static double EngineYard(Layout layout, PlacedTrack turnout, double clear)
     {
-        PlacedTrack lead = layout.Attach(turnout, 2, "curve-r");
+        PlacedTrack lead = turnout;
+        foreach (string curve in new[] { "curve-r", "curve-r", "curve-l" })
+            lead = layout.Attach(lead, lead == turnout ? 2 : 1, curve);
         while (lead.ConnectorAt(1).Pos.X < clear)
             lead = layout.Attach(lead, 1, "straight");
         PlacedTrack table = layout.Attach(lead, 1, TrackCatalog.TurntableId);
@@ -344,7 +358,7 @@ public static class RailwayGenerator
     /// A train of its own name standing with its nose near the far end of a piece, running the usual
     /// way; tried further back along the line while it won't fit or stands too near another train.
     /// </summary>
-    private static void Put(Layout layout, List<Laid> line, int at, TrainKind kind, int cars, TrainRole role, bool auto = true)
+    private static Train? Put(Layout layout, List<Laid> line, int at, TrainKind kind, int cars, TrainRole role, bool auto = true)
     {
         string name = $"{Train.KindName(kind)} {layout.Trains.Count(t => t.Kind == kind) + 1}";
         for (int tries = 0; tries < line.Count; tries++)
@@ -360,7 +374,8 @@ public static class RailwayGenerator
                 continue;
             train.Auto = auto;
             layout.Trains.Add(train);
-            return;
+            return train;
         }
+        return null;
     }
 }
