@@ -28,7 +28,7 @@ public static class RailwayGenerator
         // turnouts each side, and one more for the engine yard's lead when there's room beside it.
         int most = (int)((area.Width - 2 * Margin - 2 * R) / Unit);
         if (most < 1 || area.Height < 2 * R + Margin)
-            throw new InvalidOperationException("There isn't room on the table for the main line: it needs a space about 640 wide and 520 high.");
+            throw new InvalidOperationException("There isn't room on the table for the main line: it needs a space about 680 wide and 520 high.");
         bool roomForYard = area.Width >= 2 * Margin + 2 * R + 7 * Unit + 420 && area.Height >= 2 * R + 150;
         int k = Math.Min(most, plan.EngineYard && roomForYard ? LoopUnits + 3 : LoopUnits + 2);
         bool loops = k >= LoopUnits + 2;
@@ -155,13 +155,14 @@ public static class RailwayGenerator
         var kinds = new List<TrainKind>();
         if (plan.Steam) kinds.Add(TrainKind.Steam);
         if (plan.Diesel) kinds.Add(TrainKind.Diesel);
+        // The goods train calls only at the farm and the factory, so it takes the roads past them
+        // rather than the ones past the platforms. It goes first in the list, so it asks for its way
+        // out of a loop before the passenger trains coming round ask for the same track.
+        if (goodsLoop && Put(layout, main, rightEnd, plan.Diesel ? TrainKind.Diesel : TrainKind.Steam, plan.Diesel ? 4 : 5, TrainRole.Goods) is { } goods)
+            goods.CallsAt = new HashSet<SceneryItem> { factory!, barn! };
         int[] spots = [leftEnd, rightApex, leftApex];
         for (int i = 0; kinds.Count > 0 && i < busy; i++)
             Put(layout, main, spots[i], kinds[i % kinds.Count], 5, TrainRole.Passenger);
-        // The goods train calls only at the farm and the factory, so it takes the roads past them
-        // rather than the ones past the platforms.
-        if (goodsLoop && Put(layout, main, rightEnd, plan.Diesel ? TrainKind.Diesel : TrainKind.Steam, plan.Diesel ? 4 : 5, TrainRole.Goods) is { } goods)
-            goods.CallsAt = new HashSet<SceneryItem> { factory!, barn! };
         if (fast != null)
             for (int i = 0; i < others; i++) Put(layout, fast, fast.Count - 1 - i * fast.Count / 2, TrainKind.HighSpeed, 4, TrainRole.Passenger);
         if (beam != null)
