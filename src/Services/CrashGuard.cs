@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Threading;
 using LocoSim.ViewModels;
+using LocoSim.Views;
 using BravoTra.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 
