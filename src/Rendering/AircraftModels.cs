@@ -123,9 +123,9 @@ public static class AircraftModels
     public static Model3DGroup Helicopter(HeliKind kind)
     {
         if (Helis.TryGetValue(kind, out var cached)) return cached;
-        // Only Police differs, and every other kind gets the same colours.
-        var body = kind == HeliKind.Police ? 0xF2D21Bu : 0x1E2E4Au;
-        var stripe = kind == HeliKind.Police ? 0x2E8B3Eu : 0xEEF0F2u;
+        // Only the air ambulance differs, and every other kind gets the same colours.
+        var body = kind == HeliKind.AirAmbulance ? 0xF2D21Bu : 0x1E2E4Au;
+        var stripe = kind == HeliKind.AirAmbulance ? 0x2E8B3Eu : 0xEEF0F2u;
         var s = new MeshSet();
 
         // Fuselage: a cylinder with a ball at either end.

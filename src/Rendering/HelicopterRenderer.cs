@@ -7,12 +7,12 @@ namespace LocoSim.Rendering;
 public static class HelicopterRenderer
 {
     /// <summary>
-    /// Police helicopters are yellow with green trim; every other kind is dark blue with light
+    /// Air ambulances are yellow with green trim; every other kind is dark blue with light
     /// trim.
     /// </summary>
     private static (Color body, Color trim) Colours(HeliKind kind) => kind switch
     {
-        HeliKind.Police => (Paint.Rgb(0xF2D21B), Paint.Rgb(0x2E8B3E)),
+        HeliKind.AirAmbulance => (Paint.Rgb(0xF2D21B), Paint.Rgb(0x2E8B3E)),
         _ => (Paint.Rgb(0x1E2E4A), Paint.Rgb(0xEEF0F2))
     };
 

@@ -187,7 +187,7 @@ public sealed class MeshBuilder
     }
 
     /// <summary>A round tube from <paramref name="a"/> to <paramref name="b"/>, with end caps if wanted.</summary>
-    public void Cylinder(Point3D a, Point3D b, double radius, int sides = 12, bool caps = true)
+    public void Cylinder(Point3D a, Point3D b, double radius, int sides = 12, bool cap = true)
     {
         Vector3D axis = b - a;
         if (axis.Length < 1e-6)
@@ -205,7 +205,7 @@ public sealed class MeshBuilder
         {
             Point3D a0 = Ring(a, k), a1 = Ring(a, k + 1), b0 = Ring(b, k), b1 = Ring(b, k + 1);
             Quad(a0, a1, b1, b0);
-            if (caps)
+            if (cap)
             {
                 // Cap fans from each end centre, wound opposite to each other so both caps face
                 // outward.
@@ -374,11 +374,11 @@ public sealed class MeshSet
     /// The key also holds the sided and glow flags, so one colour asked for with different flags
     /// gets separate meshes.
     /// </summary>
-    public MeshBuilder this[Color color, bool twoSided = true, bool glow = false]
+    public MeshBuilder this[Color color, bool twoSided = true, bool emissive = false]
     {
         get
         {
-            var key = (color, twoSided, glow);
+            var key = (color, twoSided, emissive);
             if (!_meshes.TryGetValue(key, out MeshBuilder? builder))
             {
                 _meshes[key] = builder = new MeshBuilder();
@@ -387,8 +387,8 @@ public sealed class MeshSet
         }
     }
 
-    public MeshBuilder this[uint rgb, bool twoSided = true, bool glow = false] =>
-        this[Paint.Rgb(rgb), twoSided, glow];
+    public MeshBuilder this[uint rgb, bool twoSided = true, bool emissive = false] =>
+        this[Paint.Rgb(rgb), twoSided, emissive];
 
     /// <summary>The amount of vertices each mesh has now, to diff against later.</summary>
     public Dictionary<MeshBuilder, int> Mark()

@@ -164,8 +164,8 @@ public static class NightRenderer
                                bool tailFront, bool tailBack)
     {
         double len = Car.LengthOf(kind), width = Car.WidthOf(kind);
-        if (kind is CarKind.Coach or CarKind.LivestockWagon or CarKind.TankWagon
-                 or CarKind.LumberWagon or CarKind.LondonTube)
+        if (kind is CarKind.Coach or CarKind.HsCoach or CarKind.MonoCar
+                 or CarKind.TramMiddle or CarKind.SubwayCar)
         {
             // About one window per 9 units, truncated. For example, len 45 gives 5 windows, spaced
             // (45 - 12) / 4 = 8.25 apart, starting at -16.5. Each end keeps a 6-unit margin.

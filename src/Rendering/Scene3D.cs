@@ -864,13 +864,13 @@ namespace LocoSim.Rendering
                     m[0xE8C547].Box(P(mid + at * 9.5, h + 5.05), f, MeshBuilder.Up, r, 10.2, 0.1, 0.8);
 
                     // The back wall and a lit band along it.
-                    m[0xC9C4B6, bright: true].Box(P(mid + at * 16.6, h + 18), f, MeshBuilder.Up, r, 10.2, 24, 0.3);
-                    m[0xC8202C, bright: true].Box(P(mid + at * 16.4, h + 21), f, MeshBuilder.Up, r, 10.2, 2.4, 0.3);
+                    m[0xC9C4B6, emissive: true].Box(P(mid + at * 16.6, h + 18), f, MeshBuilder.Up, r, 10.2, 24, 0.3);
+                    m[0xC8202C, emissive: true].Box(P(mid + at * 16.4, h + 21), f, MeshBuilder.Up, r, 10.2, 2.4, 0.3);
                 }
 
                 // A lamp over the middle of the track every 30 units.
                 if (Math.Abs(run - Reach) % 30 < Minutes / 2)
-                    m[0xFFF6DA, bright: true].Box(P(mid, h + 35), f, MeshBuilder.Up, r, 8, 0.6, 2);
+                    m[0xFFF6DA, emissive: true].Box(P(mid, h + 35), f, MeshBuilder.Up, r, 8, 0.6, 2);
 
                 last = here;
                 lastH = hereH;
@@ -947,7 +947,7 @@ namespace LocoSim.Rendering
             Point3D At(double x, double y, double z) => o + f * x + r * y + up * z;
 
             void Row(uint color, double x, double y, double z, double l, double w, double h, bool glow = false)
-                => m[color, bright: glow].Box(At(x, y, z + h / 2), f, up, r, l, h, w);
+                => m[color, emissive: glow].Box(At(x, y, z + h / 2), f, up, r, l, h, w);
 
             // Every roof goes white under snow.
             uint Roof(uint colour) => snowy ? 0xF2F6FAu : colour;
@@ -968,7 +968,7 @@ namespace LocoSim.Rendering
                         // Roughly two panes in three light up. Which ones depends on the variant,
                         // so neighbouring buildings differ.
                         if ((variant + lit) % 3 != 0)
-                            night[0xFFD98A, bright: true].Box(At(along, y0 + side * (width / 2 + 0.2), z + h / 2),
+                            night[0xFFD98A, emissive: true].Box(At(along, y0 + side * (width / 2 + 0.2), z + h / 2),
                                 f, up, r, bay, h, 0.2);
                     }
             }
@@ -999,8 +999,8 @@ namespace LocoSim.Rendering
                                 var down = Math.Min(4.5, l / n * 0.6);
                                 var at = axis == 0 ? At(x0 + t, y0 + side * (w / 2 + 0.3), z + h / 2)
                                                    : At(x0 + side * (w / 2 + 0.3), y0 + t, z + h / 2);
-                                if (axis == 0) night[0xFFD98A, bright: true].Box(at, f, up, r, down, h * 0.8, 0.2);
-                                else night[0xFFD98A, bright: true].Box(at, f, up, r, 0.2, h * 0.8, down);
+                                if (axis == 0) night[0xFFD98A, emissive: true].Box(at, f, up, r, down, h * 0.8, 0.2);
+                                else night[0xFFD98A, emissive: true].Box(at, f, up, r, 0.2, h * 0.8, down);
                             }
                     }
                 }
@@ -1281,7 +1281,7 @@ namespace LocoSim.Rendering
                     m[Roof(0xD8DBDE)].Cylinder(At(0, 0, H + 8), At(0, 0, H + 9.5), 9.5, 8, cap: true);
                     m[0x55595D].Cylinder(At(-1.5, -1.5, H + 9.5), At(-1.5, -1.5, H + 17), 0.3, 5, cap: true);
                     Row(0xE53935, -1.5, -1.5, H + 17, 1.1, 1.1, 1.1, glow: true);
-                    night[0xFFE6B0, bright: true].Cylinder(At(0, 0, H + 2), At(0, 0, H + 7), 8.7, 8, cap: false);
+                    night[0xFFE6B0, emissive: true].Cylinder(At(0, 0, H + 2), At(0, 0, H + 7), 8.7, 8, cap: false);
                     break;
                 }
                 case SceneryKind.Skyscraper:
@@ -1435,7 +1435,7 @@ namespace LocoSim.Rendering
             }
             drawing.Freeze();
             // Fill stretches the fixed 1000×500 drawing over whatever area the sky covers.
-            var brush = new DrawingBrush(drawing) { Stretch = Stretch.Fill };
+            var brush = new DrawingBrush(drawing) { Stretch = System.Windows.Media.Stretch.Fill };
             brush.Freeze();
             return brush;
         }

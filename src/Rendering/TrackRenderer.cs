@@ -191,7 +191,7 @@ public static class TrackRenderer
             if (p.Def.IsSwitch && p.Style != TrackStyle.Street) DrawSwitchLamp(dc, p);
     }
 
-    public static void DrawPiece(DrawingContext dc, PlacedTrack piece, Layout? layout, Color? tint)
+    public static void DrawPiece(DrawingContext dc, PlacedTrack piece, Layout? layout = null, Color? tint = null)
     {
         if (piece.Def.IsTurntable)
         {

@@ -37,12 +37,12 @@ public static class TrainModels
 					var brass = set[0xC9A14A];
 					// running board, boiler with its brass bands, funnel and dome
 					black.Block(-H, 2, -W + 1, H - 2, 6, W - 1);
-					set[0x1A1A1C].Cylinder(new Point3D(-14, 12, 0), new Point3D(H - 3, 12, 0), 6.5, 14, endcaps: true);
+					set[0x1A1A1C].Cylinder(new Point3D(-14, 12, 0), new Point3D(H - 3, 12, 0), 6.5, 14, cap: true);
 					for (double x = -10; x < H - 4; x += 9)
 					{
 						brass.Cylinder(new Point3D(x, 12, 0), new Point3D(x + 0.8, 12, 0), 6.7, 14);
 					}
-					set[0x0E0E0E].Cylinder(new Point3D(H - 9, 17, 0), new Point3D(H - 9, 25, 0), 2.4, 10, endcaps: true);
+					set[0x0E0E0E].Cylinder(new Point3D(H - 9, 17, 0), new Point3D(H - 9, 25, 0), 2.4, 10, cap: true);
 					brass.Ball(new Point3D(2, 18.5, 0), 3, 3, 8);
 					// cab with its overhanging roof and lit windows
 					set[0x2B2B2E].Block(-H, 4, -W, -H + 16, 24, W);
@@ -50,7 +50,7 @@ public static class TrainModels
 					set[0xF2D66B, emissive: true].Block(-H + 12, 15, -W - 0.3, -H + 15, 19, W + 0.3);
 					// buffer beam and headlamp
 					set[0xB0281E].Block(H - 2, 2, -W, H, 7, W);
-					set[0xFFF2B0, emissive: true].Cylinder(new Point3D(H - 3, 16, 0), new Point3D(H - 1.5, 16, 0), 1.8, 8, endcaps: true);
+					set[0xFFF2B0, emissive: true].Cylinder(new Point3D(H - 3, 16, 0), new Point3D(H - 1.5, 16, 0), 1.8, 8, cap: true);
 					foreach (var x in new[] { -6.0, 6, 18 })
 					{
 						Wheels(set, x, 5, width, 0x9B1D16);
@@ -174,8 +174,8 @@ public static class TrainModels
 	/// </summary>
 	private static void Wheels(MeshSet m, double x, double r, double w, uint color)
 	{
-		m[color].Cylinder(new Point3D(x, r, -w / 2 - 0.5), new Point3D(x, r, -w / 2 + 1.5), r, 10, endcaps: true);
-		m[color].Cylinder(new Point3D(x, r, w / 2 - 1.5), new Point3D(x, r, w / 2 + 0.5), r, 10, endcaps: true);
+		m[color].Cylinder(new Point3D(x, r, -w / 2 - 0.5), new Point3D(x, r, -w / 2 + 1.5), r, 10, cap: true);
+		m[color].Cylinder(new Point3D(x, r, w / 2 - 1.5), new Point3D(x, r, w / 2 + 0.5), r, 10, cap: true);
 	}
 
 	private static void Coach(MeshSet m, double length, double width, uint body, uint band)
@@ -268,13 +268,13 @@ public static class TrainModels
 		// roof fans, hatches and a short stack
 		foreach (var x in new[] { -H + 6, -H + 12.5, -H + 19 })
 		{
-			m[0x232528].Cylinder(new Point3D(x, bodyTop, 0), new Point3D(x, bodyTop + 0.6, 0), 2.6, 12, endcaps: true);
+			m[0x232528].Cylinder(new Point3D(x, bodyTop, 0), new Point3D(x, bodyTop + 0.6, 0), 2.6, 12, cap: true);
 		}
 		foreach (var x in new[] { -6.4, -4.2 })
 		{
 			m[0x1A1C1E].Block(x, bodyTop, -1.2, x + 1.7, bodyTop + 1.8, 1.2);
 		}
-		m[0x3A3E42].Cylinder(new Point3D(noseStart - 3, bodyTop, 0), new Point3D(noseStart - 3, bodyTop + 1.8, 0), 0.9, 8, endcaps: true);
+		m[0x3A3E42].Cylinder(new Point3D(noseStart - 3, bodyTop, 0), new Point3D(noseStart - 3, bodyTop + 1.8, 0), 0.9, 8, cap: true);
 	}
 
 	private static void Nose(MeshSet meshes, double length, double width, uint bodyColor, uint stripe, double top, double bottom)
@@ -469,7 +469,7 @@ public static class TrainModels
 		// headlights at both ends and the steps below them
 		foreach (var x in new[] { -H - 0.3, H - 0.1 })
 		{
-			m[0xFFF2B0, emissive: true].Cylinder(new Point3D(x, 5, 0), new Point3D(x + 0.4, 5, 0), 1, 8, endcaps: true);
+			m[0xFFF2B0, emissive: true].Cylinder(new Point3D(x, 5, 0), new Point3D(x + 0.4, 5, 0), 1, 8, cap: true);
 		}
 
 		foreach (var x in new[] { -H - 1.5, H })
@@ -479,6 +479,6 @@ public static class TrainModels
 
 		// trolley pole raked back to the wire, with its wheel
 		m[0x2A2A2A].Beam(new Point3D(4, 16.6, 0), new Point3D(-H - 4, 26.9, 0), 0.5, 0.5);
-		m[0x3A3A3A].Cylinder(new Point3D(-H - 4.5, 27.2, -0.5), new Point3D(-H - 4.5, 27.2, 0.5), 0.8, 8, endcaps: true);
+		m[0x3A3A3A].Cylinder(new Point3D(-H - 4.5, 27.2, -0.5), new Point3D(-H - 4.5, 27.2, 0.5), 0.8, 8, cap: true);
 	}
 }

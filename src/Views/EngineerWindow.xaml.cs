@@ -1201,6 +1201,27 @@ public partial class EngineerWindow : Window
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
         };
+        // A limb bent at the elbow: a smooth bend from one end to the other that passes through the
+        // elbow (the control point lies beyond it), in the width of the other arm.
+        Path Curve(Point from, Point elbow, Point to, Brush brush)
+        {
+            var bend = new StreamGeometry();
+            using (var line = bend.Open())
+            {
+                line.BeginFigure(from, false, false);
+                line.QuadraticBezierTo(new Point(2 * elbow.X - (from.X + to.X) / 2, 2 * elbow.Y - (from.Y + to.Y) / 2), to, true, true);
+            }
+            bend.Freeze();
+            return new Path
+            {
+                Data = bend,
+                Stroke = brush,
+                StrokeThickness = 3.6,
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
+                StrokeLineJoin = PenLineJoin.Round,
+            };
+        }
  
         // Her shadow on the dashboard.
         figure.Children.Add(At(new Ellipse { Width = 22, Height = 6, Fill = Hue(0x222428) }, -11, -3));
@@ -1423,7 +1444,7 @@ public partial class EngineerWindow : Window
                     changed = true;
                 }
                 // The nose lifts in the climb, dips a shade in the first phase, and is level otherwise.
-                var pitch = plane.Phase switch { FlightPhase.Ground => -3, FlightPhase.Climb => 9, _ => 0 };
+                var pitch = plane.Phase switch { FlightPhase.Approach => -3, FlightPhase.Climb => 9, _ => 0 };
                 set.transform.Matrix = Pose(plane.Pos, plane.Heading, _vm.Layout.GroundHeight(plane.Pos) + plane.Altitude, pitch);
             }
             // The helicopters, posed the same way in each view.
@@ -1474,7 +1495,7 @@ public partial class EngineerWindow : Window
                 changed = true;
             }
             // A shade nose-down under way.
-            var pitch = copter.Phase == HeliPhase.Ground || copter.Phase == HeliPhase.Outbound ? -6 * Math.Min(1, copter.Speed / 60) : 0;
+            var pitch = copter.Phase == HeliPhase.Inbound || copter.Phase == HeliPhase.Outbound ? -6 * Math.Min(1, copter.Speed / 60) : 0;
             set.airframeAt.Matrix = Pose(copter.Pos, copter.Heading, copter.Altitude, pitch);
             // The rotor hub sits 0.5 behind the airframe's centre and 7.6 above it. Its spin is
             // added to the heading, so the rotor turns flat.
