@@ -94,6 +94,8 @@ public static class Paint
             Ground: Rgb(0xD9B47A), Speckle: Rgb(0xC69D60), Hill: Rgb(0xC99A5C),
             Mountain: Rgb(0xB07A45), Rock: Rgb(0x8F5E36), Water: Rgb(0x3E8FA8),
             Shore: Rgb(0xE6CC98), Kind: "Desert"),
+        // The meadow's colours, but no ground is laid over the desktop that shows through.
+        "Desktop" => LandFor("Meadow") with { Kind = "Desktop" },
         _ => new Land(
             Ground: Rgb(0x79A957), Speckle: Rgb(0x6A9A4A), Hill: Rgb(0x8DBA62),
             Mountain: Rgb(0x93A06E), Rock: Rgb(0x857A6C), Water: Rgb(0x4C8DB3),
