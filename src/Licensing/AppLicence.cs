@@ -60,14 +60,14 @@ public sealed class AppLicence
 
     /// <param name="folder">Where the licence and its notice are kept; null puts them in the
     /// app's own data folder.</param>
-    /// <param name="service">The activation address; null is the shop default.</param>
+    /// <param name="service">The activation address; null is LOCOSIM_SHOP_URL when set, else the shop default.</param>
     public AppLicence(string? folder = null, string? service = null)
     {
         folder ??= Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LocoSim");
         _licencePath = Path.Combine(folder, "licence.json");
         _noticePath = Path.Combine(folder, "licence-notice.txt");
-        _activateUrl = service ?? DefaultService;
+        _activateUrl = service ?? Environment.GetEnvironmentVariable("LOCOSIM_SHOP_URL") ?? DefaultService;
         // The check address is made by text replacement, so a custom service address must contain
         // "activate" where the check endpoint differs. Every occurrence is replaced.
         _checkUrl = _activateUrl.Replace("activate", "check");

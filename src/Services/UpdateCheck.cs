@@ -64,7 +64,7 @@ public sealed class UpdateCheck
     public UpdateCheck(bool enabled, string? versionUrl = null)
     {
         _enabled = enabled;
-        _versionUrl = versionUrl ?? VersionUrl;
+        _versionUrl = versionUrl ?? Environment.GetEnvironmentVariable("LOCOSIM_UPDATE_URL") ?? VersionUrl;
         // The initial state follows the saved setting before any tick or Start.
         State = enabled ? Status.NotYet : Status.Off;
 
