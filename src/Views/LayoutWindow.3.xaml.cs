@@ -102,7 +102,7 @@ public partial class LayoutWindow : Window
         // The cab view is left so the walk-through starts from the board.
         if (_engineer is not null) ToggleEngineer();
         _vm.Tool = Tool.Select;
-        _vm.ClearForLesson(keepTrains: !firstStart);
+        _vm.ClearForLesson(keepWhatsThere: !firstStart);
         ResetView();
         if (!WorkshopShown) ShowWorkshop();             // the board's parts are what the steps point at
         // The lesson is given the room the workshop and card take, so its markers avoid them; the

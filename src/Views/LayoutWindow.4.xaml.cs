@@ -31,7 +31,7 @@ public partial class LayoutWindow : Window
     private IReadOnlyList<string> _adapters = Array.Empty<string>();
     private readonly MatrixTransform _view = new();
     private readonly Stopwatch _clock = new();
-    private readonly Queue<(double Now, double Work)> _frames = new();
+    private readonly Queue<(double At, double Took)> _frames = new();
     private double _followZoom = 2;
     private double _tableScale = 1;
     private double _barScale = 1;
@@ -42,7 +42,7 @@ public partial class LayoutWindow : Window
     private readonly List<Walk> _walks = [];
     private readonly Random _walkRandom = new();
     private readonly Dictionary<TextBlock, double> _labelWidths = [];
-    private readonly Dictionary<Aircraft, (AircraftVisual Body, AircraftVisual Shadow, AircraftVisual Trail)> _planes = [];
+    private readonly Dictionary<Aircraft, (AircraftVisual body, AircraftVisual shadow, AircraftVisual lights)> _planes = [];
     private double _nextAutosave = 60;
     private int _signalsDrawn = -1;
     private int _boardsDrawn = -1;

@@ -27,6 +27,7 @@ public partial class LayoutWindow : Window
         _vm.AirportsChanged += Vm_AirportsChanged;
         _vm.LedgerChanged += Vm_LedgerChanged;
         _vm.OrdersChanged += Vm_OrdersChanged;
+        _vm.EventsChanged += Vm_EventsChanged;
         _vm.PropertyChanged += Vm_PropertyChanged;
 
         bool recoveredLayout = false;
@@ -117,6 +118,7 @@ public partial class LayoutWindow : Window
         _vm.AirportsChanged -= Vm_AirportsChanged;
         _vm.LedgerChanged -= Vm_LedgerChanged;
         _vm.OrdersChanged -= Vm_OrdersChanged;
+        _vm.EventsChanged -= Vm_EventsChanged;
         _vm.PropertyChanged -= Vm_PropertyChanged;
         UnhookUpdates();
         SaveViewState();
@@ -419,7 +421,7 @@ public partial class LayoutWindow : Window
                     // and ringed in yellow.
                     bool on = _vm.Layout.Signals.Contains(post);
                     dc.PushOpacity(on ? 0.9 : 0.6);
-                    SignalRenderer.Draw(dc, post);
+                    SignalRenderer.Draw(dc, post, on ? _vm.Signalling.AspectOf(post) : null);
                     dc.Pop();
                     var (sAt, sAng, _) = post.Piece.ConnectorAt(post.Connector);
                     dc.DrawEllipse(null, Rendering.Paint.Pen(on ? (uint)0xE53935 : 0xFFD54A, 2, 255),

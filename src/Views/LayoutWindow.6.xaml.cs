@@ -76,8 +76,8 @@ public partial class LayoutWindow : Window
                 var powered = train.Powered;
                 // Each end car gets either its running light or its reverse light, never both, and
                 // unpowered trains show none.
-                lights.SetEnds(nose: powered && first && dir > 0, tail: powered && last && dir < 0,
-                               reverseNose: powered && first && dir < 0, reverseTail: powered && last && dir > 0);
+                lights.SetEnds(headFront: powered && first && dir > 0, headBack: powered && last && dir < 0,
+                               tailFront: powered && first && dir < 0, tailBack: powered && last && dir > 0);
             }
         }
     }
@@ -216,7 +216,7 @@ public partial class LayoutWindow : Window
     private void Select(Point w, int clicks)
     {
         var layout = _vm.Layout;
-        var bogie = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.P - w).Length < 14));
+        var bogie = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.at - w).Length < 14));
         if (bogie is not null)
         {
             _vm.Selected = bogie;
@@ -226,7 +226,7 @@ public partial class LayoutWindow : Window
 
         var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
         // When things overlap, scenery wins over track within 14, which wins over terrain.
-        var hit = (object?)layout.SceneryAt(w) ?? layout.NearestTrack(w, 14)?.Piece ?? layout.TerrainAt(w);
+        var hit = (object?)layout.SceneryAt(w) ?? (object?)layout.NearestTrack(w, 14)?.piece ?? layout.TerrainAt(w);
         if (hit is null)
         {
             if (!shift) _vm.ClearGroup();

@@ -34,7 +34,7 @@ public partial class LayoutWindow
 		_placingCab = true;
 		cab.Width = cabScreen.WorkingArea.Width;
 		cab.Height = cabScreen.WorkingArea.Height;
-		PlaceWindow(cab, cabScreen, 0, 0, restore: false);
+		PlaceWindow(cab, cabScreen, 0, 0, keepSize: false);
 		// This is cleared only after placing, so every move raised above is ignored.
 		_placingCab = false;
 	}
@@ -65,7 +65,7 @@ public partial class LayoutWindow
 				// divided by the screen's scale. The result puts the cab at the bottom right with
 				// 12 DIPs to spare. For example, (1920 - 800) / 1.5 - 12 ≈ 734.7.
 				PlaceWindow(cab, cabScreen, (cabScreen.WorkPixels.Width - rect.Width) / cabScreen.Scale - 12,
-					(cabScreen.WorkPixels.Height - rect.Height) / cabScreen.Scale - 12, restore: true);
+					(cabScreen.WorkPixels.Height - rect.Height) / cabScreen.Scale - 12, keepSize: true);
 				_placingCab = false;
 				// The rectangle is read again so the position saved is where the cab actually
 				// ended up.
@@ -154,7 +154,7 @@ public partial class LayoutWindow
 	}
 
 	/// <summary>Where the whole table fits (the train too, if it's travelled off in a corner) and how zoomed-out that is. The workshop frames the same area as its start-up view.</summary>
-	private (Point Center, double Scale) Home()
+	private (Point Center, double S) Home()
 	{
 		double scale = _vm.TableScale;
 		// Only the area below the bar counts as shown.
@@ -283,7 +283,7 @@ public partial class LayoutWindow
 		Train? train = _vm.ActiveTrain;
 		if (train is null || !_vm.Layout.Trains.Contains(train) || train.Cars.Count == 0) return null;
 		// The focus is the mean of the car centres, not the locomotive's.
-		Point now = new(train.Cars.Average(c => c.Pose().Centre.X), train.Cars.Average(c => c.Pose().Centre.Y));
+		Point now = new(train.Cars.Average(c => c.Pose().Pos.X), train.Cars.Average(c => c.Pose().Pos.Y));
 		if (_lastFocus is { } was)
 		{
 			Vector moved = (now - was) / dt;
