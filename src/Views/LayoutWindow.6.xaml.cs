@@ -216,7 +216,7 @@ public partial class LayoutWindow : Window
     private void Select(Point w, int clicks)
     {
         var layout = _vm.Layout;
-        var bogie = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.at - w).Length < 14));
+        var bogie = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.At - w).Length < 14));
         if (bogie is not null)
         {
             _vm.Selected = bogie;
