@@ -473,6 +473,12 @@ public partial class WorkshopPanel : UserControl
         return element;
     }
 
+    private void TrackStyle_Click(object sender, RoutedEventArgs e) =>
+        _vm.Style = Enum.Parse<TrackStyle>((string)((FrameworkElement)sender).Tag);
+
+    private void TrainKind_Click(object sender, MouseButtonEventArgs e) =>
+        _vm.TrainKind = Enum.Parse<TrainKind>((string)((FrameworkElement)sender).Tag);
+
     private void Terrain_Click(object sender, RoutedEventArgs e)
     {
         _vm.TerrainKind = Enum.Parse<TerrainKind>((string)((FrameworkElement)sender).Tag);
