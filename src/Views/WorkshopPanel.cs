@@ -639,6 +639,11 @@ public partial class WorkshopPanel : UserControl
     private void TimeOfDay_Click(object sender, RoutedEventArgs e) =>
         _vm.TimeOfDay = double.Parse((string)((FrameworkElement)sender).Tag!, System.Globalization.CultureInfo.InvariantCulture);
 
+    private void Weather_Click(object sender, RoutedEventArgs e) =>
+        _vm.WeatherKind = Enum.Parse<WeatherKind>((string)((FrameworkElement)sender).Tag);
+
+    private void Backdrop_Click(object sender, RoutedEventArgs e) => _vm.Backdrop = (string)((FrameworkElement)sender).Tag;
+
     // Every action is a small button. ShowSelection rebuilds whatever a different kind of
     // selection calls for, so the rails only offer what they can act on.
 
