@@ -345,9 +345,7 @@ public partial class LayoutWindow : Window
         {
             IntPtr hwnd = new WindowInteropHelper(cab).EnsureHandle();
             KeepOnScreen(cab, hwnd);
-            // Twice, like PlaceWindow, so the size lands right after any scaling change from the move.
-            for (int i = 0; i < 2; i++)
-                SetWindowPos(hwnd, IntPtr.Zero, (int)x, (int)y, (int)width, (int)height, 0x0014);
+            SetPixels(hwnd, new Rect(x, y, width, height));
         }
         else
         {
@@ -382,12 +380,18 @@ public partial class LayoutWindow : Window
             _cabExpanded = false;
             IntPtr hwnd = new WindowInteropHelper(cab).Handle;
             _placingCab = true;
-            for (int i = 0; i < 2; i++)
-                SetWindowPos(hwnd, IntPtr.Zero, (int)_cabBefore.X, (int)_cabBefore.Y, (int)_cabBefore.Width, (int)_cabBefore.Height, 0x0014);
+            SetPixels(hwnd, _cabBefore);
             _placingCab = false;
             KeepCabDocked();
         }
         cab.ShowExpanded(expanded);
+    }
+
+    /// <summary>Sets a window to a rectangle of pixels; twice, like PlaceWindow, so the size lands right after any scaling change from the move.</summary>
+    private static void SetPixels(IntPtr hwnd, Rect at)
+    {
+        for (int i = 0; i < 2; i++)
+            SetWindowPos(hwnd, IntPtr.Zero, (int)at.X, (int)at.Y, (int)at.Width, (int)at.Height, 0x0014);
     }
 
     /// <summary>Once per window: each time it is let go after a move or resize it is fitted onto the screen it mostly sits on, and fitted again when it lands on a screen of another scale.</summary>
