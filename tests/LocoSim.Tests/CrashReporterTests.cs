@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using BravoTra.Diagnostics;
 
 namespace LocoSim.Tests;
@@ -16,7 +13,7 @@ public sealed class CrashReporterTests : IDisposable
     readonly string _folder = Path.Combine(Path.GetTempPath(), "locosim-crash-" + Guid.NewGuid().ToString("N"));
     readonly List<CrashPromptMode> _asked = new();
     readonly List<string> _received = new();
-    HttpListener? _receiver;
+    LoopbackServer? _receiver;
 
     public CrashReporterTests()
     {
@@ -25,12 +22,12 @@ public sealed class CrashReporterTests : IDisposable
         CrashReporter.Start("locosim", "LocoSim", "test");
         CrashReporter.BeforeClose = null;
         Answer(send: true);
-        Environment.SetEnvironmentVariable("LOCOSIM_REPORT_URL", $"http://127.0.0.1:{FreePort()}/reports");
+        Environment.SetEnvironmentVariable("LOCOSIM_REPORT_URL", $"http://127.0.0.1:{LoopbackServer.FreePort()}/reports");
     }
 
     public void Dispose()
     {
-        _receiver?.Close();
+        _receiver?.Dispose();
         Environment.SetEnvironmentVariable("LOCOSIM_REPORT_URL", null);
         CrashReporter.Ask = null;
         try { Directory.Delete(_folder, true); } catch (IOException) { }
@@ -41,38 +38,18 @@ public sealed class CrashReporterTests : IDisposable
 
     void Answer(bool send) => CrashReporter.Ask = (mode, _) => { _asked.Add(mode); return new CrashAnswer(send, false); };
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     /// <summary>Opens a receiver that takes every report and answers with an id.</summary>
     void Receive()
     {
-        var url = $"http://127.0.0.1:{FreePort()}/reports/";
-        _receiver = new HttpListener();
-        _receiver.Prefixes.Add(url);
-        _receiver.Start();
-        Environment.SetEnvironmentVariable("LOCOSIM_REPORT_URL", url);
-        var listener = _receiver;
-        _ = Task.Run(async () =>
+        _receiver = new LoopbackServer(body =>
         {
-            while (listener.IsListening)
+            lock (_received)
             {
-                var context = await listener.GetContextAsync();
-                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                int count;
-                lock (_received) { _received.Add(body); count = _received.Count; }
-                var reply = Encoding.UTF8.GetBytes($"{{\"id\":\"r-{count}\"}}");
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(reply);
-                context.Response.Close();
+                _received.Add(body);
+                return $"{{\"id\":\"r-{_received.Count}\"}}";
             }
         });
+        Environment.SetEnvironmentVariable("LOCOSIM_REPORT_URL", _receiver.Url + "reports/");
     }
 
     void Crash()

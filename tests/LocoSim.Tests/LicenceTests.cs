@@ -76,13 +76,16 @@ public sealed class LicenceTests : IDisposable
     }
 }
 
-/// <summary>A listener on a free loopback port that answers every request with one reply, as the
-/// shop would, and keeps the last request it was sent.</summary>
+/// <summary>A listener on a free loopback port that answers every request, as the shop or the
+/// report receiver would, and keeps the last request it was sent.</summary>
 sealed class LoopbackServer : IDisposable
 {
     readonly HttpListener _listener = new();
 
-    public LoopbackServer(string reply)
+    public LoopbackServer(string reply) : this(_ => reply) { }
+
+    /// <param name="reply">The answer to each request, made from its body.</param>
+    public LoopbackServer(Func<string, string> reply)
     {
         Url = $"http://127.0.0.1:{FreePort()}/";
         _listener.Prefixes.Add(Url);
@@ -97,7 +100,7 @@ sealed class LoopbackServer : IDisposable
                 using (var reader = new StreamReader(context.Request.InputStream))
                     Body = await reader.ReadToEndAsync();
                 Request = $"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath}";
-                var bytes = Encoding.UTF8.GetBytes(reply);
+                var bytes = Encoding.UTF8.GetBytes(reply(Body));
                 context.Response.ContentType = "application/json";
                 await context.Response.OutputStream.WriteAsync(bytes);
                 context.Response.Close();
