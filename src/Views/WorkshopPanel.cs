@@ -479,6 +479,9 @@ public partial class WorkshopPanel : UserControl
     private void TrainKind_Click(object sender, MouseButtonEventArgs e) =>
         _vm.TrainKind = Enum.Parse<TrainKind>((string)((FrameworkElement)sender).Tag);
 
+    private void TrainRole_Click(object sender, RoutedEventArgs e) =>
+        _vm.TrainRole = Enum.Parse<TrainRole>((string)((FrameworkElement)sender).Tag);
+
     private void Terrain_Click(object sender, RoutedEventArgs e)
     {
         _vm.TerrainKind = Enum.Parse<TerrainKind>((string)((FrameworkElement)sender).Tag);
