@@ -310,7 +310,7 @@ public sealed class Passengers
 
             // The stations and town buildings nearby.
             int near = layout.Scenery.Count(s =>
-                (s.Kind is SceneryKind.Station or SceneryKind.TramStop or SceneryKind.SubwayStation || SceneryItem.IsCity(s.Kind)) &&
+                (SceneryItem.IsStop(s.Kind) || SceneryItem.IsCity(s.Kind)) &&
                 (s.Pos - station.Pos).Length < 500);
             // The town factor is 1 plus one for each 6 stations or town buildings within 500,
             // capped at 3; 12 nearby gives 3.

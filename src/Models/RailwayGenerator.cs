@@ -28,7 +28,7 @@ public static class RailwayGenerator
         // turnouts each side, and one more for the engine yard's lead when there's room beside it.
         int most = (int)((area.Width - 2 * Margin - 2 * R) / Unit);
         if (most < 1 || area.Height < 2 * R + Margin)
-            throw new InvalidOperationException("There isn't room on the table for the main line: it needs a space about 680 wide and 520 high.");
+            throw new InvalidOperationException($"There isn't room on the table for the main line: it needs a space about {2 * Margin + 2 * R + Unit} wide and {2 * R + Margin} high.");
         bool roomForYard = area.Width >= 2 * Margin + 2 * R + 7 * Unit + 420 && area.Height >= 2 * R + 150;
         int k = Math.Min(most, plan.EngineYard && roomForYard ? LoopUnits + 3 : LoopUnits + 2);
         bool loops = k >= LoopUnits + 2;
@@ -189,7 +189,7 @@ public static class RailwayGenerator
             && !ground.Any(g => (g - p).Length < r + 14)
             && !layout.Terrain.Any(t => t.Kind == TerrainKind.Lake ? t.Reach(p) < 1.4 : building && t.HeightAt(p) > 0)
             && !layout.Scenery.Any(s => Airports.Covers(s, p, r + 4));
-        bool Put1(SceneryKind kind, Point p, double rotation, bool building = true)
+        bool PutScenery(SceneryKind kind, Point p, double rotation, bool building = true)
         {
             if (!Free(p, SceneryItem.RadiusOf(kind), building)) return false;
             layout.Scenery.Add(new SceneryItem(kind, p, rotation, random.Next(1000)));
@@ -201,7 +201,7 @@ public static class RailwayGenerator
             bool placed = false;
             for (double x = area.Right - 60; !placed && x > area.Left + 60; x -= 40)
                 for (double y = area.Top + 60; !placed && y < area.Bottom - 60; y += 40)
-                    placed = Put1(SceneryKind.Hospital, new Point(x, y), 0);
+                    placed = PutScenery(SceneryKind.Hospital, new Point(x, y), 0);
             if (!placed) leftOut.Add("the hospital");
         }
         if (plan.Town)
@@ -209,14 +209,14 @@ public static class RailwayGenerator
             // Houses and shops along the streets, a church at the end, people, cars, lamps and benches.
             double[] rows = plan.Trams ? [cy - 86, cy + 86, cy] : [cy - 44, cy + 44];
             SceneryKind[] houses = [SceneryKind.House, SceneryKind.Cottage, SceneryKind.Shop, SceneryKind.House];
-            Put1(SceneryKind.Church, new Point(x1 - 40, rows[0]), 0);
+            PutScenery(SceneryKind.Church, new Point(x1 - 40, rows[0]), 0);
             for (double x = x0 + 30; x < x1 - 30; x += 56)
                 foreach (double y in rows)
-                    Put1(houses[random.Next(houses.Length)], new Point(x + random.Next(-6, 7), y), y < cy ? 0 : 180);
+                    PutScenery(houses[random.Next(houses.Length)], new Point(x + random.Next(-6, 7), y), y < cy ? 0 : 180);
             for (int i = 0; i < 14; i++)
             {
                 var p = new Point(x0 + random.NextDouble() * (x1 - x0), cy + random.Next(-110, 111));
-                Put1(new[] { SceneryKind.Person, SceneryKind.Person, SceneryKind.Car, SceneryKind.Lamp, SceneryKind.Bench }[i % 5], p, random.Next(360));
+                PutScenery(new[] { SceneryKind.Person, SceneryKind.Person, SceneryKind.Car, SceneryKind.Lamp, SceneryKind.Bench }[i % 5], p, random.Next(360));
             }
         }
         SceneryKind[] nature = plan.Setting switch
@@ -229,10 +229,10 @@ public static class RailwayGenerator
         for (int i = 0; plan.Setting == RailwaySetting.Countryside && !goodsLoop && i < 40; i++)
         {
             var p = new Point(area.Left + random.NextDouble() * area.Width, area.Top + random.NextDouble() * area.Height);
-            if (Free(p, 70) && Put1(SceneryKind.Barn, p, random.Next(360))) break;
+            if (Free(p, 70) && PutScenery(SceneryKind.Barn, p, random.Next(360))) break;
         }
         for (int i = 0; i < (int)(area.Width * area.Height / 12000); i++)
-            Put1(nature[random.Next(nature.Length)], new Point(area.Left + random.NextDouble() * area.Width, area.Top + random.NextDouble() * area.Height), random.Next(360), building: false);
+            PutScenery(nature[random.Next(nature.Length)], new Point(area.Left + random.NextDouble() * area.Width, area.Top + random.NextDouble() * area.Height), random.Next(360), building: false);
 
         if (station != null && !second && !Halts.AddFarthest(layout, area)) leftOut.Add("the second station");
 

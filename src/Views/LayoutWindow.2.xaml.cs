@@ -58,9 +58,9 @@ public partial class LayoutWindow : Window
             var heading = h.Heading;
             // The rotor hub sits a little behind the helicopter's position.
             var centre = h.Pos + Geo.Dir(heading) * (-0.5 * scale);
-            // Spin advances by rotor speed times 600 degrees per second, wrapped at a full turn so
-            // the angle stays bounded however long the helicopter runs.
-            v.Angle = (v.Angle + h.Rotor * 600 * dt) % 360;
+            // Spin advances by rotor speed times 600 per second, wrapped by WorkshopWidth so the
+            // angle stays bounded however long the helicopter runs.
+            v.Angle = (v.Angle + h.Rotor * 600 * dt) % WorkshopWidth;
             v.Body.Place(h.Pos, heading, scale);
             v.Lights.Place(h.Pos, heading, scale);
             v.Lights.Landing(h.Phase == HeliPhase.Descending || (h.Phase == HeliPhase.Inbound && h.Speed < 40));

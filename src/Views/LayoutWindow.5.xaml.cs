@@ -61,6 +61,7 @@ public partial class LayoutWindow : Window
         HookUpdates();
         ShowTime();
         ShowSound();
+        Vm_LedgerChanged(this, EventArgs.Empty);
         CreateWorkshop();
         CheckDisplays();
 

@@ -21,7 +21,7 @@ public sealed class LicenceTests : IDisposable
     };
 
     [Fact]
-    public async Task AKeyTheShopRefusesShowsItsMessageAndStoresNothing()
+    public async Task A_key_the_shop_refuses_shows_its_message_and_stores_nothing()
     {
         using var shop = new LoopbackServer("""{"ok":false,"message":"That key has been refunded."}""");
         var licence = new AppLicence(_folder, shop.Url + "locosim/api/activate");
@@ -38,7 +38,7 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task AKeyWithNoShopAnsweringSaysTheShopCouldNotBeReached()
+    public async Task A_key_with_no_shop_answering_says_the_shop_could_not_be_reached()
     {
         var licence = new AppLicence(_folder, $"http://127.0.0.1:{LoopbackServer.FreePort()}/api/activate");
 
@@ -50,7 +50,7 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task ALicenceTheShopSendsThatDoesNotVerifyIsNotStored()
+    public async Task A_licence_the_shop_sends_that_does_not_verify_is_not_stored()
     {
         using var shop = new LoopbackServer(JsonSerializer.Serialize(new { ok = true, message = "Unlocked.", licence = Forged }));
         var licence = new AppLicence(_folder, shop.Url + "api/activate");
@@ -64,7 +64,7 @@ public sealed class LicenceTests : IDisposable
     }
 
     [Fact]
-    public async Task ALicenceFileThatDoesNotVerifyIsNotOwnedNorSentToTheShop()
+    public async Task A_licence_file_that_does_not_verify_is_not_owned_nor_sent_to_the_shop()
     {
         File.WriteAllText(Path.Combine(_folder, "licence.json"), JsonSerializer.Serialize(Forged));
         using var shop = new LoopbackServer("""{"ok":true,"active":true}""");

@@ -10,7 +10,7 @@ public class NewRailwayTests
     private static readonly Rect Screen = new(0, 0, 1600, 900);
 
     [Fact]
-    public void ANewRailwayRunsAndItsTrainsCallAtItsStations()
+    public void A_new_railway_runs_and_its_trains_call_at_its_stations()
     {
         var vm = new LayoutViewModel { Monitors = [Screen] };
         var railway = vm.BuildRailway(new RailwayPlan(Busy: Busyness.Busy, Seed: 11), allScreens: false);
@@ -29,7 +29,7 @@ public class NewRailwayTests
     }
 
     [Fact]
-    public void TheSamePlanAndAreaGiveTheSameRailway()
+    public void The_same_plan_and_area_give_the_same_railway()
     {
         static string Shape(RailwayPlan plan)
         {
@@ -45,7 +45,7 @@ public class NewRailwayTests
     }
 
     [Fact]
-    public void TheSampleHoldsAStandingTrainAndTwoStations()
+    public void The_sample_holds_a_standing_train_and_two_stations()
     {
         var area = new Rect(0, 40, 1280, 680);
         Layout layout = SampleLayout.Create(area);
@@ -57,7 +57,7 @@ public class NewRailwayTests
     }
 
     [Fact]
-    public void TheShowcaseHoldsWhatItsStatusPromises()
+    public void The_showcase_holds_what_its_status_promises()
     {
         var vm = new LayoutViewModel { Monitors = [Screen, new Rect(1600, 0, 1600, 900)] };
         vm.LoadShowcase();
@@ -77,7 +77,7 @@ public class NewRailwayTests
     }
 
     [Fact]
-    public void ATableTooSmallForTheMainLineFailsAndWhatWontFitIsLeftOut()
+    public void A_table_too_small_for_the_main_line_fails_and_what_wont_fit_is_left_out()
     {
         var small = new LayoutViewModel { Monitors = [new Rect(0, 0, 600, 400)] };
         var error = Assert.Throws<InvalidOperationException>(() => small.BuildRailway(new RailwayPlan(), false));

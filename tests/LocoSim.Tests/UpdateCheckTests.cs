@@ -13,7 +13,7 @@ public sealed class UpdateCheckTests
     static readonly Version Running = UpdateCheck.Running;
 
     [Fact]
-    public void ANewerVersionIsAvailableWithItsPage()
+    public void A_newer_version_is_available_with_its_page()
     {
         var newer = new Version(Running.Major, Running.Minor, Running.Build + 1);
 
@@ -25,7 +25,7 @@ public sealed class UpdateCheckTests
     }
 
     [Fact]
-    public void TheSameVersionIsUpToDateAndAPageOffTheSiteIsNotBelieved()
+    public void The_same_version_is_up_to_date_and_a_page_off_the_site_is_not_believed()
     {
         var (newest, page) = UpdateCheck.Read($$"""{"version":" v{{Running}} ","page":"http://127.0.0.1/elsewhere/"}""");
 
@@ -33,11 +33,12 @@ public sealed class UpdateCheckTests
         Assert.Equal(UpdateCheck.DownloadUrl, page);
     }
 
-    // CheckAsync turns these two exceptions, and only such, into Unknown.
+    // Read throws, rather than answering with a version: JSON that isn't JSON, or a version that
+    // isn't a string, gives one of the exceptions that CheckAsync turns into Unknown.
     [Theory]
     [InlineData("<html>Not found</html>")]
     [InlineData("""{"version":2}""")]
-    public void ABrokenAnswerIsUnknownNotUpToDate(string answer)
+    public void A_broken_answer_is_not_read_as_a_version(string answer)
     {
         var problem = Record.Exception(() => UpdateCheck.Read(answer));
 

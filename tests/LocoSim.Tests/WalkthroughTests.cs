@@ -5,7 +5,7 @@ namespace LocoSim.Tests;
 public class WalkthroughTests
 {
     [Fact]
-    public void The_walkthrough_moves_on_as_the_table_meets_each_step()
+    public void A_straight_laid_moves_the_walkthrough_on_to_the_first_switch_and_shows_where()
     {
         var lesson = new Walkthrough(new System.Windows.Point(0, 0));
         var vm = Railway.Line(1);
