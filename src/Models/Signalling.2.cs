@@ -337,8 +337,8 @@ public sealed class Signalling
         if (viaTable.Count > 0) candidates = viaTable;
 
         // A goods train not bound for a shed takes a way past somewhere it calls at, if any.
-        if (train.Role == TrainRole.Goods && !train.ShedBound && candidates.Any(c => c.Calls))
-            candidates = candidates.Where(c => c.Calls);
+        if (train.Role == TrainRole.Goods && !train.ShedBound && candidates.Any(c => c.Goods))
+            candidates = candidates.Where(c => c.Goods);
 
         // A goods train heading for a goods yard looks past wagons standing on the way.
         bool collecting = train.Role == TrainRole.Goods;
