@@ -60,8 +60,15 @@ public sealed class TerrainPatch
     public bool Contains(Point p) => Reach(p) <= 1 + Slope / Math.Min(Rx, Ry) * 0.5;
 
     /// <summary>
-    /// The box adds the full slope on every side, so it encloses every point where HeightAt is
+    /// The box scales both radii out to the slope's foot, so it encloses every point where HeightAt is
     /// nonzero.
     /// </summary>
-    public Rect Bounds => new(Center.X - Rx - Slope, Center.Y - Ry - Slope, (Rx + Slope) * 2, (Ry + Slope) * 2);
+    public Rect Bounds
+    {
+        get
+        {
+            double k = 1 + Slope / Math.Min(Rx, Ry);
+            return new(Center.X - Rx * k, Center.Y - Ry * k, Rx * k * 2, Ry * k * 2);
+        }
+    }
 }
