@@ -79,7 +79,7 @@ public static class AircraftModels
             var rootTrail = new Point3D(-length * 0.20, wingY, 0);
             // Tips rise 3% of the span for a little dihedral, and trail by the sweep. The 2D wing
             // uses the same fractions.
-            var tipLead = new Point3D(-length * (0.10 + sweep), wingY + span * 0.03, sgn * span / 2);
+            var tipLead = new Point3D(length * (0.10 - sweep), wingY + span * 0.03, sgn * span / 2);
             var tipTrail = new Point3D(-length * (0.20 + sweep), wingY + span * 0.03, sgn * span / 2);
             s[metal].Quad(rootLead, tipLead, tipTrail, rootTrail);
             s[metal].Quad(new Point3D(-length * 0.36, ctr + h * 0.4, 0), new Point3D(-length * 0.46, ctr + h * 0.5, sgn * span * 0.19),
