@@ -328,7 +328,7 @@ public static class TrainModels
 		var stripeBase = bottom + ((top - bottom) * 0.45);
 		meshes[stripe].Block(-h, stripeBase, -hw - 0.2, noseStart, stripeBase + 1.6, hw + 0.2);
 		// side window band behind the nose
-		meshes[0x1E2A38].Block(-h + 4, stripeBase + 4, -hw - 0.3, noseStart - 2, stripeBase + 8, hw + 0.3);
+		meshes[0x1E2A38].Block(-h + 4, stripeBase + ((top - bottom) / 6), -hw - 0.3, noseStart - 2, stripeBase + ((top - bottom) / 3), hw + 0.3);
 		// headlights
 		var lamps = meshes[0xFFF2B0, emissive: true];
 		lamps.Block(h - 0.4, bottom + 2, -tipHalf + 0.5, h + 0.2, bottom + 3.5, tipHalf - 0.5);
