@@ -287,9 +287,10 @@ public sealed class NewRailwayWindow : Window
         catch (InvalidOperationException e)
         {
             _page.Content = new StackPanel { Children = { Note("That one didn't come out: " + e.Message), Note("Try another like it, or change an answer.") } };
-            // Cleared so that the next Build doesn't reseed as if a railway existed; the failed
-            // plan is tried again with the same seed unless an answer changes.
+            // Cleared, since no railway exists now; the seed is redrawn so the next try shuffles
+            // the same answers differently.
             _built = null;
+            _plan = _plan with { Seed = _random.Next() };
             return;
         }
         // Time and weather are applied only after a build succeeds, so a failed build leaves the
