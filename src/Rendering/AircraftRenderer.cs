@@ -65,11 +65,11 @@ public static class AircraftRenderer
         // above.
         return Polygon(
             new Point(l * 0.10, 0),          // root leading edge
-            new Point(-l * (0.10 + sweep), s / 2), // tip leading edge
+            new Point(l * (0.10 - sweep), s / 2), // tip leading edge
             new Point(-l * (0.2 + sweep), s / 2), // tip trailing edge
             new Point(-l * 0.2, 0),          // root trailing
             new Point(-l * (0.2 + sweep), -s / 2),
-            new Point(-l * (0.10 + sweep), -s / 2));
+            new Point(l * (0.10 - sweep), -s / 2));
     }
 
     private static Geometry Tailplane(double l, double s) => Polygon(
