@@ -46,6 +46,8 @@ public class EditTests
         Assert.Equal([TerrainKind.Hill, TerrainKind.Mountain, TerrainKind.Lake], vm.Layout.Terrain.Select(t => t.Kind));
         Assert.Equal([0, 600, 1200], vm.Layout.Terrain.Select(t => t.Center.X));
         Assert.Equal([Levels.HeightOf(1), Levels.HeightOf(2), -10], vm.Layout.Terrain.Select(t => vm.Layout.GroundHeight(t.Center)));
+        // The hill is wider than it is deep, so its slope runs on furthest along its length.
+        Assert.True(vm.Layout.GroundHeight(new Point(195, 0)) > 0);
         Assert.Equal(["raise a hill", "raise a mountain", "dig a lake"], undo);
     }
 

@@ -98,6 +98,23 @@ public class OrdersTests
     }
 
     [Fact]
+    public void A_goods_train_takes_the_road_past_a_barn_rather_than_the_one_past_a_station()
+    {
+        var (vm, train, turnout, _, branch) = Junction();
+        vm.SetRole(train, TrainRole.Goods);
+        vm.Tool = Tool.Scenery;
+        vm.SceneryKind = SceneryKind.Station;
+        vm.PlaceScenery(new Point(840, -36));
+        vm.SceneryKind = SceneryKind.Barn;
+        var (end, heading, _) = branch.ConnectorAt(1);
+        vm.PlaceScenery(end + Geo.Dir(heading + 90) * 45);
+
+        vm.SetAuto(train, true);
+        vm.Step(0.1);
+        Assert.Equal(1, turnout.SwitchState);
+    }
+
+    [Fact]
     public void A_train_kept_off_a_piece_takes_the_other_road_and_may_use_it_again()
     {
         var (vm, train, _, through, branch) = Junction();
