@@ -135,7 +135,7 @@ public sealed class Layout
     public bool IsRaised(Point p, double height) => height > GroundHeight(p) + 4;
 
     /// <summary>The nearest stretch of track within reach of a point.</summary>
-    public (PlacedTrack piece, int connector, double s, double distance)? NearestTrack(
+    public (PlacedTrack piece, int route, double s, double distance)? NearestTrack(
         Point p, double within, Func<PlacedTrack, bool>? filter = null, bool setOnly = false)
     {
         (PlacedTrack, int, double, double)? best = null;

@@ -144,7 +144,7 @@ public sealed class Signalling
                      : AboveGround(p) && (tram ? p.Style == TrackStyle.Tram
                                                : !Layout.IsRoad(p.Style)));
             if (hit != null && hit.Value.piece != null)
-                stops.Add(new StopPoint(hit.Value.piece, hit.Value.connector, hit.Value.s, s));
+                stops.Add(new StopPoint(hit.Value.piece, hit.Value.route, hit.Value.s, s));
         }
         Stops = stops;
 
@@ -154,7 +154,7 @@ public sealed class Signalling
             // The siding serving a factory or barn is the nearest rail track to it.
             var hit = layout.NearestTrack(s.Pos, 60, OnRail);
             if (hit != null && hit.Value.piece != null)
-                goodsStops.Add(new StopPoint(hit.Value.piece, hit.Value.connector, hit.Value.s, s));
+                goodsStops.Add(new StopPoint(hit.Value.piece, hit.Value.route, hit.Value.s, s));
         }
         GoodsStops = goodsStops;
 
@@ -163,7 +163,7 @@ public sealed class Signalling
         {
             var hit = layout.NearestTrack(s.Pos, Clearance, OnRail);
             if (hit != null && hit.Value.piece != null)
-                sheds.Add(new StopPoint(hit.Value.piece, hit.Value.connector, hit.Value.s, s));
+                sheds.Add(new StopPoint(hit.Value.piece, hit.Value.route, hit.Value.s, s));
         }
         ShedStops = sheds;
 

@@ -835,9 +835,9 @@ public sealed partial class LayoutViewModel : ObservableObject
     {
         // Only a classic or high-speed track piece within 40, not a turntable, lines up a shed.
         var hit = Layout.NearestTrack(at, 40, p => !p.Def.IsTurntable && p.Style is TrackStyle.Classic or TrackStyle.HighSpeed, false);
-        if (hit is not ({ } piece, var segment, var along, _))
+        if (hit is not ({ } piece, var route, var along, _))
             return null;
-        var (pos, rotation, _) = piece.Sample(segment, along);
+        var (pos, rotation, _) = piece.Sample(route, along);
         return (pos, rotation);
     }
 
@@ -878,7 +878,7 @@ public sealed partial class LayoutViewModel : ObservableObject
     public Train? PlaceTrain(Point at, bool reversed)
     {
         var hit = Layout.NearestTrack(at, SnapReach, p => Train.RunsOn(TrainKind, p.Style), true);
-        if (hit is not ({ } piece, var segment, var along, _))
+        if (hit is not ({ } piece, var route, var along, _))
         {
             Status = TrainKind == TrainKind.Monorail
                 ? "A monorail needs monorail track."
@@ -892,8 +892,8 @@ public sealed partial class LayoutViewModel : ObservableObject
         // Kinds that only carry passengers ignore the goods role.
         var role = Train.PassengersOnly(TrainKind) ? TrainRole.Passenger : TrainRole;
         // Facing the other way if there's no room for it the way asked.
-        var train = Train.Place(name, TrainKind, CarCount, new TrackCursor(piece, segment, along, direction), role)
-            ?? Train.Place(name, TrainKind, CarCount, new TrackCursor(piece, segment, along, -direction), role);
+        var train = Train.Place(name, TrainKind, CarCount, new TrackCursor(piece, route, along, direction), role)
+            ?? Train.Place(name, TrainKind, CarCount, new TrackCursor(piece, route, along, -direction), role);
         if (train == null)
         {
             Status = "Not enough track there for the whole train.";
