@@ -241,14 +241,14 @@ public sealed class Layout
         if (Math.Abs(drop) > 1) return (null, "Those ends are more than a level apart.");
         double heading = fromHeading;
 
-        (TrackPieceDef def, double sweep)? arc = TrackCatalog.Flex(
+        (TrackPieceDef def, double radius)? arc = TrackCatalog.Flex(
             Geo.Rotate((Point)(b - a), -heading), Geo.Norm(toHeading + 180 - heading), drop);
         // Flex is asked for in the from end's own frame: the target is rotated by minus the
         // heading, so the result is placed at a with that heading.
-        if (arc is not ({ } def, var sweep)) return (null, "Flex track can't bend round to that end.");
-        // sweep is the bend radius: a curve of radius 150 is refused, one of 200 or more goes on.
-        if (sweep < 200)
-            return (null, $"Too sharp a bend (radius {sweep:0}, at least 200 needed). Take up a piece or two to give it room.");
+        if (arc is not ({ } def, var radius)) return (null, "Flex track can't bend round to that end.");
+        // The bend radius: a curve of radius 150 is refused, one of 200 or more goes on.
+        if (radius < 200)
+            return (null, $"Too sharp a bend (radius {radius:0}, at least 200 needed). Take up a piece or two to give it room.");
         if (drop != 0 && def.Routes[0].Length < 216) return (null, "Too short to climb a level. Take up a piece or two to give it room.");
 
         // The new piece copies the from end's style and bridge, so flex laid from a bridge stays

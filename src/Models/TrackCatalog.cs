@@ -146,7 +146,7 @@ public static class TrackCatalog
     /// Flex track from the origin, heading along the x axis, to a free end with its own heading:
     /// two arcs meeting at a shared tip. Null when the ends are too close together or an arc
     /// would turn more than half a circle; otherwise the piece and the tightest radius it uses.
-    public static (TrackPieceDef Def, double Length)? Flex(Point end, double endHeading, int rise)
+    public static (TrackPieceDef Def, double Radius)? Flex(Point end, double endHeading, int rise)
     {
         var e1 = Geo.Dir(0);
         var e2 = Geo.Dir(endHeading);
