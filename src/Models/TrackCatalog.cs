@@ -175,17 +175,17 @@ public static class TrackCatalog
 
         var segments = new List<Segment>();
         var limit = double.PositiveInfinity;
-        if (Arc(O, 0, h) is var (first, firstTop))
+        if (Arc(O, 0, h) is var (first, firstRadius))
         {
             segments.Add(first);
-            limit = Math.Min(limit, firstTop);
+            limit = Math.Min(limit, firstRadius);
         }
         // The second arc leaves at the first arc's end heading, so the join has no kink.
         var tip = segments.Count > 0 ? segments[0].EndHeading : 0.0;
-        if (Arc(h, tip, end) is var (second, secondTop))
+        if (Arc(h, tip, end) is var (second, secondRadius))
         {
             segments.Add(second);
-            limit = Math.Min(limit, secondTop);
+            limit = Math.Min(limit, secondRadius);
         }
         // Rejected when neither arc exists, or when an arc turns more than half a circle.
         if (segments.Count == 0 || segments.Any(s => Math.Abs(s.EndHeading - s.StartHeading) > 180)) return null;
@@ -200,7 +200,7 @@ public static class TrackCatalog
 
     /// The arc leaving `from` along `heading` and ending at `to`, with its radius (infinite for a
     /// straight run); null when the two points coincide.
-    private static (Segment Segment, double Top)? Arc(Point from, double heading, Point to)
+    private static (Segment Segment, double Radius)? Arc(Point from, double heading, Point to)
     {
         var chord = to - from;
         if (chord.Length < 0.01) return null;
