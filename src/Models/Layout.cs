@@ -235,21 +235,21 @@ public sealed class Layout
         // Joining an end to itself is refused before anything else is checked.
         if (fromPiece == toPiece && fromIndex == toIndex) return (null, "Click another open end to join it to.");
         if (!Compatible(fromPiece.Style, toPiece.Style)) return (null, "Monorail beam can't join rail track.");
-        // Positive drop means the far end is a level higher; flex can climb or fall one level at
+        // Positive rise means the far end is a level higher; flex can climb or fall one level at
         // most.
-        int drop = toLevel - fromLevel; // which way it has to climb
-        if (Math.Abs(drop) > 1) return (null, "Those ends are more than a level apart.");
+        int rise = toLevel - fromLevel; // which way it has to climb
+        if (Math.Abs(rise) > 1) return (null, "Those ends are more than a level apart.");
         double heading = fromHeading;
 
         (TrackPieceDef def, double radius)? arc = TrackCatalog.Flex(
-            Geo.Rotate((Point)(b - a), -heading), Geo.Norm(toHeading + 180 - heading), drop);
+            Geo.Rotate((Point)(b - a), -heading), Geo.Norm(toHeading + 180 - heading), rise);
         // Flex is asked for in the from end's own frame: the target is rotated by minus the
         // heading, so the result is placed at a with that heading.
         if (arc is not ({ } def, var radius)) return (null, "Flex track can't bend round to that end.");
         // The bend radius: a curve of radius 150 is refused, one of 200 or more goes on.
         if (radius < 200)
             return (null, $"Too sharp a bend (radius {radius:0}, at least 200 needed). Take up a piece or two to give it room.");
-        if (drop != 0 && def.Routes[0].Length < 216) return (null, "Too short to climb a level. Take up a piece or two to give it room.");
+        if (rise != 0 && def.Routes[0].Length < 216) return (null, "Too short to climb a level. Take up a piece or two to give it room.");
 
         // The new piece copies the from end's style and bridge, so flex laid from a bridge stays
         // on one.
