@@ -62,12 +62,12 @@ public struct TrackCursor
             var run = piece.Def.Routes[route];
             var length = dir > 0 ? run.Length - s : s;
             var exit = dir > 0 ? run.To : run.From;
-            var free = exit < 0 || piece.Links[exit] is not { } next
+            var ends = exit < 0 || piece.Links[exit] is not { } next
                        || next.Turning || piece.Turning                 // never across an open turn
                        || next.RouteFrom(piece.LinkConnectors[exit]) < 0; // a buffer behind a siding
-            yield return new Stretch(piece, route, s, dir, distance, distance + length, exit, free);
+            yield return new Stretch(piece, route, s, dir, distance, distance + length, exit, ends);
             distance += length;
-            if (free || distance >= maxDistance) yield break;
+            if (ends || distance >= maxDistance) yield break;
             var onward = piece.Links[exit];
             var enter = piece.LinkConnectors[exit];
             route = onward.RouteFrom(enter);
@@ -83,7 +83,7 @@ public struct TrackCursor
     /// The first switch ahead in the direction of travel that is entered from its switch end,
     /// and how far along it lies, stepping six units at a time; null at a buffer or beyond the
     /// distance.
-    public readonly (PlacedTrack Piece, double Spread)? NextFacingSwitch(int travel, double maxDistance)
+    public readonly (PlacedTrack Piece, double Distance)? NextFacingSwitch(int travel, double maxDistance)
     {
         // Moves a copy of this struct, so the caller's cursor stays where it is.
         var c = this;
