@@ -199,15 +199,15 @@ public sealed class Signalling
                     if (!list.Contains(t)) list.Add(t);
                 }
 
-        var reached = false;
+        var released = false;
         foreach (var (key, h) in _held.ToList())
         {
             // A held section is released only once its train has been seen on it and has left it.
-            if (_occupied.TryGetValue(key, out var held) && held.Contains(h.Train))
+            if (_occupied.TryGetValue(key, out var onIt) && onIt.Contains(h.Train))
                 h.Reached = true;
-            else if (h.Reached) { _held.Remove(key); reached = true; }
+            else if (h.Reached) { _held.Remove(key); released = true; }
         }
-        if (reached) Version++;
+        if (released) Version++;
 
         WorkAspects();
     }
@@ -333,8 +333,8 @@ public sealed class Signalling
             : found;
 
         // Lines the train keeps off are used only when there is nothing else.
-        var viaTable = candidates.Where(c => c.Pieces.All(p => !train.KeepsOff(p.Piece))).ToList();
-        if (viaTable.Count > 0) candidates = viaTable;
+        var notKeptOff = candidates.Where(c => c.Pieces.All(p => !train.KeepsOff(p.Piece))).ToList();
+        if (notKeptOff.Count > 0) candidates = notKeptOff;
 
         // A goods train not bound for a shed takes a way past somewhere it calls at, if any.
         if (train.Role == TrainRole.Goods && !train.ShedBound && candidates.Any(c => c.Goods))
@@ -356,10 +356,10 @@ public sealed class Signalling
                 // A switch's state is the position of the chosen route among those leaving its
                 // switch connector. Routes not found there leave the switch as it is.
                 var order = piece.Def.RoutesAt[piece.Def.SwitchConnector].ToList();
-                int stop = order.IndexOf(route);
-                if (stop >= 0 && piece.SwitchState != stop)
+                int position = order.IndexOf(route);
+                if (position >= 0 && piece.SwitchState != position)
                 {
-                    piece.SwitchState = stop;
+                    piece.SwitchState = position;
                     SwitchesMoved = true;
                 }
             }
@@ -388,7 +388,7 @@ public sealed class Signalling
         // already set only break ties of up to 10.
         return train.Role == TrainRole.Goods
             ? (c.Goods ? 100 : 0) + (c.OtherYard ? 50 : 0) - (c.Calls ? 100 : 0) + (c.AsSet ? 10 : 0)
-            : (c.Calls ? 100 : 0) + (c.Other ? 20 : 0) + (c.AsSet ? 10 : 0)
+            : (c.Calls ? 100 : 0) + (c.Elsewhere ? 20 : 0) + (c.AsSet ? 10 : 0)
                        - (c.Goods ? 200 : 0) - (c.Shed ? 200 : 0);
     }
 
@@ -449,7 +449,7 @@ public sealed class Signalling
     }
 
     private sealed record Candidate(List<(PlacedTrack Piece, int Route)> Pieces, bool GoesOn, bool Calls,
-                                    bool Other, bool Goods, bool OtherYard, bool AsSet, bool Shed,
+                                    bool Elsewhere, bool Goods, bool OtherYard, bool AsSet, bool Shed,
                                     bool Table, double ToShed);
 
     /// <summary>
@@ -619,7 +619,7 @@ public sealed class Signalling
         if (piece.Def.Routes.Count < 2 || piece.Def.IsTurntable) return false;
 
         double len = piece.Def.Routes[route].Length;
-        var sampled = new List<(Point at, double s)>();
+        var sampled = new List<(Point at, double level)>();
         // The route is sampled every 8 feet. A 20-foot route gives points at 0, 8 and 16, and the
         // far end is sampled only when the length is a multiple of 8.
         for (double s = 0; s <= len; s += 8) sampled.Add((piece.Sample(route, s).Item1, piece.Sample(route, s).Item3));
@@ -634,9 +634,9 @@ public sealed class Signalling
                     // Cars on the approach piece are ignored. Otherwise the train waiting at the
                     // signal, or stock behind it, would foul its own route.
                     if (cur.Piece == approach) continue;
-                    var (at, _, s) = cur.Sample();
-                    foreach (var (want, along) in sampled)
-                        if (Math.Abs(s - along) < 14 && (at - want).Length < Clearance) return true;
+                    var (at, _, level) = cur.Sample();
+                    foreach (var (want, wantLevel) in sampled)
+                        if (Math.Abs(level - wantLevel) < 14 && (at - want).Length < Clearance) return true;
                 }
         }
         return false;
