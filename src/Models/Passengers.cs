@@ -142,17 +142,17 @@ public sealed class Passengers
             // adds about 0.17, so one passenger moves about every 6 ticks, and no tick moves more
             // than 3.
             train.ExchangeDue   = Math.Min(train.ExchangeDue + PerSecond * dt, 3);
-            int Carried, Board;
-            (Carried, Board)      = Exchange(train, signalling.StationOf(platform), (int)train.ExchangeDue);
+            int setDown, boarded;
+            (setDown, boarded)      = Exchange(train, signalling.StationOf(platform), (int)train.ExchangeDue);
             // Only whole moves are taken off, so the fraction stays for the next tick.
-            train.ExchangeDue  -= Carried + Board;
+            train.ExchangeDue  -= setDown + boarded;
 
-            if (Carried > 0) layout.Ledger.Journeys(train, Ledger.NameOf(layout, signalling.StationOf(platform)), Carried);
-            if (Carried > 0) _setDown[signalling.StationOf(platform)] = _setDown.GetValueOrDefault(signalling.StationOf(platform)) + Carried;
-            if (Board > 0) layout.Ledger.SetOff(Ledger.NameOf(layout, signalling.StationOf(platform)), Board);
-            if (Carried + Board > 0)
+            if (setDown > 0) layout.Ledger.Journeys(train, Ledger.NameOf(layout, signalling.StationOf(platform)), setDown);
+            if (setDown > 0) _setDown[signalling.StationOf(platform)] = _setDown.GetValueOrDefault(signalling.StationOf(platform)) + setDown;
+            if (boarded > 0) layout.Ledger.SetOff(Ledger.NameOf(layout, signalling.StationOf(platform)), boarded);
+            if (setDown + boarded > 0)
             {
-                _moves.Add((platform, Carried, Board));
+                _moves.Add((platform, setDown, boarded));
                 // Only the last 200 moves are kept; the oldest goes first.
                 if (_moves.Count > 200) _moves.RemoveAt(0);
             }
@@ -207,18 +207,18 @@ public sealed class Passengers
         return signalling.Stops.FirstOrDefault(s => train.Occupies(s.Piece))?.Station;
     }
     // Lets up to `most` off and on, while she sits there.
-    private (int Carried, int Board) Exchange(Train train, SceneryItem station, int most)
+    private (int Off, int On) Exchange(Train train, SceneryItem station, int most)
     {
         // Alighting comes before boarding and uses the same allowance, so seats freed here can be
         // filled in the same tick.
-        var carried = Math.Min(most, train.Riders.GetValueOrDefault(station));
-        if (carried > 0)
+        var setDown = Math.Min(most, train.Riders.GetValueOrDefault(station));
+        if (setDown > 0)
         {
-            if ((train.Riders[station] -= carried) == 0) train.Riders.Remove(station);
-            Carried += carried;
+            if ((train.Riders[station] -= setDown) == 0) train.Riders.Remove(station);
+            Carried += setDown;
             // Crowd riders are counted within the ordinary riders for a station, never more than
             // them.
-            var crowdAmong = Math.Min(carried, train.CrowdRiders.GetValueOrDefault(station));
+            var crowdAmong = Math.Min(setDown, train.CrowdRiders.GetValueOrDefault(station));
             if (crowdAmong > 0) { if ((train.CrowdRiders[station] -= crowdAmong) == 0) train.CrowdRiders.Remove(station); }
             CrowdArrived += crowdAmong;
             Version++;
@@ -251,11 +251,11 @@ public sealed class Passengers
         int board = 0;
         // i moves on only when nobody was removed, because RemoveAt shifts the next traveller into
         // slot i.
-        for (int i = 0; i < crowd.Count && seats > 0 && carried + board < most; )
+        for (int i = 0; i < crowd.Count && seats > 0 && setDown + board < most; )
         {
             var t = crowd[i];
-            bool onLine = t.To != station && train.Calls(t.To) && _linesAt.TryGetValue(t.To, out var to)
-                          && (line < 0 || to.Contains(line));
+            bool onLine = t.To != station && train.Calls(t.To) && _linesAt.TryGetValue(t.To, out var destLines)
+                          && (line < 0 || destLines.Contains(line));
             if (onLine)
             {
                 train.Riders[t.To] = train.Riders.GetValueOrDefault(t.To) + 1;
@@ -268,10 +268,10 @@ public sealed class Passengers
 
         // Exchanging while anyone is still to get off or could get on.
         train.Exchanging = train.Riders.ContainsKey(station) ||
-            (seats > 0 && crowd.Any(t => t.To != station && train.Calls(t.To) && _linesAt.TryGetValue(t.To, out var l2)
-                                         && (line < 0 || l2.Contains(line))));
+            (seats > 0 && crowd.Any(t => t.To != station && train.Calls(t.To) && _linesAt.TryGetValue(t.To, out var destLines)
+                                         && (line < 0 || destLines.Contains(line))));
 
-        return (carried, board);
+        return (setDown, board);
     }
 
     // Which line each piece lies on, the lines at each station, and the size of its town.
