@@ -193,17 +193,17 @@ public sealed class Airports
         switch (plane.Phase)
         {
             case FlightPhase.Approach:
-                var gone = plan.Along(plan.Touchdown) - plan.Along(plane.Pos);
+                var toGo = plan.Along(plan.Touchdown) - plan.Along(plane.Pos);
                 // Far is 1 at 1545 from touchdown and 0 at it, so speed falls from 120 to 75 and
                 // height from 300 to nothing.
-                var far = Math.Clamp(gone / 1545d, 0, 1);
+                var far = Math.Clamp(toGo / 1545d, 0, 1);
                 plane.Speed = TouchdownSpeed + 45 * far;
                 plane.Altitude = ApproachHeight * far;
                 plane.Heading = plan.Runway.Rotation;
                 plane.Pos += along * plane.Speed * dt;
                 // Touchdown counts as reached once the plane is level with it or past, so a large
                 // step still lands it.
-                if (gone <= 0)
+                if (toGo <= 0)
                 {
                     plane.Altitude = 0;
                     plane.Phase = FlightPhase.Rollout;
@@ -242,15 +242,15 @@ public sealed class Airports
                 AtGate(layout, plane, plan, dt);
                 break;
             case FlightPhase.Pushback:
-                var down = plan.Lane(plane.Gate);
-                var back = down - plane.Pos;
+                var lanePoint = plan.Lane(plane.Gate);
+                var back = lanePoint - plane.Pos;
                 // Negative speed only marks moving backwards; the position moves at 5 per second
                 // toward the lane point.
                 plane.Speed = -5;
                 // Snaps to the lane point when this step would reach or pass it.
                 if (back.Length <= 5 * dt)
                 {
-                    plane.Pos = down;
+                    plane.Pos = lanePoint;
                     plane.Speed = 0;
                     // Then out across the apron to hold short of the runway.
                     plane.Path = new() { plan.ApronFront, plan.Link, plan.Hold };
@@ -363,24 +363,24 @@ public sealed class Airports
         // An empty path, or one already finished, counts as arrived.
         if (plane.Leg >= plane.Path.Count) return true;
         var target = plane.Path[plane.Leg];
-        var gone = target - plane.Pos;
+        var toTarget = target - plane.Pos;
         var last = plane.Leg == plane.Path.Count - 1;
         // On the final leg the pace falls with distance, 0.4 per unit, from full speed down to 4.
-        var pace = last && slowAtEnd ? Math.Clamp(gone.Length * 0.4, 4, speed) : speed;
+        var pace = last && slowAtEnd ? Math.Clamp(toTarget.Length * 0.4, 4, speed) : speed;
         // Speeds up by at most 10 per second, brakes by at most 20.
         plane.Speed += Math.Clamp(pace - plane.Speed, -20 * dt, PerSecond * dt);
         // The reach window grows with speed so a fast step does not overshoot and circle the
         // point; the final point also counts within 6.
-        if (gone.Length < Math.Max(3, plane.Speed * dt * 1.5) || last && gone.Length < 6)
+        if (toTarget.Length < Math.Max(3, plane.Speed * dt * 1.5) || last && toTarget.Length < 6)
         {
             plane.Leg += 1;
             if (plane.Leg >= plane.Path.Count) { plane.Pos = target; return true; }
             return false;
         }
         // Turn rate rises near the point: 200 degrees a second at 4 away, about 110 at 40.
-        var cornering = 100 + 400 / Math.Max(4, gone.Length);
-        plane.Heading = Turn(plane.Heading, Geo.HeadingOf(gone), cornering * dt);
-        var sharpness = Math.Cos(Geo.Rad(Geo.HeadingOf(gone) - plane.Heading));
+        var cornering = 100 + 400 / Math.Max(4, toTarget.Length);
+        plane.Heading = Turn(plane.Heading, Geo.HeadingOf(toTarget), cornering * dt);
+        var sharpness = Math.Cos(Geo.Rad(Geo.HeadingOf(toTarget) - plane.Heading));
         // Facing away moves at only a quarter speed, so the plane turns mostly on the spot instead
         // of swinging wide.
         plane.Pos += Geo.Dir(plane.Heading) * plane.Speed * Math.Max(0.25, sharpness) * dt;
@@ -390,8 +390,8 @@ public sealed class Airports
     static double Turn(double from, double to, double most)
     {
         // Brings the difference into minus 180 to 180 so the turn takes the short way round.
-        var gone = Geo.Norm(to - from + 180) - 180;
-        return Geo.Norm(from + Math.Clamp(gone, -most, most));
+        var delta = Geo.Norm(to - from + 180) - 180;
+        return Geo.Norm(from + Math.Clamp(delta, -most, most));
     }
 
     // Puts a restored timetable in place of whatever this one was running.
