@@ -115,14 +115,14 @@ public static class AutoDriver
         }
 
         int ahead = train.Reverser;
-        double cruise = CruiseSpeed(train), too = train.ServiceBraking;
-        double doSpeed = cruise;
+        double cruise = CruiseSpeed(train), braking = train.ServiceBraking;
+        double speedCap = cruise;
         // The single nearest stop found during the look ahead, and its reason.
         double stopAt = double.PositiveInfinity;
         var reason = Reason.None;
-        void StopBy(double tc, Reason why)
+        void StopBy(double distance, Reason why)
         {
-            if (tc < stopAt) { stopAt = tc; reason = why; }
+            if (distance < stopAt) { stopAt = distance; reason = why; }
         }
         string? behind = null;
         SceneryItem? callingAt = null;
@@ -130,11 +130,11 @@ public static class AutoDriver
         bool first = true;
         // Braking distance at cruise is v²/2a, plus 300 m. For example a cruise of 20 m/s with
         // service braking of 0.5 m/s² gives 400 + 300 = 700 m.
-        double lookAhead = cruise * cruise / (2 * too) + 300;
+        double lookAhead = cruise * cruise / (2 * braking) + 300;
 
         // Request a route from the next signal ahead.
-        var theirs = signalling.SignalAhead(train.End(ahead), lookAhead);
-        if (theirs is { Item1: { } far }) signalling.TryRoute(train, far);
+        var signalAhead = signalling.SignalAhead(train.End(ahead), lookAhead);
+        if (signalAhead is { Item1: { } nextSignal }) signalling.TryRoute(train, nextSignal);
 
         var look = train.End(ahead);
         foreach (var st in look.Ahead(lookAhead))
@@ -150,15 +150,15 @@ public static class AutoDriver
                     foreach (var end in new[] { car.Front, car.Rear })
                     {
                         if (end.Piece != st.Piece || end.Route != st.Route) continue;
-                        double hd = st.DistanceTo(end.S);
+                        double toEnd = st.DistanceTo(end.S);
                         // An end up to 1 m behind the section start still counts, so a train that
                         // is already touching is not missed.
-                        if (hd < -1 || hd > st.To) continue;
+                        if (toEnd < -1 || toEnd > st.To) continue;
                         // A goods train buffers up to unpowered stock.
                         // Any other train keeps its distance.
-                        if (hd - TrainGap < stopAt) behind = other.Name;
-                        if (goods && !other.Powered) StopBy(hd + EndGap, Reason.Couple);
-                        else StopBy(hd - TrainGap, Reason.Train);
+                        if (toEnd - TrainGap < stopAt) behind = other.Name;
+                        if (goods && !other.Powered) StopBy(toEnd + EndGap, Reason.Couple);
+                        else StopBy(toEnd - TrainGap, Reason.Train);
                     }
             }
 
@@ -178,8 +178,8 @@ public static class AutoDriver
                 }
                 // Stop on a turntable that fits. Otherwise stop at the end
                 // of the line.
-                bool table2 = st.Piece.Def.IsTurntable && Turntables.Fits(train, st.Piece);
-                StopBy(st.To - 8, table2 ? Reason.OnTable : Reason.EndOfLine);
+                bool fitsTable = st.Piece.Def.IsTurntable && Turntables.Fits(train, st.Piece);
+                StopBy(st.To - 8, fitsTable ? Reason.OnTable : Reason.EndOfLine);
                 break;
             }
 
@@ -205,7 +205,7 @@ public static class AutoDriver
                 // does not stop.
                 if (aspect == Aspect.Red && goods && signalling.IsCallOn(train, signal))
                 {
-                    doSpeed = Math.Min(doSpeed, cruise * 0.18);
+                    speedCap = Math.Min(speedCap, cruise * 0.18);
                 }
                 else if (aspect == Aspect.Red)
                 {
@@ -213,7 +213,7 @@ public static class AutoDriver
                 }
                 else if (aspect == Aspect.Yellow && first)
                 {
-                    doSpeed = Math.Min(doSpeed, cruise * 0.5);
+                    speedCap = Math.Min(speedCap, cruise * 0.5);
                 }
                 first = false;
             }
@@ -256,8 +256,8 @@ public static class AutoDriver
         // The speed from which the train can still halt within stopAt - 2 metres at 90% of service
         // braking. For example, with 0.5 m/s² and 102 m to go, sqrt(2 × 0.5 × 0.9 × 100) = 9.5
         // m/s.
-        double limit = Math.Min(doSpeed,
-            Math.Sqrt(2 * too * 0.9 * Math.Max(0, stopAt - 2)));
+        double limit = Math.Min(speedCap,
+            Math.Sqrt(2 * braking * 0.9 * Math.Max(0, stopAt - 2)));
         // When the train is close to the stock it couples to, keep to the
         // coupling speed.
         if (reason == Reason.Couple && stopAt < 80) limit = Math.Min(limit, CouplingPace);
@@ -366,10 +366,10 @@ public static class AutoDriver
                     ? Turntables.StepsToBring(table, fromStall, shedStop)
                     : Turntables.Stalls(table) / 2;
                 train.Speed = 0;
-                var test = Turntables.Turn(table, steps, layout);
+                var refusal = Turntables.Turn(table, steps, layout);
                 // A null result means the turn has started. The train then waits 1 s at a time,
                 // while the check for a turning piece at the top holds it.
-                if (test is null)
+                if (refusal is null)
                 {
                     // The turn has started. Wait on the table, and release
                     // the route so that other trains are not held up.
