@@ -49,11 +49,11 @@ namespace LocoSim.Models
                 {
                     var (a, b) = pairs[random.Next(pairs.Count)];
                     // Crowd starts between 10 and 15 and lasts six hours, so it always ends by 21.
-                    double o = 10 + random.Next(6);
+                    double start = 10 + random.Next(6);
                     return new DayEvent
                     {
-                        Kind = EventKind.Crowd, At = a, To = b, Start = o,
-                        End = o + 6, Count = Math.Clamp(seats / 4 / 10 * 10, 30, 80),
+                        Kind = EventKind.Crowd, At = a, To = b, Start = start,
+                        End = start + 6, Count = Math.Clamp(seats / 4 / 10 * 10, 30, 80),
                     };
                 });
             if (layout.Scenery.Any(s => s.Kind == SceneryKind.Barn)
@@ -70,11 +70,11 @@ namespace LocoSim.Models
                 {
                     var at = roads[random.Next(roads.Count)];
                     // Works start between 8 and 16 and last three hours.
-                    double o = 8 + random.Next(9);
+                    double start = 8 + random.Next(9);
                     return new DayEvent
                     {
                         Kind = EventKind.Works, Piece = at.Piece, At = signalling.StationOf(at.Station),
-                        Start = o, End = o + 3,
+                        Start = start, End = start + 3,
                     };
                 });
             // Up to three offers, in random order, every morning.
@@ -101,17 +101,16 @@ namespace LocoSim.Models
                 return false;
             // The closed piece is marked seen so the search cannot pass through it.
             var seen = new HashSet<PlacedTrack> { piece, ends[0] };
-            // Depth-first search despite the name: a stack, not a queue.
-            var queue = new Stack<PlacedTrack>();
-            queue.Push(ends[0]);
-            while (queue.Count > 0)
+            var stack = new Stack<PlacedTrack>();
+            stack.Push(ends[0]);
+            while (stack.Count > 0)
             {
-                var at = queue.Pop();
+                var at = stack.Pop();
                 if (at == ends[1])
                     return true;
                 foreach (var next in at.Links)
                     if (next != null && next.Style == piece.Style && seen.Add(next))
-                        queue.Push(next);
+                        stack.Push(next);
             }
             return false;
         }
