@@ -19,7 +19,7 @@ public static class Halts
     {
         // Midpoints of every switch and turntable on the whole layout, not just this line; a
         // candidate piece closer than 260 to any of them is skipped.
-        var pieces = layout.Pieces.Where(p => p.Def.IsSwitch || p.Def.IsTurntable).Select(p => p.Sample(0, p.Def.Routes[0].Length / 2).At).ToList();
+        var junctionMids = layout.Pieces.Where(p => p.Def.IsSwitch || p.Def.IsTurntable).Select(p => p.Sample(0, p.Def.Routes[0].Length / 2).At).ToList();
         (Point Pos, double Heading, double Score)? best = null;
 
         foreach (var piece in line)
@@ -30,20 +30,20 @@ public static class Halts
             if (piece.Def.Connectors.Any(c => c.LevelOffset != 0)) continue;
 
             var span = piece.Def.Routes[0].Length;
-            var (mid, turn, lift) = piece.Sample(0, span / 2);
-            if (layout.IsCovered(mid, lift) || layout.IsRaised(mid, lift) || layout.IsWater(mid)) continue;
+            var (mid, trackHeading, height) = piece.Sample(0, span / 2);
+            if (layout.IsCovered(mid, height) || layout.IsRaised(mid, height) || layout.IsWater(mid)) continue;
             // A piece whose midpoint is under 450 from the existing station is never chosen,
             // however well it scores.
             if ((mid - station).Length < 450) continue;
-            if (pieces.Any(s => (s - mid).Length < 260)) continue;
+            if (junctionMids.Any(s => (s - mid).Length < 260)) continue;
 
             // Both sides of the piece are tried; whichever side passes every test and scores
             // higher wins.
             foreach (var side in new[] { 1, -1 })
             {
-                var pos = mid + Geo.Right(turn) * side * Back;
+                var pos = mid + Geo.Right(trackHeading) * side * Back;
                 // The platform points along the line rather than across it.
-                var heading = side < 0 ? turn : turn + 180;
+                var heading = side < 0 ? trackHeading : trackHeading + 180;
                 // The platform's front edge has to reach this very piece.
                 var over = layout.NearestTrack(pos + (Vector)Geo.Rotate(new Point(0, 18), heading), 45, null, false);
                 // The probe from the platform's front edge must find this same piece, not a
