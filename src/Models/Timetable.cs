@@ -75,7 +75,7 @@ public sealed class Timetable
         }
 
         // A train with no known lap gets no booking and no lateness entry yet.
-        if (_roundTrip.TryGetValue(train, out var trip2))
+        if (_roundTrip.TryGetValue(train, out var lap))
         {
             _late[train] = late;
             // Carry the train's schedule forward: each call comes one round trip after the last,
@@ -84,11 +84,11 @@ public sealed class Timetable
             {
                 // With 100 booked, a 30 lap and now at 160: 130 and 160 are both under 165, so the
                 // call is booked at 190.
-                var due = prev + trip2;
-                while (due < now + Round) due += trip2;
+                var due = prev + lap;
+                while (due < now + Round) due += lap;
                 _due[key] = due;
             }
-            else _due[key] = Up(now + trip2);
+            else _due[key] = Up(now + lap);
         }
         Version++;
     }
