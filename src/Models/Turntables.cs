@@ -72,12 +72,12 @@ public static partial class Turntables
     /// <summary>Whether the train stands wholly on the turntable; null when no part of it does.</summary>
     public static System.Nullable<bool> On(Train train, PlacedTrack table)
     {
-        int over = 0, length = 0;
+        int over = 0, bogies = 0;
         foreach (Car car in train.Cars)
         {
             // Counts each car's two bogies, so a train half on the table gives false rather than
             // null.
-            length += 2; // each end independently
+            bogies += 2; // each end independently
             if (ReferenceEquals(car.Front.Piece, table))
             {
                 over++;
@@ -88,7 +88,7 @@ public static partial class Turntables
                 over++;
             }
         }
-        return over == 0 ? null : over == length;
+        return over == 0 ? null : over == bogies;
     }
 
     /// <summary>The turntable the train stands wholly on; null otherwise.</summary>
