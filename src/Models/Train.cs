@@ -526,8 +526,8 @@ public sealed class Train
         }
         // Brakes and a constant drag of 3 both act; once the train is slow enough to stop within
         // this step, speed is set to zero rather than flipping sign.
-        double ebf = (Brake * BrakeRate + 3) * dt;
-        Speed = System.Math.Abs(Speed) <= ebf ? 0 : Speed - System.Math.Sign(Speed) * ebf;
+        double slowing = (Brake * BrakeRate + 3) * dt;
+        Speed = System.Math.Abs(Speed) <= slowing ? 0 : Speed - System.Math.Sign(Speed) * slowing;
     }
 
     /// <summary>Every wheel on the running rail, for the drawing.</summary>
