@@ -323,11 +323,11 @@ public sealed class Walkthrough
 
     static (Point At, double Angle)? NextEnd(Layout layout)
     {
-        List<(PlacedTrack Piece, int Connector, Point At, double Angle, int Route)> main =
+        List<(PlacedTrack Piece, int Connector, Point At, double Angle, int Level)> main =
             layout.OpenConnectors().Where(o => !IsBranch(o.Piece, o.Connector)).ToList();
 
         // The open end of the newest piece, not whichever end the list happens to hold first.
-        List<(PlacedTrack Piece, int Connector, Point At, double Angle, int Route)> newest =
+        List<(PlacedTrack Piece, int Connector, Point At, double Angle, int Level)> newest =
             main.Where(o => ReferenceEquals(o.Piece, layout.Pieces[^1])).ToList();
         // When the newest piece has no open main end, for instance after it closed something, any
         // open main end will do.
