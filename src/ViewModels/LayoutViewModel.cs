@@ -1766,7 +1766,7 @@ public sealed partial class LayoutViewModel : ObservableObject
     [ObservablePropertyAttribute]
     private bool _weatherChanges;
     [ObservablePropertyAttribute]
-    private (double Sky, double Snow, double Store) _weatherLevel;
+    private (double Intensity, double Wet, double Snow) _weatherLevel;
     private bool _weatherFollowing;
     public Weather Weather { get; } = new();
     private bool _replacing; // setting a layout's own choices: not the user changing them

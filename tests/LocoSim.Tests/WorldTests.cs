@@ -45,7 +45,7 @@ public class WorldTests
         for (int s = 0; s < 40; s++)
             vm.StepWeather(1);
         Assert.Equal(vm.WeatherKind, vm.Weather.Falling);
-        Assert.Equal(vm.WeatherKind == WeatherKind.Clear ? 0 : 1, vm.WeatherLevel.Sky);
+        Assert.Equal(vm.WeatherKind == WeatherKind.Clear ? 0 : 1, vm.WeatherLevel.Intensity);
 
         vm.WeatherKind = WeatherKind.Snow;
         Assert.False(vm.WeatherChanges);
