@@ -28,7 +28,7 @@ public sealed partial class LayoutViewModel : ObservableObject
     public Signalling Signalling { get; } = new();
     private bool _signalsStale = true;
     private readonly Random _random = new();
-    private readonly Random _events = new();
+    private readonly Random _diaryRandom = new();
 
     /// <summary>The screens, in WPF's logical pixels. Set by the bar when it opens.</summary>
     public IReadOnlyList<Rect> Monitors { get; set; } = [new Rect(0, 0, 1600, 900)];
@@ -270,18 +270,18 @@ public sealed partial class LayoutViewModel : ObservableObject
         }
         // A train whose place on the table is unknown (null) isn't named; only a train that is on
         // it.
-        var whoseIt = Layout.Trains.FirstOrDefault(t => Turntables.On(t, table) == true);
-        Status = whoseIt == null
+        var onTable = Layout.Trains.FirstOrDefault(t => Turntables.On(t, table) == true);
+        Status = onTable == null
             ? "Turning the turntable."
-            : "Turning " + whoseIt.Name + " on the turntable.";
+            : "Turning " + onTable.Name + " on the turntable.";
         return true;
     }
 
     /// <summary>Turn a turntable to the road that runs nearest a point: turn toward where you want to go.</summary>
     public bool TurnTableToward(PlacedTrack table, Point at)
     {
-        var across = Turntables.StallNearest(table, at);
-        return TurnTable(table, Turntables.StepsToMeet(table, across));
+        var stall = Turntables.StallNearest(table, at);
+        return TurnTable(table, Turntables.StepsToMeet(table, stall));
     }
 
     /// <summary>
@@ -1122,7 +1122,7 @@ public sealed partial class LayoutViewModel : ObservableObject
         if (diary.Day != Day)
         {
             UpdateSignals();
-            diary.Plan(Layout, Signalling, Day, _events);
+            diary.Plan(Layout, Signalling, Day, _diaryRandom);
             if (diary.Events.Count > 0)
                 Status = "Today on the railway: " + string.Join("; ", diary.Events.Select(e => e.Name(Layout))) + ".";
         }
@@ -1465,21 +1465,21 @@ public sealed partial class LayoutViewModel : ObservableObject
         Remember(_group.Count == 1 ? "turn it" : "turn the selection", _group);
         var middle = Middle(_group);
         // Each point turns about the group's middle.
-        Point Round(Point p) => middle + (Vector)Geo.Rotate((Point)(p - middle), degrees);
+        Point TurnAbout(Point p) => middle + (Vector)Geo.Rotate((Point)(p - middle), degrees);
         foreach (var item in _group)
         {
             switch (item)
             {
                 case PlacedTrack piece:
-                    piece.Pos = Round(piece.Pos);
+                    piece.Pos = TurnAbout(piece.Pos);
                     piece.Rotation += degrees;
                     break;
                 case SceneryItem scenery:
-                    scenery.Pos = Round(scenery.Pos);
+                    scenery.Pos = TurnAbout(scenery.Pos);
                     scenery.Rotation = Geo.Norm(scenery.Rotation + degrees);
                     break;
                 case TerrainPatch patch:
-                    patch.Center = Round(patch.Center);
+                    patch.Center = TurnAbout(patch.Center);
                     break;
             }
         }
