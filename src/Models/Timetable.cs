@@ -59,7 +59,7 @@ public sealed class Timetable
         // A station never left before cannot have been timed, and a very short interval is not
         // a lap. A real interval is taken at face value the first time, then only ever grows, and
         // only while the train is running late: the train's old bookings are then dropped.
-        if (away is > (double)Round)
+        if (away is > Round)
         {
             // The lap gets its slack and is rounded up to whole steps, e.g. 20 measured becomes
             // 22, then 25.

@@ -74,7 +74,7 @@ public sealed class Walkthrough
     /// Whether the clicks of this step are made on the table.
     /// </summary>
     public bool ClicksOnTable =>
-        (int)Step < (int)WalkthroughStep.OpenCab;
+        Step < WalkthroughStep.OpenCab;
 
     public int Number => (int)Step + 1;
 
@@ -200,7 +200,7 @@ public sealed class Walkthrough
         }
 
         // The train has gone while it was being driven.
-        if ((int)Step >= (int)WalkthroughStep.OpenCab && (int)Step < Steps && !seen.HasTrain)
+        if (Step >= WalkthroughStep.OpenCab && (int)Step < Steps && !seen.HasTrain)
         {
             return Go(WalkthroughStep.PutTrain);
         }
