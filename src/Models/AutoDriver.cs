@@ -179,7 +179,7 @@ public static class AutoDriver
                 // Stop on a turntable that fits. Otherwise stop at the end
                 // of the line.
                 bool fitsTable = st.Piece.Def.IsTurntable && Turntables.Fits(train, st.Piece);
-                StopBy(st.To - 8, fitsTable ? Reason.OnTable : Reason.EndOfLine);
+                StopBy(st.To - EndGap, fitsTable ? Reason.OnTable : Reason.EndOfLine);
                 break;
             }
 
@@ -235,7 +235,7 @@ public static class AutoDriver
                 double standAt = st.DistanceTo(stop.S);
                 // A mark up to 5 m behind the middle still counts, so a train that rolls slightly
                 // past still calls. Math.Max below then treats it as 0.
-                if (standAt < -5 || standAt > st.To) continue;
+                if (standAt < -Overshoot || standAt > st.To) continue;
                 // Stops the train calling again at the station it has just left. SinceStation is
                 // set to 0 at every call.
                 if (!shed && stop.Station == train.LastStation
@@ -289,7 +289,7 @@ public static class AutoDriver
 
         // The train counts as stopped when it is close enough and slow
         // enough.
-        bool stopped = stopAt < 6 && speed < 4;
+        bool stopped = stopAt < ArriveWithin && speed < ArriveSpeed;
         train.Doing = reason switch
         {
             Reason.Signal when stopAt < 120 => "Held at a red signal",
