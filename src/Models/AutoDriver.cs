@@ -46,7 +46,7 @@ public static class AutoDriver
         // Each car ahead of the middle one counts its length plus 4 m, and the middle car adds
         // 0.15 of its own length.
         var already = train.Cars.Take(before).Sum(c => c.Length + 4)
-            + train.Cars[before].Length * 0.30000000000000004 / 2;
+            + train.Cars[before].Length * (1 - Car.BogieShare) / 2;
         return Turntables.Length(train) / 2 - already;
     }
 

@@ -301,7 +301,7 @@ public sealed class Train
             double length = Car.LengthOf(kind);
             // The bogies stand 70% of a car's length apart, and the rest is split between its two
             // ends: a 40-long car has its bogies 28 apart and 6 in from each coupler.
-            double gap = length * (1 - 0.7) / 2;    // knuckle to bogie, on each side
+            double gap = length * (1 - Car.BogieShare) / 2;    // knuckle to bogie, on each side
             TrackCursor front = edge;
             if (!front.Move(-gap))
             {
@@ -309,7 +309,7 @@ public sealed class Train
             }
 
             TrackCursor rear = front;
-            if (!rear.Move(-length * 0.7))
+            if (!rear.Move(-length * Car.BogieShare))
             {
                 return null;
             }
@@ -435,7 +435,7 @@ public sealed class Train
         TrackCursor nose = Cars[0].Front;
         // Steps forward from the lead bogie to the front coupling, so the train is laid out again
         // from where its nose was.
-        nose.Move(Cars[0].Length * (1 - 0.7) / 2);
+        nose.Move(Cars[0].Length * (1 - Car.BogieShare) / 2);
         List<Car>? placed = StringOut(turned.Select(c => c.Kind), nose);
         if (placed == null)
         {
@@ -456,13 +456,13 @@ public sealed class Train
     }
 
     /// <summary>True when a car's bogies are no longer the right distance apart.</summary>
-    public bool OffTheTrack => Cars.Any(c => System.Math.Abs((c.Front.Sample().Item1 - c.Rear.Sample().Item1).Length - c.Length * 0.7) > 6);
+    public bool OffTheTrack => Cars.Any(c => System.Math.Abs((c.Front.Sample().Item1 - c.Rear.Sample().Item1).Length - c.Length * Car.BogieShare) > 6);
 
     public bool Rerail()
     {
         // Puts the cars back on the rails behind the first car's coupling, in the same order.
         TrackCursor nose = Cars[0].Front;
-        nose.Move(Cars[0].Length * (1 - 0.7) / 2);
+        nose.Move(Cars[0].Length * (1 - Car.BogieShare) / 2);
         List<Car>? placed = StringOut(Cars.Select(c => c.Kind), nose);
         if (placed == null)
         {
@@ -491,14 +491,14 @@ public sealed class Train
         {
             Car car = Cars[0];
             TrackCursor c = car.Front;
-            c.Move(car.Length * (1 - 0.7) / 2);
+            c.Move(car.Length * (1 - Car.BogieShare) / 2);
             return c;
         }
         else
         {
             Car car = Cars[^1];
             TrackCursor c = car.Rear;
-            c.Move(-car.Length * (1 - 0.7) / 2);
+            c.Move(-car.Length * (1 - Car.BogieShare) / 2);
             // The rear end's cursor is flipped to face out of the train, so both ends point away
             // from it.
             c.Dir = -c.Dir;
