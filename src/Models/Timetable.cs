@@ -117,5 +117,5 @@ public sealed class Timetable
 
     /// One timetable minute is one clock minute, and a whole day of 1440 clock minutes lasts
     /// 600 simulation seconds: ten playing minutes.
-    public static double ToSeconds(double minutes) => minutes * 600 / 1440;
+    public static double ToSeconds(double minutes) => minutes * DayNight.DayLength / 1440;
 }

@@ -1709,7 +1709,7 @@ public sealed partial class LayoutViewModel : ObservableObject
             return;
         // A day is ten minutes of running: 24 hours over 600 seconds, so one second moves the
         // clock 0.04 hours, 2.4 minutes.
-        double hours = TimeOfDay + seconds * 24.0 / (60 * 10);
+        double hours = TimeOfDay + seconds * 24.0 / DayNight.DayLength;
         // Only one day is counted per call, so this relies on calls shorter than a day of running.
         if (hours >= 24)
         {
