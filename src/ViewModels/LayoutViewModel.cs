@@ -647,9 +647,9 @@ public sealed partial class LayoutViewModel : ObservableObject
         // Levels run from -1 to 2 here: the piece is pulled down until its top is within 2, then
         // up until its bottom is within -1.
         if (!Levels.IsValid(free + def.MaxOffset))
-            free = 2 - def.MaxOffset;
+            free = Levels.Max - def.MaxOffset;
         if (!Levels.IsValid(free + def.MinOffset))
-            free = -1 - def.MinOffset;
+            free = Levels.Min - def.MinOffset;
         return (pos, rotation, free, false, true);
     }
 
