@@ -247,7 +247,7 @@ public sealed class Layout
         // heading, so the result is placed at a with that heading.
         if (arc is not ({ } def, var radius)) return (null, "Flex track can't bend round to that end.");
         // The bend radius: a curve of radius 150 is refused, one of 200 or more goes on.
-        if (radius < 200)
+        if (radius < TrackCatalog.FlexMinRadius)
             return (null, $"Too sharp a bend (radius {radius:0}, at least 200 needed). Take up a piece or two to give it room.");
         if (rise != 0 && def.Routes[0].Length < 216) return (null, "Too short to climb a level. Take up a piece or two to give it room.");
 
