@@ -92,8 +92,8 @@ public sealed class Heliports
                     && Math.Abs(across) <= HospitalDepth / 2)
                     return HospitalHeight;
                 if (b.Kind == SceneryKind.Terminal
-                    && Math.Abs(along) <= 82
-                    && Math.Abs(across) <= 16)
+                    && Math.Abs(along) <= Airports.TerminalLength / 2
+                    && Math.Abs(across) <= Airports.TerminalDepth / 2)
                     return TerminalHeight;
             }
         return layout.GroundHeight(p);
