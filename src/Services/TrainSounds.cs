@@ -50,18 +50,18 @@ public static class TrainSounds
         double pan;
         if (listener.Cab is { } cab)
         {
-            var (lm, la, _, _) = cab.Cars[0].Pose();
-            home = lm;
+            var (cabAt, cabHeading, _, _) = cab.Cars[0].Pose();
+            home = cabAt;
             // The offset is projected onto the cab's right-hand direction, so pan follows the
             // cab's heading rather than the screen; 300 units to the side is full pan.
-            pan = Math.Clamp((mid - lm) * Geo.Right(la) / 300, -1, 1) * 0.7;
+            pan = Math.Clamp((mid - cabAt) * Geo.Right(cabHeading) / 300, -1, 1) * 0.7;
         }
         else
             pan = Math.Clamp((mid.X - home.X) / reach, -1, 1) * 0.85;
-        double toward = (mid - home).Length / reach;
+        double distance = (mid - home).Length / reach;
         // Gain falls as 1 / (1 + 2d²) in reach units: at one reach away a background train is 0.65
         // / 3, about 0.22.
-        double gain = (ReferenceEquals(train, active) ? 1 : 0.65) / (1 + 2 * toward * toward)
+        double gain = (ReferenceEquals(train, active) ? 1 : 0.65) / (1 + 2 * distance * distance)
             // Zoomed far out, everything is a little quieter.
             * (listener.Cab == null ? Math.Clamp(900 / reach, 0.55, 1) : 1);
         return new Voice(train, train.Kind, speed, gain, axles,
@@ -73,7 +73,7 @@ public static class TrainSounds
     /// approach, and nothing at all at the gate.</summary>
     public static Voice VoiceOf(Aircraft plane, Listener listener, Layout layout)
     {
-        double gain = plane.Phase switch
+        double level = plane.Phase switch
         {
             FlightPhase.Takeoff => 1.0, FlightPhase.Climb => 0.85,
             FlightPhase.Approach => 0.45, FlightPhase.Rollout => 0.6,
@@ -87,44 +87,44 @@ public static class TrainSounds
         double pan;
         if (listener.Cab is { } cab)
         {
-            var (lm, la, _, _) = cab.Cars[0].Pose();
-            home = lm;
-            pan = Math.Clamp((plane.Pos - lm) * Geo.Right(la) / 400, -1, 1) * 0.7;
+            var (cabAt, cabHeading, _, _) = cab.Cars[0].Pose();
+            home = cabAt;
+            pan = Math.Clamp((plane.Pos - cabAt) * Geo.Right(cabHeading) / 400, -1, 1) * 0.7;
         }
         else
             pan = Math.Clamp((plane.Pos.X - home.X) / reach, -1, 1) * 0.85;
         // Altitude counts towards the distance.
-        double toward = Math.Sqrt((plane.Pos - home).LengthSquared + plane.Altitude * plane.Altitude)
+        double distance = Math.Sqrt((plane.Pos - home).LengthSquared + plane.Altitude * plane.Altitude)
             / (reach * 1.3);
-        double v = 1 / (1 + 2 * toward * toward)
+        double gain = 1 / (1 + 2 * distance * distance)
             * (listener.Cab == null ? Math.Clamp(900 / reach, 0.55, 1) : 1);
         // Aircraft carry no axles and a placeholder train kind; the Plane field alone chooses
         // their sound, and Throttle carries the phase level.
-        return new Voice(plane, TrainKind.Steam, plane.Speed, v, [],
-            Pan: pan, Muffle: 0, Send: 0.35, Throttle: gain, Powered: audible,
+        return new Voice(plane, TrainKind.Steam, plane.Speed, gain, [],
+            Pan: pan, Muffle: 0, Send: 0.35, Throttle: level, Powered: audible,
             Plane: plane.Kind);
     }
 
     public static Voice VoiceOf(Helicopter heli, Listener listener)
     {
-        double gain = heli.Phase == HeliPhase.OnPad ? 0.75 : 1.0;
+        double level = heli.Phase == HeliPhase.OnPad ? 0.75 : 1.0;
         var home = listener.Center;
         double reach = listener.Cab == null ? Math.Max(300, listener.Reach) : 700;
         double pan;
         if (listener.Cab is { } cab)
         {
-            var (lm, la, _, _) = cab.Cars[0].Pose();
-            home = lm;
-            pan = Math.Clamp((heli.Pos - lm) * Geo.Right(la) / 400, -1, 1) * 0.7;
+            var (cabAt, cabHeading, _, _) = cab.Cars[0].Pose();
+            home = cabAt;
+            pan = Math.Clamp((heli.Pos - cabAt) * Geo.Right(cabHeading) / 400, -1, 1) * 0.7;
         }
         else
             pan = Math.Clamp((heli.Pos.X - home.X) / reach, -1, 1) * 0.85;
-        double toward = Math.Sqrt((heli.Pos - home).LengthSquared + heli.Altitude * heli.Altitude)
+        double distance = Math.Sqrt((heli.Pos - home).LengthSquared + heli.Altitude * heli.Altitude)
             / (reach * 1.2);
-        double v = 1 / (1 + 2 * toward * toward)
+        double gain = 1 / (1 + 2 * distance * distance)
             * (listener.Cab == null ? Math.Clamp(900 / reach, 0.55, 1) : 1);
-        return new Voice(heli, TrainKind.Steam, heli.Speed, v, [],
-            Pan: pan, Muffle: 0, Send: 0.35, Throttle: heli.Rotor * gain, Powered: heli.Rotor > 0.05,
+        return new Voice(heli, TrainKind.Steam, heli.Speed, gain, [],
+            Pan: pan, Muffle: 0, Send: 0.35, Throttle: heli.Rotor * level, Powered: heli.Rotor > 0.05,
             Plane: AircraftKind.Helicopter);
     }
 
