@@ -315,8 +315,8 @@ public static class TrainSounds
 
             // Every queued ring is drained, but only up to four chimes sound at once; rings beyond
             // that are dropped, not delayed.
-            while (_rings.TryDequeue(out var lap))
-                if (_chimes.Count < 4) _chimes.Add(new Chime(lap.Gain, lap.Pan));
+            while (_rings.TryDequeue(out var ring))
+                if (_chimes.Count < 4) _chimes.Add(new Chime(ring.Gain, ring.Pan));
 
             foreach (var v in voices)
             {
@@ -922,9 +922,9 @@ public static class TrainSounds
                 if (u >= 1) { _surges.RemoveAt(i); continue; }
 
                 // Rises over the first 30% of the surge, then falls away.
-                double mass = u < 0.3 ? Math.Pow(Math.Sin(Math.PI / 2 * u / 0.3), 2)
+                double envelope = u < 0.3 ? Math.Pow(Math.Sin(Math.PI / 2 * u / 0.3), 2)
                     : Math.Pow(Math.Cos(Math.PI / 2 * (u - 0.3) / 0.7), 2);
-                steady += strength * mass;
+                steady += strength * envelope;
             }
 
             // Pressure is capped at 1.6 so stacked surges cannot push the filters too far.
@@ -934,13 +934,13 @@ public static class TrainSounds
             // Noise through a low-pass that opens as the pressure rises.
             double x = _noise.Next();
             double f = 320 + 780 * Math.Min(1, steady);
-            double high = 2 * Math.Sin(Math.PI * f / Rate);
+            double coef = 2 * Math.Sin(Math.PI * f / Rate);
             double h1 = x - _low1 - 1.414 * _band1;
-            _band1 += high * h1;
-            _low1 += high * _band1;
+            _band1 += coef * h1;
+            _low1 += coef * _band1;
             double h2 = _low1 - _low2 - 1.414 * _band2;
-            _band2 += high * h2;
-            _low2 += high * _band2;
+            _band2 += coef * h2;
+            _low2 += coef * _band2;
 
             // The same noise through a lower filter, taken off to thin the bass.
             const double LowHz = 160;
@@ -1037,10 +1037,10 @@ public static class TrainSounds
                 _a1[i] = 2 * decay * Math.Cos(wave);
                 _a2[i] = -decay * decay;
                 // The upper two modes are scaled by brightness, so slow crossings sound duller.
-                double headSide = i >= 3 ? _bright : 1;
+                double brightness = i >= 3 ? _bright : 1;
                 // The input gain is normalised for each mode's decay and frequency, so the modes
                 // ring at the given gains.
-                _in[i] = strength * gain * headSide * (1 - decay) * 2 * Math.Sin(wave);
+                _in[i] = strength * gain * brightness * (1 - decay) * 2 * Math.Sin(wave);
             }
             // The strike lasts 1.2 ms at full pace and 2 ms from rest.
             _strikeLength = (int)(Rate * (0.0012 + 0.0008 * (1 - pace)));
@@ -1186,18 +1186,18 @@ public static class TrainSounds
     {
         private readonly Cricket[] _crickets;
         private double _owlPan, _owlPhase;
-        private double _owlInitial = 20;
-        private readonly System.Random _Random = new(11);
+        private double _untilOwl = 20;
+        private readonly System.Random _random = new(11);
 
         public NightSounds()
         {
             _crickets = [.. Enumerable.Range(0, 5).Select(i => new Cricket {
-                Tone = 4200 + _Random.NextDouble() * 900,
-                Pan = -0.9 + 1.8 * i / 4 + (_Random.NextDouble() - 0.5) * 0.2,
-                Level = 0.02 + _Random.NextDouble() * 0.02,
-                Interval = 0.7 + _Random.NextDouble() * 0.6,
-                Next = _Random.NextDouble() * 2,
-                Count = 3 + _Random.Next(2),
+                Tone = 4200 + _random.NextDouble() * 900,
+                Pan = -0.9 + 1.8 * i / 4 + (_random.NextDouble() - 0.5) * 0.2,
+                Level = 0.02 + _random.NextDouble() * 0.02,
+                Interval = 0.7 + _random.NextDouble() * 0.6,
+                Next = _random.NextDouble() * 2,
+                Count = 3 + _random.Next(2),
             })];
         }
 
@@ -1222,15 +1222,15 @@ public static class TrainSounds
                 if (c.T < 0 && c.Next <= 0)
                 {
                     c.T = 0;
-                    c.Next = c.Interval * (0.9 + _Random.NextDouble() * 0.2);
+                    c.Next = c.Interval * (0.9 + _random.NextDouble() * 0.2);
                 }
                 if (c.T < 0) continue;
 
                 // A chirp is Count pulses 24 ms apart, each sounding for 18 ms.
-                int pass = (int)(c.T / 0.024);
-                double local = c.T - pass * 0.024;
+                int pulse = (int)(c.T / 0.024);
+                double local = c.T - pulse * 0.024;
                 double v = 0;
-                if (pass < c.Count && local < 0.018)
+                if (pulse < c.Count && local < 0.018)
                 {
                     double u = Math.Sin(Math.PI * local / 0.018);
                     c.Phase += 2 * Math.PI * c.Tone / Rate;
@@ -1244,13 +1244,13 @@ public static class TrainSounds
                 right += v * Math.Sin(a);
             }
 
-            _owlInitial -= dt;
+            _untilOwl -= dt;
             // The first owl comes after 20 s of night, and later ones every 30 to 90 s.
-            if (_owlT < 0 && _owlInitial <= 0)
+            if (_owlT < 0 && _untilOwl <= 0)
             {
                 _owlT = 0;
-                _owlPan = _Random.NextDouble() * 1.6 - 0.8;
-                _owlInitial = 30 + _Random.NextDouble() * 60;
+                _owlPan = _random.NextDouble() * 1.6 - 0.8;
+                _untilOwl = 30 + _random.NextDouble() * 60;
             }
             if (_owlT >= 0)
             {
@@ -1326,8 +1326,8 @@ public static class TrainSounds
         private const double Feedback = 0.83;
 
         // Pre-delay before the input reaches the combs.
-        private const int ExtraAt = 330;
-        private readonly double[] _gap = new double[ExtraAt];
+        private const int PreDelayLength = 330;
+        private readonly double[] _gap = new double[PreDelayLength];
         private int _gapAt;
 
         public double Next(double input)
@@ -1337,7 +1337,7 @@ public static class TrainSounds
             _gap[_gapAt] = input;
             _gapAt = (_gapAt + 1) % _gap.Length;
             double wet = fed * 0.015;
-            double wide = 0;
+            double tail = 0;
             for (int c = 0; c < _combs.Length; c++)
             {
                 var line = _combs[c];
@@ -1346,19 +1346,19 @@ public static class TrainSounds
                 _combLow[c] = back * Damping + _combLow[c] * (1 - Damping);
                 line[_combAt[c]] = wet + _combLow[c] * Feedback;
                 _combAt[c] = (_combAt[c] + 1) % line.Length;
-                wide += back;
+                tail += back;
             }
             for (int p = 0; p < _passes.Length; p++)
             {
                 var pass = _passes[p];
                 double back = pass[_passAt[p]];
-                pass[_passAt[p]] = wide + back * 0.5;
+                pass[_passAt[p]] = tail + back * 0.5;
                 // The all-passes smear the echoes into a dense tail without colouring the level.
-                wide = back - wide;
+                tail = back - tail;
                 _passAt[p] = (_passAt[p] + 1) % pass.Length;
             }
             // The same wet signal goes to both sides, so the room has no stereo width.
-            return wide * Wet * 3;
+            return tail * Wet * 3;
         }
     }
 }
