@@ -72,15 +72,15 @@ namespace LocoSim.Services
                 // Example: "NVIDIA GeForce RTX 3060: screens 1 and 2; Intel UHD Graphics 770:
                 // screen 3".
                 string spread = string.Join("; ", cards.Select(a => $"{Short(a)}: screen{Plural(table.Count(m => m.Adapter == a))} {
-                    No(table.Where(m => m.Adapter == a))}"));
+                    ScreenNumbers(table.Where(m => m.Adapter == a))}"));
                 findings.Add(new DisplayFinding(DisplayHealth.Poor,
                     $"The table spans {cards.Count} graphics adapters",
                     spread + ". Every frame is drawn on one adapter and copied to the other, "
                            + "so the table runs slowly whatever it shows - measured on a table like "
                            + "this, LocoSim's own work was 3-6 ms of each 60-80 ms frame.",
-                    $"Plug screen{Plural(onOther.Count)} {No(onOther)} into the {Short(best)} "
+                    $"Plug screen{Plural(onOther.Count)} {ScreenNumbers(onOther)} into the {Short(best)} "
                       + $"too, so every table screen is on one card. Or take screen{Plural(onOther.Count)} "
-                      + $"{No(onOther)} off the table (the button below, or the workshop's World tab).",
+                      + $"{ScreenNumbers(onOther)} off the table (the button below, or the workshop's World tab).",
                     onBest.Select(m => m.Display.Name).ToList()));
             }
             else if (cards.Count == 1 && IsIntegrated(cards[0]) && adapters.Any(a => !IsIntegrated(a)))
@@ -90,7 +90,7 @@ namespace LocoSim.Services
                 string other = adapters.First(a => !IsIntegrated(a));
                 findings.Add(new DisplayFinding(DisplayHealth.Fair,
                     "The table is on the built-in graphics",
-                    $"Its screen{Plural(table.Count)} {No(table)} {(table.Count == 1 ? "is" : "are")} plugged into "
+                    $"Its screen{Plural(table.Count)} {ScreenNumbers(table)} {(table.Count == 1 ? "is" : "are")} plugged into "
                       + $"the processor's {Short(cards[0])}, while the {Short(other)} drives the others.",
                     $"Plug the table's screen{Plural(table.Count)} into the {Short(other)}: it draws far faster."));
             }
@@ -135,7 +135,7 @@ namespace LocoSim.Services
         private static string Plural(int n) => n == 1 ? "" : "s";
 
         /// <summary> The screens' numbers, for a sentence </summary>
-        internal static string No(IEnumerable<CheckedMonitor> ms) => Numbers(ms.Select(m => m.Display.Number));
+        internal static string ScreenNumbers(IEnumerable<CheckedMonitor> ms) => Numbers(ms.Select(m => m.Display.Number));
 
         /// <summary> "1", "1 and 2" or "1, 2 and 3" </summary>
         private static string Numbers(IEnumerable<int> numbers)
