@@ -178,7 +178,7 @@ public static partial class LayoutStore
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 BravoTra.Diagnostics.AppLog.Warn("Autosave couldn't be written", ex);
-                return (Exception?)ex;
+                return ex;
             }
         });
     }
