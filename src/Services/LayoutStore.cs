@@ -467,8 +467,8 @@ public static partial class LayoutStore
             layout.Signals.Where(s => index.ContainsKey(s.Piece)).Select(s => new SignalDto(index[s.Piece], s.Connector)).ToList(),
             new Dictionary<Cargo, int>(layout.Freight.Delivered),
             layout.Passengers.Saved()
-                .Where(w => SceneryOf(w.Item1) >= 0 && SceneryOf(w.Item2) >= 0)
-                .Select(w => new WaitingDto(SceneryOf(w.Item1), SceneryOf(w.Item2), w.Item3, w.Item4)).ToList(),
+                .Where(w => SceneryOf(w.At) >= 0 && SceneryOf(w.To) >= 0)
+                .Select(w => new WaitingDto(SceneryOf(w.At), SceneryOf(w.To), w.Count, w.InCrowd)).ToList(),
             layout.Passengers.Carried,
             layout.Passengers.GaveUp,
             layout.Ledger.Today,
@@ -477,7 +477,7 @@ public static partial class LayoutStore
             layout.Diary.Day,
             layout.Passengers.CrowdArrived,
             layout.Diary.Events.Select(e => new DayEventDto(e.Kind, e.Start, e.End, SceneryOf(e.At), SceneryOf(e.To),
-                e.Piece is not null && index.TryGetValue(e.Piece, out var piece) ? piece : -1,
+                e.Piece is not null && index.TryGetValue(e.Piece, out var i) ? i : -1,
                 e.Count, e.Baseline, e.State, e.WasClosed, e.Final)).ToList(),
             new AirportsDto(
                 layout.Airports.Planes
@@ -515,7 +515,7 @@ public static partial class LayoutStore
         if (piece.Flex is not { } flex) return null;
         // Only the piece definition is kept. If the catalogue cannot build the shape, the piece is
         // dropped on reading.
-        return TrackCatalog.Flex(new Point(flex.X, flex.Y), flex.Heading, flex.Rise)?.Item1;
+        return TrackCatalog.Flex(new Point(flex.X, flex.Y), flex.Heading, flex.Rise)?.Def;
     }
 
     static (Layout Layout, string Backdrop)? Read(string path)
