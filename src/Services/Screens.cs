@@ -83,13 +83,12 @@ public static class Screens
     {
         // No scaling is applied here, so Pixels stays in the same physical pixels WinForms
         // reports.
-        Rect Px(DrawingRect r) => RectOf(r);     // physical pixels, as composed
         // Numbering follows this sort rather than Windows' own display numbers, so Number can
         // change when monitors are rearranged.
         return WForms.Screen.AllScreens
             .OrderBy(s => s.Bounds.X).ThenBy(s => s.Bounds.Y)
             .Select((s, i) => new Display(s.DeviceName, i + 1, s.Primary,
-                                          Px(s.Bounds), Px(s.WorkingArea), ScaleOf(s.Bounds)))
+                                          RectOf(s.Bounds), RectOf(s.WorkingArea), ScaleOf(s.Bounds)))
             .ToList();
     }
 
