@@ -12,7 +12,7 @@ namespace LocoSim.Services;
 /// </summary>
 public sealed record ViewPreferences(
     bool Follow = false,
-    double FollowZoom = 2.0,
+    double FollowZoom = ViewPreferences.DefaultFollowZoom,
     bool SoundOn = true,
     double TimeOfDay = 12,
     bool TimePasses = false,
