@@ -555,7 +555,7 @@ public partial class LayoutWindow : Window
     // ------------------------------------------------- per-train visuals
     private Canvas TrainCanvas(int band) => band switch { 0 => TrainsLow, 1 => TrainsMid, _ => TrainsHigh };
 
-    // Built when a layout opens or is replaced. Each car gets a body with its roof above it, and its
+    // Built when a layout opens or is replaced. Each car gets a shadow with its body above it, and its
     // lamps in the light layer.
     private void BuildTrainVisuals()
     {
@@ -566,12 +566,12 @@ public partial class LayoutWindow : Window
         foreach (var train in _vm.Layout.Trains)
             foreach (var car in train.Cars)
             {
-                var body = new CarVisual(car.Kind, true);
-                var roof = new CarVisual(car.Kind, false, car);
-                // The roof is kept above its own body within the same canvas.
-                Panel.SetZIndex(body, 0); Panel.SetZIndex(roof, 1);
-                TrainsLow.Children.Add(body); TrainsLow.Children.Add(roof);
-                _cars[car] = (roof, body, 0);
+                var shadow = new CarVisual(car.Kind, true);
+                var body = new CarVisual(car.Kind, false, car);
+                // The body is kept above its own shadow within the same canvas.
+                Panel.SetZIndex(shadow, 0); Panel.SetZIndex(body, 1);
+                TrainsLow.Children.Add(shadow); TrainsLow.Children.Add(body);
+                _cars[car] = (body, shadow, 0);
 
                 var lights = new CarLightsVisual(car.Kind);
                 TrainLights.Children.Add(lights);
