@@ -22,18 +22,18 @@ public partial class LayoutWindow : Window
         var night = _vm.Night.Night > 0.02;
         // The loop works on a copy because _cars[c] is reassigned inside it, and changing a
         // dictionary while enumerating it throws.
-        foreach (var (c, (body, shadow, spot)) in _cars.ToList())
+        foreach (var (c, (body, shadow, band)) in _cars.ToList())
         {
             var (p, heading, h, _) = c.Pose();
             // Height band is h in units of SpotSize, rounded to nearest and clamped to 0..2. For
             // example, h = 1.4 × SpotSize gives floor(1.9) = 1.
             var want = System.Math.Clamp((int)System.Math.Floor(h / SpotSize + 0.5), 0, 2);
-            if (want != spot)
+            if (want != band)
             {
                 // The shadow is re-added before the body, so in the new canvas the body draws
                 // above its own shadow.
-                TrainCanvas(spot).Children.Remove(shadow);
-                TrainCanvas(spot).Children.Remove(body);
+                TrainCanvas(band).Children.Remove(shadow);
+                TrainCanvas(band).Children.Remove(body);
                 TrainCanvas(want).Children.Add(shadow);
                 TrainCanvas(want).Children.Add(body);
                 _cars[c] = (body, shadow, want);
@@ -216,11 +216,11 @@ public partial class LayoutWindow : Window
     private void Select(Point w, int clicks)
     {
         var layout = _vm.Layout;
-        var bogie = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.At - w).Length < 14));
-        if (bogie is not null)
+        var train = layout.Trains.FirstOrDefault(t => t.BogiePoints().Any(b => (b.At - w).Length < 14));
+        if (train is not null)
         {
-            _vm.Selected = bogie;
-            _vm.ActiveTrain = bogie;
+            _vm.Selected = train;
+            _vm.ActiveTrain = train;
             return;
         }
 
