@@ -547,9 +547,9 @@ public partial class LayoutWindow : Window
         // This blocks the loop that ShowZoom's own Value set would start, and any change before
         // load.
         if (_showingZoom || !IsLoaded) return;
-        var f = Home().S;
+        var homeScale = Home().Scale;
         // Slider value v maps to home scale × 4^v, so v = 0.5 gives 200%.
-        var want = f * System.Math.Pow(4, e.NewValue);
+        var want = homeScale * System.Math.Pow(4, e.NewValue);
         if (_following)
         {
             // The follow zoom is kept relative to the table, within 1.2..4.
@@ -564,7 +564,7 @@ public partial class LayoutWindow : Window
             _camScale = want;
             ApplyCamera();
         }
-        ZoomText.Text = $"{want / f * 100:0}%";
+        ZoomText.Text = $"{want / homeScale * 100:0}%";
         UpdateCameraButtons();
         // This is a debounce: the layers settle 0.3 s after the last slider change.
         _zoomSettle ??= new DispatcherTimer(TimeSpan.FromSeconds(0.3), DispatcherPriority.Background,
@@ -579,9 +579,9 @@ public partial class LayoutWindow : Window
         // While the slider is held or still settling, it is left alone so it doesn't fight the
         // user.
         if (ZoomSlider.IsMouseCaptureWithin || (_zoomSettle?.IsEnabled ?? false)) return;
-        var f = Home().S;
+        var homeScale = Home().Scale;
         // The slider shows 100%..400% of home; pos = log4 of that, 0..1.
-        var now = System.Math.Clamp((_gliding ? _camScale : _view.Matrix.M11) / f, 1, 4);
+        var now = System.Math.Clamp((_gliding ? _camScale : _view.Matrix.M11) / homeScale, 1, 4);
         var pos = System.Math.Log(now) / System.Math.Log(4);
         // Differences too small to see are skipped to avoid needless updates.
         if (System.Math.Abs(ZoomSlider.Value - pos) < 0.002) return;

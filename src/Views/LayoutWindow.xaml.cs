@@ -154,7 +154,7 @@ public partial class LayoutWindow
 	}
 
 	/// <summary>Where the whole table fits (the train too, if it's travelled off in a corner) and how zoomed-out that is. The workshop frames the same area as its start-up view.</summary>
-	private (Point Center, double S) Home()
+	private (Point Center, double Scale) Home()
 	{
 		double scale = _vm.TableScale;
 		// Only the area below the bar counts as shown.
@@ -206,7 +206,7 @@ public partial class LayoutWindow
 	private double FollowScale => _followZoom * _vm.TableScale;
 
 	/// <summary>Is the table zoomed in, whatever set it? The button and the key both look: out, toggling a mode would just snap back to the same whole-table glide.</summary>
-	private bool ZoomedIn => (_gliding ? _goalScale : _camScale) > Home().Item2 * 1.05;
+	private bool ZoomedIn => (_gliding ? _goalScale : _camScale) > Home().Scale * 1.05;
 
 	private void SetFollow(bool on, bool quiet = false)
 	{
