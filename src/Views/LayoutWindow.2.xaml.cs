@@ -130,7 +130,7 @@ public partial class LayoutWindow : Window
     {
         foreach (var train in _vm.Layout.Trains)
             if (train.Powered && train.Role == TrainRole.Passenger && Math.Abs(train.Speed) < 0.5
-                && Passengers.StandingAt(train, _vm.Signalling) is { } desk)
+                && Passengers.StandingAt(train, _vm.Signalling) is not null)
             {
                 // Add returns true only on the first frame a train is standing, so the bell rings
                 // once per stop. The first pass only records trains already standing, so loading a
@@ -162,11 +162,11 @@ public partial class LayoutWindow : Window
             return new SceneryRenderer.Walker(w.Platform, w.From + (w.To - w.From) * progress, fade, w.Variant);
         }).ToList();
         // The selected powered train's stops, and whether it calls at each.
-        var platform = _vm.Selected as Train;
+        var train = _vm.Selected as Train;
         // Only a selected powered train lists its stops; otherwise null and no calling marks are
         // drawn.
-        var orders = platform is { Powered: true }
-            ? _vm.StopsFor(platform).Select(s => (s.Item1, platform.Calls(s.Item1))).ToList()
+        var orders = train is { Powered: true }
+            ? _vm.StopsFor(train).Select(s => (s.Item1, train.Calls(s.Item1))).ToList()
             : null;
         CrowdHost.Render(dc => SceneryRenderer.DrawWaiting(dc, _vm.Layout, _vm.Signalling, ppd, walkers, orders));
     }
@@ -544,7 +544,7 @@ public partial class LayoutWindow : Window
         if (App.Current.Updates is null) return;
         var bar = BarMain;
         // As tall as the main bar, with a floor for a bar that hasn't been laid out yet.
-        ((FrameworkElement)UpdateChip).Height = Math.Max(BarSize.Height, 36);
+        UpdateChip.Height = Math.Max(BarSize.Height, 36);
         var chip = ChipSize;
         // Hide it rather than crowd the controls out of reach when the window is narrow.
         var room = bar.Left + bar.Width / 2 + BarSize.Width / 2;
