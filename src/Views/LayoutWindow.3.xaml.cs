@@ -173,30 +173,30 @@ public partial class LayoutWindow : Window
         (string, string?, string?, FrameworkElement?) shown = walk.Step switch
         {
             WalkthroughStep.Straight => ("Pick Straight, then click the marker",
-                null, null, (FrameworkElement?)_workshop?.PieceButton("straight")),
+                null, null, _workshop?.PieceButton("straight")),
             WalkthroughStep.FirstSwitch => ("Pick Turnout, then click the marker",
-                "A switch: the line divides here. F flips a turnout, and it's flipped for you this time.", null, (FrameworkElement?)_workshop?.PieceButton("turnout-r")),
+                "A switch: the line divides here. F flips a turnout, and it's flipped for you this time.", null, _workshop?.PieceButton("turnout-r")),
             WalkthroughStep.Curves => ("Pick Tight curve, and follow the markers round",
-                null, null, (FrameworkElement?)_workshop?.PieceButton("curve-tight-r")),
+                null, null, _workshop?.PieceButton("curve-tight-r")),
             WalkthroughStep.SecondSwitch => ("Pick Turnout again, then click the marker",
-                "Where the two ways will meet.", null, (FrameworkElement?)_workshop?.PieceButton("turnout-r")),
+                "Where the two ways will meet.", null, _workshop?.PieceButton("turnout-r")),
             WalkthroughStep.StraightBack => ("Pick Straight, then click the marker",
-                null, null, (FrameworkElement?)_workshop?.PieceButton("straight")),
+                null, null, _workshop?.PieceButton("straight")),
             WalkthroughStep.CloseLoop => ("Pick Flex track, then click both open ends",
-                "Flex track bends to fit: this closes the loop.", null, (FrameworkElement?)_workshop?.PieceButton("flex")),
+                "Flex track bends to fit: this closes the loop.", null, _workshop?.PieceButton("flex")),
             WalkthroughStep.JoinRoads => ("Now click the two ends at the switches",
                 "That makes a second way round.", null,
-                (FrameworkElement?)_workshop?.PieceButton("flex")),
+                _workshop?.PieceButton("flex")),
             WalkthroughStep.ThrowSwitch => ("Click Switches on the bar, then both markers",
                 "That sets the two switches for the short way round.", null,
-                (FrameworkElement?)RunToggle),
+                RunToggle),
             WalkthroughStep.Signals => ("Pick Signal, then click both markers",
                 "Red while a train is on the track beyond. Trains driving themselves choose their way at a signal.", null,
-                (FrameworkElement?)_workshop?.PieceButton("signal")),
+                _workshop?.PieceButton("signal")),
             WalkthroughStep.Station => ("Pick Station, then click the marker",
-                null, null, (FrameworkElement?)_workshop?.SceneryButton(SceneryKind.Station)),
+                null, null, _workshop?.SceneryButton(SceneryKind.Station)),
             WalkthroughStep.SecondStation => ("One more, so people have somewhere to go",
-                null, null, (FrameworkElement?)_workshop?.SceneryButton(SceneryKind.Station)),
+                null, null, _workshop?.SceneryButton(SceneryKind.Station)),
             WalkthroughStep.PutTrain => ("Put it on the track, then click the marker",
                 null, null, _workshop?.PlaceTrainGuide),
             WalkthroughStep.OpenCab => ("Climb into the cab",
@@ -407,10 +407,10 @@ public partial class LayoutWindow : Window
     /// </summary>
     void ApplyWeatherLook()
     {
-        var (g, b, dim) = _vm.WeatherLevel;
+        var (intensity, wet, snow) = _vm.WeatherLevel;
         // A see-through backdrop gets neither tint.
-        Fill(GroundTint, IsSeeThroughFor(_vm.Backdrop) ? Colors.Transparent : Weather.GroundTint((g, b, dim)));
-        Fill(SkyShade, IsSeeThroughFor(_vm.Backdrop) ? Colors.Transparent : Weather.SkyTint((g, b, dim)));
+        Fill(GroundTint, IsSeeThroughFor(_vm.Backdrop) ? Colors.Transparent : Weather.GroundTint((intensity, wet, snow)));
+        Fill(SkyShade, IsSeeThroughFor(_vm.Backdrop) ? Colors.Transparent : Weather.SkyTint((intensity, wet, snow)));
     }
 
     /// <summary>A clear level draws nothing at all.</summary>
@@ -466,7 +466,7 @@ public partial class LayoutWindow : Window
             cell.Pos += step;
             // A cell counts as gone only once its whole 440-unit square is off the table, so a
             // partly visible cell keeps drifting until it leaves.
-            if (!table.IntersectsWith(new Rect(cell.Pos, new Size(440.0, 440.0))))
+            if (!table.IntersectsWith(new Rect(cell.Pos, new Size(CellSize, CellSize))))
             {
                 WeatherLayer.Children.Remove(cell.Rect);
                 _cells[i] = cell = NewCell(w.Falling, table, anywhere: false);
@@ -476,11 +476,11 @@ public partial class LayoutWindow : Window
             cell.Sway += dt;
             // The tile repeats every 128 units, so wrapping the slide at 128 keeps it small with
             // no visible jump.
-            cell.Slide.Y = (cell.Slide.Y + speed) % 128;
+            cell.Slide.Y = (cell.Slide.Y + speed) % WeatherTiles.Tile;
             // Snow sways sideways on a sine of its own clock, while rain slants at 0.18 of its
             // fall speed.
             cell.Slide.X = snow ? 6 * Math.Sin(cell.Sway * 0.9)
-                                  : (cell.Slide.X - speed * 0.18) % 128;
+                                  : (cell.Slide.X - speed * 0.18) % WeatherTiles.Tile;
             cell.Rect.Opacity = opacity;
         }
     }
@@ -493,7 +493,7 @@ public partial class LayoutWindow : Window
     {
         var slide = new TranslateTransform();
         var brush = new ImageBrush(WeatherTiles.For(kind)) { TileMode = TileMode.Tile,
-            Viewport = new Rect(0, 0, 128, 128), ViewportUnits = BrushMappingMode.Absolute, Transform = slide };
+            Viewport = new Rect(0, 0, WeatherTiles.Tile, WeatherTiles.Tile), ViewportUnits = BrushMappingMode.Absolute, Transform = slide };
         var rect = new Rectangle { Width = CellSize, Height = CellSize, Fill = brush, OpacityMask = WeatherTiles.SoftEdge, IsHitTestVisible = false };
         WeatherLayer.Children.Add(rect);
         // The wind blows toward Drift, so a fresh fleck comes in at the upwind edge.
@@ -508,8 +508,8 @@ public partial class LayoutWindow : Window
                             table.Top + _weatherRandom.NextDouble() * table.Height);
             // The fresh cell goes just inside the upwind edge, overlapping the table by one unit,
             // so the test above does not drop it straight away.
-            if (Math.Abs(up.X) > Math.Abs(up.Y)) pos.X = up.X < 0 ? table.Left - 440 + 1 : table.Right - 1;
-            else pos.Y = up.Y < 0 ? table.Top - 440 + 1 : table.Bottom - 1;
+            if (Math.Abs(up.X) > Math.Abs(up.Y)) pos.X = up.X < 0 ? table.Left - CellSize + 1 : table.Right - 1;
+            else pos.Y = up.Y < 0 ? table.Top - CellSize + 1 : table.Bottom - 1;
         }
         // A random start for the sway clock keeps snow cells from swaying in step.
         return new WeatherCell { Rect = rect, Slide = slide, Pos = pos, Sway = _weatherRandom.NextDouble() * 6 };
