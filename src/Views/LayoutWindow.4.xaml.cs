@@ -43,7 +43,7 @@ public partial class LayoutWindow : Window
     private readonly Random _walkRandom = new();
     private readonly Dictionary<TextBlock, double> _labelWidths = [];
     private readonly Dictionary<Aircraft, (AircraftVisual body, AircraftVisual shadow, AircraftVisual lights)> _planes = [];
-    private double _nextAutosave = 60;
+    private double _nextAutosave = AutosaveEvery;
     private int _signalsDrawn = -1;
     private int _boardsDrawn = -1;
     private readonly Dictionary<Train, SteamBeat> _beats = [];
