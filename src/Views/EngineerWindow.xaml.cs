@@ -584,7 +584,7 @@ public partial class EngineerWindow : Window
             {
                 // The table's state is taken modulo its connector count, so the bridge always lies
                 // along one of the stalls.
-                var (at, heading, feet) = piece.Sample(piece.SwitchState % piece.Def.Connectors.Count, 72);
+                var (at, heading, feet) = piece.Sample(piece.SwitchState % piece.Def.Connectors.Count, TrackCatalog.TurntableRadius);
                 bridge.Matrix = Pose(at, heading, feet, 0);
             }
  

@@ -543,7 +543,7 @@ public partial class LayoutWindow : Window
             // The modulo keeps an ever-growing SwitchState inside the connector list: with 12
             // connectors, a state of 14 samples connector 2, and the bridge is placed at 72 along
             // it.
-            var (at, angle, _) = table.Sample(table.SwitchState % table.Def.Connectors.Count, 72);
+            var (at, angle, _) = table.Sample(table.SwitchState % table.Def.Connectors.Count, TrackCatalog.TurntableRadius);
             visual.Place(at, angle);
         }
     }
