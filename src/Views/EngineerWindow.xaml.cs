@@ -549,10 +549,10 @@ public partial class EngineerWindow : Window
 
                 // The shadow under it: on the ground for a monorail, just over the track
                 // otherwise, cast away from the sun by the car's height over it.
-                var overpass = car.Front.Piece.Style == TrackStyle.Monorail;
+                var monorail = car.Front.Piece.Style == TrackStyle.Monorail;
                 // A monorail car's shadow falls on the ground under the beam. Road vehicles'
                 // shadows sit 0.55 above the track and other cars' 1.9 above, just over the rails.
-                var lift = overpass ? _vm.Layout.GroundHeight(at) + 0.2 : Layout.IsRoad(car.Front.Piece.Style) ? feet + 0.55 : feet + 1.9;
+                var lift = monorail ? _vm.Layout.GroundHeight(at) + 0.2 : Layout.IsRoad(car.Front.Piece.Style) ? feet + 0.55 : feet + 1.9;
                 // The shadow's length grows with the car's height above where the sheet lies. The
                 // 10 is added on top of that gap.
                 var drop = feet + rail + 10 - lift;
@@ -571,7 +571,7 @@ public partial class EngineerWindow : Window
                     if (!ReferenceEquals(sheet.visual.Content, shadow)) sheet.visual.Content = shadow;
                     // A monorail shadow lies flat on the ground. Other shadows tilt with the car's
                     // pitch.
-                    sheet.transform.Matrix = Pose(at, heading, lift, overpass ? 0 : pitch);
+                    sheet.transform.Matrix = Pose(at, heading, lift, monorail ? 0 : pitch);
                 }
             }
 
@@ -593,7 +593,7 @@ public partial class EngineerWindow : Window
         if (_train is null || !_vm.Layout.Trains.Contains(_train)) return;
  
         // The eye's height over the rail, by the kind of cab.
-        var back = _train.Kind switch
+        var eyeHeight = _train.Kind switch
         {
             TrainKind.Steam => 21.0,
             TrainKind.Diesel => 17,
@@ -604,10 +604,10 @@ public partial class EngineerWindow : Window
         };
 
         var ahead = _train.End(1);
-        Aim(_front.Camera, ahead, back, lead: 1.5);
+        Aim(_front.Camera, ahead, eyeHeight, lead: 1.5);
 
         // The headlight's beam, from a little below the eye, along the look and dipped.
-        _front.Headlight.Position = _front.Camera.Position - new Vector3D(0, back * 0.55, 0);
+        _front.Headlight.Position = _front.Camera.Position - new Vector3D(0, eyeHeight * 0.55, 0);
         var look = _front.Camera.LookDirection;
         look.Normalize();
         _front.Headlight.Direction = look + new Vector3D(0, -0.08, 0);
@@ -635,17 +635,17 @@ public partial class EngineerWindow : Window
             SyncControls();
 
         // Where on the layout this train is.
-        var (atPoint, _, feet2) = ahead.Sample();
+        var (atPoint, _, heightAhead) = ahead.Sample();
         // A height is given as a level number in steps of 34, rounded. For example, 68 is level 2
         // and 50 rounds to level 1.
-        var level = Levels.Name((int)Math.Round(feet2 / 34));
+        var level = Levels.Name((int)Math.Round(heightAhead / 34));
         var layout = _vm.Layout;
         // Checks run in this order: covered first, then raised over water, then any other raised
         // place, then plain ground. A raised spot over water therefore reads as crossing the
         // water, not as a bridge.
-        var where = layout.IsCovered(atPoint, feet2) ? "In a tunnel"
-            : layout.IsWater(atPoint) && layout.IsRaised(atPoint, feet2) ? "Crossing the water"
-            : layout.IsRaised(atPoint, feet2) ? "On a bridge, " + level.ToLowerInvariant() + " level"
+        var where = layout.IsCovered(atPoint, heightAhead) ? "In a tunnel"
+            : layout.IsWater(atPoint) && layout.IsRaised(atPoint, heightAhead) ? "Crossing the water"
+            : layout.IsRaised(atPoint, heightAhead) ? "On a bridge, " + level.ToLowerInvariant() + " level"
             : level + " level";
         // Then the timetable, the freight, the passengers and the orders, where they apply.
         WhereText.Text = $"{_train.Name} · {where}{TimetableNote(_train)}{FreightNote(_train)}{PassengerNote(_train)}{OrdersNote(_train)}";
@@ -1062,11 +1062,11 @@ public partial class EngineerWindow : Window
                     new SolidColorBrush(Color.FromRgb(140, 146, 152)), 2);
                 break;
             case TrainKind.Trolley: // three windows in a wooden front, a brake wheel and a controller
-                var poles = new GeometryGroup();
+                var windows = new GeometryGroup();
                 foreach (var (at, end) in new[] { (0.05, 0.27), (0.3, 0.7), (0.73, 0.95) })
-                    poles.Children.Add(new RectangleGeometry(new Rect(w * at, h * 0.1, w * (end - at), h * 0.62), round * 0.5, round * 0.5));
+                    windows.Children.Add(new RectangleGeometry(new Rect(w * at, h * 0.1, w * (end - at), h * 0.62), round * 0.5, round * 0.5));
                 // The wooden front is the whole screen minus the three window openings.
-                Part(Geometry.Combine(new RectangleGeometry(new Rect(0, 0, w, h)), poles, GeometryCombineMode.Exclude, null),
+                Part(Geometry.Combine(new RectangleGeometry(new Rect(0, 0, w, h)), windows, GeometryCombineMode.Exclude, null),
                     new SolidColorBrush(Color.FromRgb(92, 58, 34)), null, 0);
                 Part(new RectangleGeometry(new Rect(0, h * 0.78, w, h * 0.22)),
                     new LinearGradientBrush(Color.FromRgb(120, 78, 44), Color.FromRgb(70, 44, 24), 90), null, 0);
@@ -1171,10 +1171,9 @@ public partial class EngineerWindow : Window
             TrainKind.HighSpeed => (x: w * 0.81, y: h * 0.81),
             _ => (x: w * 0.2, y: h * 0.9),
         };
-        const double tall = HulaTall;                   // her drawing height before scaling
         // Her 92-unit drawing is scaled to about 15% of the cab's height and placed at the spot
         // for this cab.
-        var scale = h * 0.15 / tall;                    // sized to the cab: about a seventh of its height
+        var scale = h * 0.15 / HulaTall;                // sized to the cab: about a seventh of its height
         // The figure does not catch clicks, so clicks pass through to the controls beneath.
         var figure = new Canvas { IsHitTestVisible = false, RenderTransform = new MatrixTransform(scale, 0, 0, scale, at.x, at.y) };
 
@@ -1228,14 +1227,14 @@ public partial class EngineerWindow : Window
 
         // The spring she stands on, a zigzag that squashes as she bounces.
         _hulaSpring = new ScaleTransform(1, 1, 0, 0);
-        var hanger = new StreamGeometry();
-        using (var line = hanger.Open())
+        var coil = new StreamGeometry();
+        using (var line = coil.Open())
         {
             line.BeginFigure(new Point(0, 0), false, false);
             for (var seg = 1; seg <= 8; seg++) line.LineTo(new Point(seg % 2 == 0 ? -3.5 : 3.5, -seg * 1.4), true, true);
         }
-        hanger.Freeze();
-        figure.Children.Add(new Path { Data = hanger, Stroke = Hue(0xB8BEC6), StrokeThickness = 1.2, RenderTransform = _hulaSpring });
+        coil.Freeze();
+        figure.Children.Add(new Path { Data = coil, Stroke = Hue(0xB8BEC6), StrokeThickness = 1.2, RenderTransform = _hulaSpring });
 
         _hulaSway = new RotateTransform(0, 0, 0);
         _hulaBounce = new TranslateTransform();
@@ -1244,12 +1243,12 @@ public partial class EngineerWindow : Window
         var sway = new Canvas { RenderTransform = new TransformGroup { Children = { _hulaSway, _hulaBounce, new TranslateTransform(0, -11) } } };
         figure.Children.Add(sway);
 
-        var lei = Hue(0xD99A6C);           // her skin
-        var wood = Hue(0xB97A4E);
+        var skin = Hue(0xD99A6C);
+        var feet = Hue(0xB97A4E);
         foreach (var side in new double[] { -1, 1 })
         {
-            sway.Children.Add(Stroke(side * 3.2, -2, side * 3.6, -16, lei, 4));
-            sway.Children.Add(At(new Ellipse { Width = 6, Height = 3, Fill = wood }, side * 4 - 3, -2.5));
+            sway.Children.Add(Stroke(side * 3.2, -2, side * 3.6, -16, skin, 4));
+            sway.Children.Add(At(new Ellipse { Width = 6, Height = 3, Fill = feet }, side * 4 - 3, -2.5));
         }
 
         // Her grass skirt: two rows of thirteen blades, the back row darker, each with its own sway.
@@ -1278,59 +1277,59 @@ public partial class EngineerWindow : Window
         sway.Children.Add(At(new Ellipse { Width = 26, Height = 5, Fill = Hue(0x8A5A2E) }, -13, -42.5));
 
         // Her body from the waist up.
-        sway.Children.Add(At(new Ellipse { Width = 17, Height = 22, Fill = lei }, -8.5, -62));
+        sway.Children.Add(At(new Ellipse { Width = 17, Height = 22, Fill = skin }, -8.5, -62));
 
         // Her top, a red band across her chest.
         sway.Children.Add(At(new Rectangle { Width = 16, Height = 5, RadiusX = 2, RadiusY = 2, Fill = Hue(0xD8352A) }, -8, -56));
 
         // Her lei, a string of flowers across her shoulders.
-        uint[] fingers = { 0xF06BA8, 0xFFD54A, 0xFFFFFF, 0xF06BA8, 0xFF8A3D, 0xFFD54A, 0xF06BA8 };
-        for (var b = 0; b < fingers.Length; b++)
+        uint[] flowers = { 0xF06BA8, 0xFFD54A, 0xFFFFFF, 0xF06BA8, 0xFF8A3D, 0xFFD54A, 0xF06BA8 };
+        for (var b = 0; b < flowers.Length; b++)
         {
-            var angle = Math.PI * (0.15 + 0.7 * b / (fingers.Length - 1));
-            sway.Children.Add(At(new Ellipse { Width = 4.4, Height = 4.4, Fill = Hue(fingers[b]) },
+            var angle = Math.PI * (0.15 + 0.7 * b / (flowers.Length - 1));
+            sway.Children.Add(At(new Ellipse { Width = 4.4, Height = 4.4, Fill = Hue(flowers[b]) },
                 Math.Cos(angle) * 8 - 2.2, -61 + Math.Sin(angle) * 3.5 - 2.2));
         }
 
         // Her ukulele, held across her at an angle: neck, head, body, sound hole, bridge and strings,
         // then the arm that holds its neck.
-        var bundle = new Canvas { RenderTransform = new TransformGroup { Children = { new RotateTransform(32), new TranslateTransform(3, -46) } } };
-        var bundleShade = Hue(0xC8873E);
-        bundle.Children.Add(At(new Rectangle { Width = 17, Height = 2.4, Fill = Hue(0x6B3E1E) }, -27, -1.2));
-        bundle.Children.Add(At(new Rectangle { Width = 4.5, Height = 4, RadiusX = 1, RadiusY = 1, Fill = Hue(0x5A321A) }, -31, -2));
-        bundle.Children.Add(At(new Ellipse { Width = 9, Height = 8, Fill = bundleShade }, -12, -4));
-        bundle.Children.Add(At(new Ellipse { Width = 12, Height = 10, Fill = bundleShade }, -6, -5));
-        bundle.Children.Add(At(new Ellipse { Width = 3.4, Height = 3.4, Fill = Hue(0x3A2212) }, -4.7, -1.7));
-        bundle.Children.Add(At(new Rectangle { Width = 1.4, Height = 4, Fill = Hue(0x5A321A) }, 2.6, -2));
+        var ukulele = new Canvas { RenderTransform = new TransformGroup { Children = { new RotateTransform(32), new TranslateTransform(3, -46) } } };
+        var ukuleleWood = Hue(0xC8873E);
+        ukulele.Children.Add(At(new Rectangle { Width = 17, Height = 2.4, Fill = Hue(0x6B3E1E) }, -27, -1.2));
+        ukulele.Children.Add(At(new Rectangle { Width = 4.5, Height = 4, RadiusX = 1, RadiusY = 1, Fill = Hue(0x5A321A) }, -31, -2));
+        ukulele.Children.Add(At(new Ellipse { Width = 9, Height = 8, Fill = ukuleleWood }, -12, -4));
+        ukulele.Children.Add(At(new Ellipse { Width = 12, Height = 10, Fill = ukuleleWood }, -6, -5));
+        ukulele.Children.Add(At(new Ellipse { Width = 3.4, Height = 3.4, Fill = Hue(0x3A2212) }, -4.7, -1.7));
+        ukulele.Children.Add(At(new Rectangle { Width = 1.4, Height = 4, Fill = Hue(0x5A321A) }, 2.6, -2));
         foreach (var thin in new double[] { -0.6, 0.6 })
-            bundle.Children.Add(Stroke(3.2, thin, -29, thin, new SolidColorBrush(Color.FromArgb(200, 242, 234, 216)), 0.35));
-        sway.Children.Add(bundle);
-        sway.Children.Add(Curve(new Point(-7, -57), new Point(-13, -50), new Point(-14.5, -56), lei)); // forearm, the elbow where it bends
-        sway.Children.Add(At(new Ellipse { Width = 3.6, Height = 3.6, Fill = lei }, -16.3, -58));       // the hand on the neck
-        sway.Children.Add(Stroke(7, -57, 11, -48.5, lei, 3.6));                                         // the other upper arm, down to the elbow
+            ukulele.Children.Add(Stroke(3.2, thin, -29, thin, new SolidColorBrush(Color.FromArgb(200, 242, 234, 216)), 0.35));
+        sway.Children.Add(ukulele);
+        sway.Children.Add(Curve(new Point(-7, -57), new Point(-13, -50), new Point(-14.5, -56), skin)); // forearm, the elbow where it bends
+        sway.Children.Add(At(new Ellipse { Width = 3.6, Height = 3.6, Fill = skin }, -16.3, -58));       // the hand on the neck
+        sway.Children.Add(Stroke(7, -57, 11, -48.5, skin, 3.6));                                         // the other upper arm, down to the elbow
 
         // Her strumming forearm and hand, turning at the elbow.
         _hulaStrum = new RotateTransform(0, 11, -48.5);
         var palm = new Canvas { RenderTransform = _hulaStrum };
-        palm.Children.Add(Stroke(11, -48.5, 3.5, -45, lei, 3.4));
-        palm.Children.Add(At(new Ellipse { Width = 3.6, Height = 3.6, Fill = lei }, 1.7, -46.8));
+        palm.Children.Add(Stroke(11, -48.5, 3.5, -45, skin, 3.4));
+        palm.Children.Add(At(new Ellipse { Width = 3.6, Height = 3.6, Fill = skin }, 1.7, -46.8));
         sway.Children.Add(palm);
 
         // Her head, nodding on its own: dark hair down to her shoulders, eyes, cheeks and a smile.
         _hulaHead = new RotateTransform(0, 0, -63);
         var face = new Canvas { RenderTransform = _hulaHead };
         var dark = Hue(0x1A1412);
-        var skin = Hue(0x7A2A1E);
+        var lips = Hue(0x7A2A1E);
         face.Children.Add(At(new Ellipse { Width = 22, Height = 21, Fill = dark }, -11, -83));
         face.Children.Add(At(new Rectangle { Width = 22, Height = 8, Fill = dark, RadiusX = 3, RadiusY = 3 }, -11, -72));
-        face.Children.Add(At(new Ellipse { Width = 17, Height = 19, Fill = lei }, -8.5, -79));
+        face.Children.Add(At(new Ellipse { Width = 17, Height = 19, Fill = skin }, -8.5, -79));
         face.Children.Add(new Path { Data = Geometry.Parse("M -9,-74 Q 0,-86 9,-74 Q 5,-80 0,-80 Q -5,-80 -9,-74 Z"), Fill = dark });
         foreach (var side in new double[] { -1, 1 })
         {
             face.Children.Add(At(new Ellipse { Width = 2.2, Height = 2.6, Fill = dark }, side * 3.2 - 1.1, -72.5));
             face.Children.Add(At(new Ellipse { Width = 3.4, Height = 2, Fill = new SolidColorBrush(Color.FromArgb(110, 240, 107, 107)) }, side * 5 - 1.7, -68.5));
         }
-        face.Children.Add(new Path { Data = Geometry.Parse("M -3,-67 Q 0,-64.5 3,-67"), Stroke = skin, StrokeThickness = 0.9, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+        face.Children.Add(new Path { Data = Geometry.Parse("M -3,-67 Q 0,-64.5 3,-67"), Stroke = lips, StrokeThickness = 0.9, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
 
         // A five-petalled flower over her ear.
         for (var b = 0; b < 5; b++)
@@ -1416,8 +1415,8 @@ public partial class EngineerWindow : Window
         _hulaSpring.ScaleY = Math.Clamp(1 + _bounce / 11, 0.6, 1.3);
 
         // The grass trails behind her sway and, under way, waves on its own.
-        foreach (var (turn1, phase, swing) in _hulaStrands)
-            turn1.Angle = -((_swayRate * 0.25) + (_sway * 0.5)) * swing + Math.Sin(_hulaClock * 9 + phase) * 4 * sway;
+        foreach (var (bladeTurn, phase, swing) in _hulaStrands)
+            bladeTurn.Angle = -((_swayRate * 0.25) + (_sway * 0.5)) * swing + Math.Sin(_hulaClock * 9 + phase) * 4 * sway;
     }
 
     private void PosePlanes()
