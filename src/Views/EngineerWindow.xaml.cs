@@ -126,7 +126,7 @@ public partial class EngineerWindow : Window
         // No drag strip while docked or expanded; no resize border while expanded.
         if (WindowChrome.GetWindowChrome(this) is not { } chrome) return;
         // 38 is the same header height the double-click test uses.
-        chrome.CaptionHeight = Docked || Expanded ? 0 : 38;
+        chrome.CaptionHeight = Docked || Expanded ? 0 : PanelChrome.HeaderHeight;
         chrome.ResizeBorderThickness = new Thickness(Expanded ? 0 : 6);
     }
 
@@ -153,7 +153,7 @@ public partial class EngineerWindow : Window
             // This applies only when docked or expanded, with the pointer in the 38-pixel header
             // strip and not on a header button. Otherwise the window chrome already handles the
             // double-click.
-            if ((Docked || Expanded) && e.GetPosition(this).Y < 38 && !OnButton(e.OriginalSource as DependencyObject))
+            if ((Docked || Expanded) && e.GetPosition(this).Y < PanelChrome.HeaderHeight && !OnButton(e.OriginalSource as DependencyObject))
                 ToggleExpand();
         };
         // Each screen gets its own camera and lights with its field of view: 70 in front and 62
@@ -638,7 +638,7 @@ public partial class EngineerWindow : Window
         var (atPoint, _, heightAhead) = ahead.Sample();
         // A height is given as a level number in steps of 34, rounded. For example, 68 is level 2
         // and 50 rounds to level 1.
-        var level = Levels.Name((int)Math.Round(heightAhead / 34));
+        var level = Levels.Name((int)Math.Round(heightAhead / Levels.Height));
         var layout = _vm.Layout;
         // Checks run in this order: covered first, then raised over water, then any other raised
         // place, then plain ground. A raised spot over water therefore reads as crossing the
