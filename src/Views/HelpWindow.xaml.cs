@@ -346,11 +346,11 @@ public partial class HelpWindow : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var corner = KeyRows(keys[..half]);
-        var flat = KeyRows(keys[half..]);
-        Grid.SetColumn(flat, 2);
-        grid.Children.Add(corner);
-        grid.Children.Add(flat);
+        var leftColumn = KeyRows(keys[..half]);
+        var rightColumn = KeyRows(keys[half..]);
+        Grid.SetColumn(rightColumn, 2);
+        grid.Children.Add(leftColumn);
+        grid.Children.Add(rightColumn);
 
         return new Border
         {
