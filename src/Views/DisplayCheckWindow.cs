@@ -232,8 +232,8 @@ public sealed class DisplayCheckWindow : Window
             StackPanel label = new() { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
             // The markers "main" and "bar" are joined with " · ". A null marker is dropped, so a
             // screen that is neither shows only its number.
-            string play = string.Join(" · ", new[] { d.Primary ? "main" : null, d.Name == barScreen ? "bar" : null }.Where(r => r != null));
-            label.Children.Add(Centred($"{d.Number}{(play.Length > 0 ? "  " + play : "")}", 15, FontWeights.Bold));
+            string markers = string.Join(" · ", new[] { d.Primary ? "main" : null, d.Name == barScreen ? "bar" : null }.Where(r => r != null));
+            label.Children.Add(Centred($"{d.Number}{(markers.Length > 0 ? "  " + markers : "")}", 15, FontWeights.Bold));
             label.Children.Add(Centred($"{d.Pixels.Width:0} × {d.Pixels.Height:0}", 12, FontWeights.Normal));
             // A Hertz value of 0 or less means no refresh rate is shown. P0 formats the scale as a
             // whole percentage, so 1.25 shows as 125 %.
@@ -278,7 +278,7 @@ public sealed class DisplayCheckWindow : Window
             Color colour = AdapterColours[i % AdapterColours.Length];
             // Adapters are matched by exact string equality, the same key that Map looks up with
             // IndexOf.
-            var here = report.Monitors.Where(m => m.Adapter == adapter).Select(m => m.Display.Number).ToList();
+            var screenNumbers = report.Monitors.Where(m => m.Adapter == adapter).Select(m => m.Display.Number).ToList();
 
             StackPanel row = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
             row.Children.Add(new Rectangle
@@ -293,7 +293,7 @@ public sealed class DisplayCheckWindow : Window
             row.Children.Add(new TextBlock
             {
                 Text = $"{DisplayCheck.Short(adapter)}{(DisplayCheck.IsIntegrated(adapter) ? " (built-in graphics)" : "")} - screen" +
-                       $"{(here.Count == 1 ? "" : "s")} {string.Join(", ", here)}",
+                       $"{(screenNumbers.Count == 1 ? "" : "s")} {string.Join(", ", screenNumbers)}",
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center
             });
