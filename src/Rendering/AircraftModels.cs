@@ -14,7 +14,7 @@ namespace LocoSim.Rendering;
 /// </summary>
 public static class AircraftModels
 {
-    private static readonly (uint joy, uint jean, uint sand)[] Liveries =
+    private static readonly (uint Tail, uint Stripe, uint Body)[] Liveries =
     {
         (0x1F5FAF, 0x5FA8E8, 0xF4F5F6),
         (0xE8664F, 0xF2A08A, 0xF7F4F0),
@@ -41,7 +41,7 @@ public static class AircraftModels
         livery = Math.Abs(livery) % Liveries.Length;
         if (Made.TryGetValue((kind, livery), out var cached)) return cached;
 
-        var (joy, jean, sand) = Liveries[livery];
+        var (tail, stripe, body) = Liveries[livery];
         var (length, span) = Airports.SizeOf(kind);
         // The Jumbo gets a fatter body. For a length of 200 ft the radius is 12 ft, against 10.6
         // ft for the other kinds.
@@ -57,16 +57,16 @@ public static class AircraftModels
 
         // Fuselage in the livery's main colour, a stripe below the centreline and
         // cockpit glass at the nose.
-        s[sand].Cylinder(new Point3D(-hl + h * 2.2, ctr, 0), new Point3D(hl - h, ctr, 0), h, 14);
-        s[sand].Ball(new Point3D(hl - h, ctr, 0), h, h, 14);                // nose
+        s[body].Cylinder(new Point3D(-hl + h * 2.2, ctr, 0), new Point3D(hl - h, ctr, 0), h, 14);
+        s[body].Ball(new Point3D(hl - h, ctr, 0), h, h, 14);                // nose
         // Tail cone runs from a raised point back to the body start, so the rear tapers upward.
-        s[sand].Cylinder(new Point3D(-hl, ctr + h * 0.45, 0), new Point3D(-hl + h * 2.2, ctr, 0), h * 0.50, 10); // tail
+        s[body].Cylinder(new Point3D(-hl, ctr + h * 0.45, 0), new Point3D(-hl + h * 2.2, ctr, 0), h * 0.50, 10); // tail
         // Stripe radius is 2% over the body's so it sits just proud of the skin instead of
         // z-fighting with it.
-        s[jean].Cylinder(new Point3D(-hl * 0.6, ctr - h * 0.2, 0), new Point3D(hl * 0.7, ctr - h * 0.2, 0), h * 1.02, 14, false);
+        s[stripe].Cylinder(new Point3D(-hl * 0.6, ctr - h * 0.2, 0), new Point3D(hl * 0.7, ctr - h * 0.2, 0), h * 1.02, 14, false);
         s[glass].Block(hl - h * 1.6, ctr + h * 0.25, -h * 0.6, hl - h * 0.7, ctr + h * 0.6, h * 0.6);
         if (kind == AircraftKind.Jumbo)
-            s[sand].Ball(new Point3D(hl * 0.45, ctr + h * 0.6, 0), h * 0.75, h * 0.9, 12); // hump
+            s[body].Ball(new Point3D(hl * 0.45, ctr + h * 0.6, 0), h * 0.75, h * 0.9, 12); // hump
 
         // Wings and tailplane, one half per side. A turboprop's wing sits high and
         // nearly straight, a jet's low and swept.
@@ -87,7 +87,7 @@ public static class AircraftModels
         }
 
         // Fin: a flat blade up the tail, in the livery's tail colour.
-        s[joy].Quad(new Point3D(-length * 0.30, ctr + h * 0.6, 0), new Point3D(-length * 0.44, ctr + h * 3.6, 0),
+        s[tail].Quad(new Point3D(-length * 0.30, ctr + h * 0.6, 0), new Point3D(-length * 0.44, ctr + h * 3.6, 0),
             new Point3D(-length * 0.5, ctr + h * 3.6, 0), new Point3D(-length * 0.5, ctr + h * 0.6, 0));
 
         // Engines under the wings, with a propeller disc in front on a turboprop.
@@ -106,7 +106,7 @@ public static class AircraftModels
                 // 0.22, x = length * (0.04 - 0.088).
                 var px = length * (0.04 - insb * (prop ? 0.02 : 0.4));
                 var py = prop ? wingY - h * 0.1 : wingY - h * 0.55;
-                s[prop ? sand : 0xB8BEC4].Cylinder(new Point3D(px - length * 0.10, py, pz), new Point3D(px + length * 0.04, py, pz), h * (prop ? 0.38 : 0.45), 10);
+                s[prop ? body : 0xB8BEC4].Cylinder(new Point3D(px - length * 0.10, py, pz), new Point3D(px + length * 0.04, py, pz), h * (prop ? 0.38 : 0.45), 10);
                 // A thin cylinder with a large radius makes the propeller disc just ahead of the
                 // nacelle.
                 if (prop) s[0x2A2E32].Cylinder(new Point3D(px + length * 0.04, py, pz), new Point3D(px + length * 0.045, py, pz), length * 0.11, 14);

@@ -12,7 +12,7 @@ namespace LocoSim.Rendering;
 /// </summary>
 public static class AircraftRenderer
 {
-    private static readonly (uint joy, uint jean, uint sand)[] Liveries =
+    private static readonly (uint Tail, uint Stripe, uint Body)[] Liveries =
     {
         (0x1F5FAF, 0x5FA8E8, 0xF4F5F6),
         (0xE8664F, 0xF2A08A, 0xF7F4F0),
@@ -84,7 +84,7 @@ public static class AircraftRenderer
     public static void Draw(DrawingContext dc, AircraftKind kind, int livery)
     {
         // Same reduction as the 3D models so a given livery number looks alike in both.
-        var (joy, jean, sand) = Liveries[Math.Abs(livery) % Liveries.Length];
+        var (tail, stripe, body) = Liveries[Math.Abs(livery) % Liveries.Length];
         var (length, span) = Airports.SizeOf(kind);
         var width = Width(kind, length);
         var turboprop = kind == AircraftKind.Turboprop;
@@ -106,7 +106,7 @@ public static class AircraftRenderer
                 // Matches the 3D engine station, with span on y here because the view is top-down.
                 var x = length * (0.04 - insb * (turboprop ? 0.02 : 0.4));
                 var disc = new Rect(x - length * 0.1, y - width * 0.22, length * 0.14, width * 0.44);
-                dc.DrawRoundedRectangle(Across(Paint.Rgb(turboprop ? sand : 0xB8BEC4), width * 0.44, 0.2), Paint.Pen(0x5E6670, 0.4), disc, width * 0.2, width * 0.2);
+                dc.DrawRoundedRectangle(Across(Paint.Rgb(turboprop ? body : 0xB8BEC4), width * 0.44, 0.2), Paint.Pen(0x5E6670, 0.4), disc, width * 0.2, width * 0.2);
                 // Turboprops get a blurred propeller disc and a spinner, jets an exhaust
                 if (turboprop)
                 {
@@ -125,19 +125,19 @@ public static class AircraftRenderer
         dc.DrawGeometry(Across(wing, span * 0.4, 0.12), Paint.Pen(0x7D858D, 0.5), Tailplane(length, span));
 
         // Fuselage, shaded across its width
-        dc.DrawGeometry(Across(Paint.Rgb(sand), width, 0.3), Paint.Pen(0x8A9097, 0.5), Fuselage(length, width));
+        dc.DrawGeometry(Across(Paint.Rgb(body), width, 0.3), Paint.Pen(0x8A9097, 0.5), Fuselage(length, width));
         // Livery stripe along the cabin
-        dc.DrawRectangle(Paint.Brush(jean), null, new Rect(-length * 0.30, -width * 0.08, length * 0.60, width * 0.16));
+        dc.DrawRectangle(Paint.Brush(stripe), null, new Rect(-length * 0.30, -width * 0.08, length * 0.60, width * 0.16));
 
         // Painted after the stripe so the upper deck covers part of it.
         if (kind == AircraftKind.Jumbo)
             // Raised upper deck: a slab just above the fuselage, short of the tip
-            dc.DrawRoundedRectangle(Across(Paint.Shade(Paint.Rgb(sand), 0.04), width * 0.7, 0.25),
+            dc.DrawRoundedRectangle(Across(Paint.Shade(Paint.Rgb(body), 0.04), width * 0.7, 0.25),
                 Paint.Pen(Color.FromArgb(60, 0, 0, 0), 0.4, PenLineCap.Round),
                 new Rect(length * 0.12, -width * 0.35, length * 0.3, width * 0.7), width * 0.35, width * 0.35);
 
         // Vertical stabiliser reads from above as a flat blade
-        dc.DrawRoundedRectangle(Paint.Brush(joy), Paint.Pen(Paint.Shade(Paint.Rgb(joy), -0.35), 0.4, PenLineCap.Round),
+        dc.DrawRoundedRectangle(Paint.Brush(tail), Paint.Pen(Paint.Shade(Paint.Rgb(tail), -0.35), 0.4, PenLineCap.Round),
             new Rect(-length / 2 + 1, -width * 0.12, length * 0.24, width * 0.24), width * 0.10, width * 0.10);
 
         // Cockpit glass at the nose
