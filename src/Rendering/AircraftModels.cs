@@ -97,14 +97,14 @@ public static class AircraftModels
             AircraftKind.Turboprop => [0.20],
             _ => [0.22],
         };
-        foreach (var insb in stations)
+        foreach (var station in stations)
         {
             foreach (var sgn in new[] { -1, 1 })
             {
-                var pz = sgn * span * insb;
+                var pz = sgn * span * station;
                 // Jets' engines move aft with distance outboard, following the sweep. At station
                 // 0.22, x = length * (0.04 - 0.088).
-                var px = length * (0.04 - insb * (prop ? 0.02 : 0.4));
+                var px = length * (0.04 - station * (prop ? 0.02 : 0.4));
                 var py = prop ? wingY - h * 0.1 : wingY - h * 0.55;
                 s[prop ? body : 0xB8BEC4].Cylinder(new Point3D(px - length * 0.10, py, pz), new Point3D(px + length * 0.04, py, pz), h * (prop ? 0.38 : 0.45), 10);
                 // A thin cylinder with a large radius makes the propeller disc just ahead of the

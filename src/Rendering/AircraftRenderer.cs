@@ -99,12 +99,12 @@ public static class AircraftRenderer
             AircraftKind.Turboprop => [0.20],
             _ => [0.22],
         };
-        foreach (var insb in stations)
+        foreach (var station in stations)
             foreach (var sgn in new[] { -1, 1 })
             {
-                var y = sgn * span * insb;
+                var y = sgn * span * station;
                 // Matches the 3D engine station, with span on y here because the view is top-down.
-                var x = length * (0.04 - insb * (turboprop ? 0.02 : 0.4));
+                var x = length * (0.04 - station * (turboprop ? 0.02 : 0.4));
                 var disc = new Rect(x - length * 0.1, y - width * 0.22, length * 0.14, width * 0.44);
                 dc.DrawRoundedRectangle(Across(Paint.Rgb(turboprop ? body : 0xB8BEC4), width * 0.44, 0.2), Paint.Pen(0x5E6670, 0.4), disc, width * 0.2, width * 0.2);
                 // Turboprops get a blurred propeller disc and a spinner, jets an exhaust
