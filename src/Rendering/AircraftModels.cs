@@ -48,9 +48,9 @@ public static class AircraftModels
         var h = length * (kind == AircraftKind.Jumbo ? 0.060 : 0.053); // fuselage radius, ft
         var hl = length / 2;
         var prop = kind == AircraftKind.Turboprop;
-        var top = prop ? 3.0 : 4.0; // belly height above the ground, ft
+        var belly = prop ? 3.0 : 4.0; // belly height above the ground, ft
         // Centreline height puts the underside of the fuselage exactly at the belly height.
-        var ctr = top + h;
+        var ctr = belly + h;
 
         var s = new MeshSet();
         const uint glass = 0x1E2A36, metal = 0xC5CBD1;
@@ -114,7 +114,7 @@ public static class AircraftModels
         }
         // Gear: a nose leg and two main legs, blocks from the ground up to the belly.
         foreach (var (x, z) in new[] { (hl * 0.70, 0.0), (-length * 0.12, -h * 1.2), (-length * 0.12, h * 1.2) })
-            s[0x2A2A2A].Block(x - 1.2, 0, z - 1.0, x + 1.2, top, z + 1.0);
+            s[0x2A2A2A].Block(x - 1.2, 0, z - 1.0, x + 1.2, belly, z + 1.0);
         // The cache is filled only after a full build. This uses plain dictionaries, so builds
         // must stay on one thread.
         return Made[(kind, livery)] = s.Build();
@@ -152,8 +152,8 @@ public static class AircraftModels
         foreach (var z in new[] { -1, 1 })
         {
             s[0x2A2E32].Cylinder(new Point3D(-3, 0.35, z * 3.4), new Point3D(7, 0.35, z * 3.4), 0.35, 6);
-            foreach (var net in new[] { 0.0, 4.5 })
-                s[0x2A2E32].Block(net - 0.25, 0.35, z * 3.4 - 0.25, net + 0.25, 1.6, z * 3.4 + 0.25);
+            foreach (var strutX in new[] { 0.0, 4.5 })
+                s[0x2A2E32].Block(strutX - 0.25, 0.35, z * 3.4 - 0.25, strutX + 0.25, 1.6, z * 3.4 + 0.25);
         }
         return Helis[kind] = s.Build();
     }
