@@ -36,7 +36,7 @@ public static class AircraftRenderer
         // copying.
         group.Freeze();
         Silhouettes[kind] = group;
-        return (Geometry)group;
+        return group;
     }
 
     /// <summary>
@@ -90,9 +90,9 @@ public static class AircraftRenderer
         var turboprop = kind == AircraftKind.Turboprop;
 
         // Wings, then an engine under each wing at every station
-        var straight = Wings(length, span, turboprop);
+        var wings = Wings(length, span, turboprop);
         var wing = Paint.Rgb(0xC5CBD1);
-        dc.DrawGeometry(Across(wing, span, 0.12), Paint.Pen(0x7D858D, 0.5), straight);
+        dc.DrawGeometry(Across(wing, span, 0.12), Paint.Pen(0x7D858D, 0.5), wings);
         double[] stations = kind switch
         {
             AircraftKind.Jumbo => [0.20, 0.36],
@@ -105,19 +105,19 @@ public static class AircraftRenderer
                 var y = sgn * span * station;
                 // Matches the 3D engine station, with span on y here because the view is top-down.
                 var x = length * (0.04 - station * (turboprop ? 0.02 : 0.4));
-                var disc = new Rect(x - length * 0.1, y - width * 0.22, length * 0.14, width * 0.44);
-                dc.DrawRoundedRectangle(Across(Paint.Rgb(turboprop ? body : 0xB8BEC4), width * 0.44, 0.2), Paint.Pen(0x5E6670, 0.4), disc, width * 0.2, width * 0.2);
+                var nacelle = new Rect(x - length * 0.1, y - width * 0.22, length * 0.14, width * 0.44);
+                dc.DrawRoundedRectangle(Across(Paint.Rgb(turboprop ? body : 0xB8BEC4), width * 0.44, 0.2), Paint.Pen(0x5E6670, 0.4), nacelle, width * 0.2, width * 0.2);
                 // Turboprops get a blurred propeller disc and a spinner, jets an exhaust
                 if (turboprop)
                 {
                     // Semi-transparent, very thin ellipse spanning the propeller radius so it
                     // reads as a spinning blur.
-                    dc.DrawEllipse(Paint.Brush(Color.FromArgb(70, 40, 40, 40)), null, new Point(disc.Right + 1, y), 1.4, length * 0.11);
-                    dc.DrawEllipse(Paint.Brush(0x2A2E32), null, new Point(disc.Right + 0.6, y), 1.2, 1.2);
+                    dc.DrawEllipse(Paint.Brush(Color.FromArgb(70, 40, 40, 40)), null, new Point(nacelle.Right + 1, y), 1.4, length * 0.11);
+                    dc.DrawEllipse(Paint.Brush(0x2A2E32), null, new Point(nacelle.Right + 0.6, y), 1.2, 1.2);
                 }
                 else
                 {
-                    dc.DrawEllipse(Paint.Brush(0x2A2E32), null, new Point(disc.Right - 0.5, y), 0.9, width * 0.17);
+                    dc.DrawEllipse(Paint.Brush(0x2A2E32), null, new Point(nacelle.Right - 0.5, y), 0.9, width * 0.17);
                 }
             }
 
