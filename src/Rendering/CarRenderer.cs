@@ -154,16 +154,16 @@ public static class CarRenderer
             dc.DrawEllipse(Dome(Paint.Rgb(0x6A6E72)), Paint.Pen(0x1A1A1A, 0.5), new Point(L / 2 + 1, y), 1.4, 1.4);
 
         // Boiler and smokebox.
-        var cab = new Rect(-L / 2 + 16, -5.4, L - 19, 10.8);
-        dc.DrawRoundedRectangle(Across(Paint.Rgb(0x2A2B2E), 0.32, -0.45), null, cab, 2, 2);
+        var boiler = new Rect(-L / 2 + 16, -5.4, L - 19, 10.8);
+        dc.DrawRoundedRectangle(Across(Paint.Rgb(0x2A2B2E), 0.32, -0.45), null, boiler, 2, 2);
         dc.DrawRectangle(Across(Paint.Rgb(0x3A3B3E), 0.25, -0.45), null, new Rect(L / 2 - 13, -5.4, 10, 10.8));
 
         // Boiler bands and the handrails along both sides.
-        var sash = Paint.Pen(0xC9A14A, 0.9);
+        var band = Paint.Pen(0xC9A14A, 0.9);
         // The bands run from 22 past the rear to 14 short of the front, every 8, so they stay
         // clear of the cab and the smokebox.
         for (double x = -L / 2 + 22; x < L / 2 - 14; x += 8)
-            dc.DrawLine(sash, new Point(x, -5.1), new Point(x, 5.1));
+            dc.DrawLine(band, new Point(x, -5.1), new Point(x, 5.1));
         var rail = Paint.Pen(0xB9BCC0, 0.45);
         dc.DrawLine(rail, new Point(-L / 2 + 17, -4.6), new Point(L / 2 - 5, -4.6));
         dc.DrawLine(rail, new Point(-L / 2 + 17, 4.6), new Point(L / 2 - 5, 4.6));
@@ -180,11 +180,11 @@ public static class CarRenderer
 
         // Whistle, then the cab at the rear end.
         dc.DrawLine(Paint.Pen(0xD9B65C, 0.8), new Point(-5, -1.4), new Point(-5, 1.4));
-        // Despite the name, this is the cab at -X, 16 long. It is drawn after the boiler so that
+        // The cab at -X, 16 long. It is drawn after the boiler so that
         // it covers the boiler's rear.
-        var nose = new Rect(-L / 2, -W / 2, 16, W);
+        var cab = new Rect(-L / 2, -W / 2, 16, W);
         dc.DrawRoundedRectangle(Across(Paint.Rgb(0x2F3034), 0.25, -0.45), Paint.Pen(0x0E0E0E, 0.7),
-            nose, 1.5, 1.5);
+            cab, 1.5, 1.5);
         // Roof vent and the cab's rear opening.
         dc.DrawRectangle(Paint.Brush(0x46474B), null, new Rect(-L / 2 + 6, -1.6, 4, 3.2));
         dc.DrawRectangle(Paint.Brush(0x111111), null, new Rect(-L / 2, -W / 2 + 2.5, 1.4, W - 5));
@@ -268,13 +268,13 @@ public static class CarRenderer
                 // Crates with a shadow and cross bracing, tied down along the middle.
                 foreach (double x in new[] { -19.0, -6, 7 })
                 {
-                    var sack = new Rect(x, body.Top + 3, 12, body.Height - 6);
+                    var crate = new Rect(x, body.Top + 3, 12, body.Height - 6);
                     dc.DrawRectangle(Paint.Brush(0x000000, 60), null,
-                        new Rect(sack.X + 0.8, sack.Y + 1, sack.Width, sack.Height));
+                        new Rect(crate.X + 0.8, crate.Y + 1, crate.Width, crate.Height));
                     dc.DrawRectangle(Across(Paint.Rgb(0x7E97AC), 0.25, -0.2),
-                        Paint.Pen(0x34495A, 0.8), sack);
-                    dc.DrawLine(Paint.Pen(0x34495A, 0.6), sack.TopLeft, sack.BottomRight);
-                    dc.DrawLine(Paint.Pen(0x34495A, 0.6), sack.TopRight, sack.BottomLeft);
+                        Paint.Pen(0x34495A, 0.8), crate);
+                    dc.DrawLine(Paint.Pen(0x34495A, 0.6), crate.TopLeft, crate.BottomRight);
+                    dc.DrawLine(Paint.Pen(0x34495A, 0.6), crate.TopRight, crate.BottomLeft);
                 }
                 dc.DrawLine(Paint.Pen(0xD9C9A0, 0.6), new Point(body.Left + 3, 0), new Point(body.Right - 3, 0));
                 break;
@@ -349,10 +349,10 @@ public static class CarRenderer
         dc.DrawGeometry(Across(white, 0.05, -0.22), Paint.Pen(0x8A939D, 0.9), shell);
 
         // The nose darkens towards its tip.
-        var glass = new LinearGradientBrush(Color.FromArgb(0, 0x28, 0x32, 0x3C),
+        var noseShade = new LinearGradientBrush(Color.FromArgb(0, 0x28, 0x32, 0x3C),
             Color.FromArgb(70, 0x28, 0x32, 0x3C), new Point(0.62, 0), new Point(1, 0));
-        glass.Freeze();
-        dc.DrawGeometry(glass, null, shell);
+        noseShade.Freeze();
+        dc.DrawGeometry(noseShade, null, shell);
 
         // Stripes along both sides.
         foreach (double y in new[] { -w / 2 + 1.3, w / 2 - 1.3 })
@@ -373,11 +373,11 @@ public static class CarRenderer
             new Rect(-l / 2 + 22, -3, 14, 6), 1, 1);
 
         // Pantograph at the rear of the roof.
-        var rust = Paint.Pen(0x3E444A, 1);
+        var pantograph = Paint.Pen(0x3E444A, 1);
         // The pantograph is near the rear (-X). In the rear variant the mirror carries it to the
         // other side.
-        dc.DrawLine(rust, new Point(-l / 2 + 8, -4), new Point(-l / 2 + 18, 4));
-        dc.DrawLine(rust, new Point(-l / 2 + 8, 4), new Point(-l / 2 + 18, -4));
+        dc.DrawLine(pantograph, new Point(-l / 2 + 8, -4), new Point(-l / 2 + 18, 4));
+        dc.DrawLine(pantograph, new Point(-l / 2 + 8, 4), new Point(-l / 2 + 18, -4));
         dc.DrawLine(Paint.Pen(0x2A2E32, 1.4), new Point(-l / 2 + 13, -5.5), new Point(-l / 2 + 13, 5.5));
 
         if (rear) dc.Pop();
@@ -484,9 +484,9 @@ public static class CarRenderer
             dc.DrawLine(Paint.Pen(TramBlue, 1.4, PenLineCap.Round),
                 new Point(body.Left + 0.5, y), new Point(body.Right - 0.5, y));
         // Pantograph on the roof.
-        var join = Paint.Pen(0x3E444A, 0.9);
-        dc.DrawLine(join, new Point(-5, -3.5), new Point(5, 3.5));
-        dc.DrawLine(join, new Point(-5, 3.5), new Point(5, -3.5));
+        var pantograph = Paint.Pen(0x3E444A, 0.9);
+        dc.DrawLine(pantograph, new Point(-5, -3.5), new Point(5, 3.5));
+        dc.DrawLine(pantograph, new Point(-5, 3.5), new Point(5, -3.5));
         dc.DrawLine(Paint.Pen(0x2A2E32, 1.2), new Point(0, -5), new Point(0, 5));
 
         foreach (double x in new[] { body.Left - 1, body.Right - 1 })
@@ -586,13 +586,13 @@ public static class CarRenderer
         cap.Transform = new ScaleTransform(0.86, 0.76, l / 2, 0);
         // Keeps only the front 12 of the shrunken nose, which is the windscreen. The box runs 2
         // past the tip so the tip itself is never cut off.
-        var icap = Geometry.Combine(cap, new RectangleGeometry(new Rect(l / 2 - 12, -w / 2, 14, w)),
+        var windscreen = Geometry.Combine(cap, new RectangleGeometry(new Rect(l / 2 - 12, -w / 2, 14, w)),
             GeometryCombineMode.Intersect, null);
-        icap.Freeze();
+        windscreen.Freeze();
         var glass = new LinearGradientBrush(Paint.Rgb(0x3A5068), Paint.Rgb(0x141C26),
             new Point(0, 0), new Point(1, 1));
         glass.Freeze();
-        dc.DrawGeometry(glass, Paint.Pen(0x0E141A, 0.5), icap);
+        dc.DrawGeometry(glass, Paint.Pen(0x0E141A, 0.5), windscreen);
 
         // Balances the push at the top. Any early return added in between would leave the mirror
         // in place.
