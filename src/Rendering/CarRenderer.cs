@@ -454,8 +454,7 @@ public static class CarRenderer
 
         // A short tapered nose on a white body with blue stripes along both sides.
         var shell = Nose(l, w, 7);
-        Color body = TramWhite;
-        dc.DrawGeometry(Across(body, 0.05, -0.22), Paint.Pen(0x8A939D, 0.7), shell);
+        dc.DrawGeometry(Across(TramWhite, 0.05, -0.22), Paint.Pen(0x8A939D, 0.7), shell);
         foreach (double y in new[] { -w / 2 + 1.1, w / 2 - 1.1 })
             dc.DrawLine(Paint.Pen(TramBlue, 1.4, PenLineCap.Round),
                 new Point(-l / 2 + 0.5, y), new Point(l / 2 - 7, y));
@@ -520,8 +519,7 @@ public static class CarRenderer
         // stripe along each side, and a red cab end with its window.
         if (cab < 0) dc.PushTransform(new ScaleTransform(-1, 1));
         var body = new Rect(-l / 2, -w / 2, l, w);
-        Color flat = SubwaySteel;
-        dc.DrawRoundedRectangle(Across(flat, 0.2, -0.3), Paint.Pen(0x7C848C, 0.6), body, 1.2, 1.2);
+        dc.DrawRoundedRectangle(Across(SubwaySteel, 0.2, -0.3), Paint.Pen(0x7C848C, 0.6), body, 1.2, 1.2);
         // Roof ribs along the length.
         var rib = Paint.Pen(Color.FromArgb(0x46, 0x5A, 0x62, 0x6A), 0.35, PenLineCap.Round);
         // Ribs stop 6 short at the cab end so they don't run over the red cab panel, which is 5
