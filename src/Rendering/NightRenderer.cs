@@ -13,9 +13,9 @@ public static class NightRenderer
         var stops = new GradientStopCollection();
         // Alpha falls from 200 at the centre to 90 at 40% of the radius and 0 at the rim, so pools
         // fade out with no visible edge.
-        stops.Add(new GradientStop(Color.FromArgb((byte)200, color.R, color.G, color.B), 0.0));
-        stops.Add(new GradientStop(Color.FromArgb((byte)90, color.R, color.G, color.B), 0.4));
-        stops.Add(new GradientStop(Color.FromArgb((byte)0, color.R, color.G, color.B), 1.0));
+        stops.Add(new GradientStop(Color.FromArgb(200, color.R, color.G, color.B), 0.0));
+        stops.Add(new GradientStop(Color.FromArgb(90, color.R, color.G, color.B), 0.4));
+        stops.Add(new GradientStop(Color.FromArgb(0, color.R, color.G, color.B), 1.0));
         var brush = new RadialGradientBrush(stops);
         brush.Freeze();
         return brush;
@@ -77,14 +77,14 @@ public static class NightRenderer
                     Windows(dc, item, 32, 7, -22);
                     Windows(dc, item, 32, 7, 22);
                     dc.DrawEllipse(WarmPool, null, At(item, -10, 33), 20, 14);
-                    PadLights(dc, item, 20);
+                    PadLights(dc, item, Heliports.HospitalPadX);
                     break;
                 case SceneryKind.Terminal:
-                    PadLights(dc, item, -66);
+                    PadLights(dc, item, Heliports.TerminalPadX);
                     break;
                 case SceneryKind.EngineShed:
                 {
-                    const double half = 70;
+                    const double half = SceneryRenderer.EngineShedLength / 2;
                     double y = 23;
                     foreach (double x in new[] { -half - 10, half + 10 })
                     {
