@@ -201,7 +201,7 @@ public static class TrackRenderer
             DrawPit(dc, piece);
             // The bridge stands at distance 72 along the route selected by the switch state; the
             // modulo keeps any switch state within the connector count.
-            var (pos, angle, _) = piece.Sample(piece.SwitchState % piece.Def.Connectors.Count, 72);
+            var (pos, angle, _) = piece.Sample(piece.SwitchState % piece.Def.Connectors.Count, TrackCatalog.TurntableRadius);
             dc.PushTransform(new TranslateTransform(pos.X, pos.Y));
             dc.PushTransform(new RotateTransform(angle));
             DrawBridge(dc);
@@ -243,10 +243,10 @@ public static class TrackRenderer
     private static void DrawHighlight(DrawingContext dc, PlacedTrack piece, List<List<Sample>> routes)
     {
         // Roads get a glow wider than their paved width; other styles use the texture tile width.
-        var glow = Paint.Pen(0xFFD54A, Layout.IsRoad(piece.Style) ? 64 : TextureTile, (byte)120);
+        var glow = Paint.Pen(0xFFD54A, Layout.IsRoad(piece.Style) ? 64 : TextureTile, 120);
         if (piece.Def.IsTurntable)
         {
-            dc.DrawEllipse(null, Paint.Pen(0xFFD54A, 16, (byte)120), piece.WorldCenter, 76, 76);
+            dc.DrawEllipse(null, Paint.Pen(0xFFD54A, 16, 120), piece.WorldCenter, 76, 76);
             return;
         }
         foreach (var span in routes)
@@ -318,7 +318,7 @@ public static class TrackRenderer
     /// <summary>The hole a turntable drops into: a stone ring, an iron lining and a pit floor.</summary>
     private static void DrawPit(DrawingContext dc, PlacedTrack table)
     {
-        const double r = 72;
+        const double r = TrackCatalog.TurntableRadius;
         var c = table.WorldCenter;
         dc.DrawEllipse(Paint.Brush(0x8C8172), Paint.Pen(0x6F675C, 1.5), c, r + 6, r + 6);
         dc.DrawEllipse(Paint.Brush(0xB3A994), null, c, r + 2, r + 2);
@@ -576,7 +576,7 @@ public static class TrackRenderer
     private static void DrawSupports(DrawingContext dc, List<Sample> run, PlacedTrack piece)
     {
         // Roads take their full paved width, so their shadow is as wide as the pavement.
-        double halfWidth = piece.Style == TrackStyle.Monorail ? 12 : Layout.IsRoad(piece.Style) ? PavedWidth : 26;
+        double width = piece.Style == TrackStyle.Monorail ? 12 : Layout.IsRoad(piece.Style) ? PavedWidth : 26;
         // a soft shadow under the whole deck
         var shadow = new StreamGeometry();
         using (var c = shadow.Open())
@@ -585,7 +585,7 @@ public static class TrackRenderer
             for (int i = 1; i < run.Count; i++) c.LineTo(run[i].P + ShadowOf(run[i].H), true, true);
         }
         shadow.Freeze();
-        dc.DrawGeometry(null, Paint.Pen(0x000000, halfWidth, 60), shadow);
+        dc.DrawGeometry(null, Paint.Pen(0x000000, width, 60), shadow);
 
         // pier pads
         var pillar = Paint.Pen(PierColor(piece), piece.Bridge == BridgeStyle.StoneArch ? 10 : 6, PenLineCap.Round);
