@@ -12,7 +12,7 @@ namespace LocoSim.Rendering;
 public sealed class SteamBeat
 {
     public const double BeatEvery = 18;           // distance travelled between chuffs
-    const double IdleTeachUp = 0.9;               // s between puffs of a standing engine
+    const double IdlePuffEvery = 0.9;             // s between puffs of a standing engine
 
     double _run;    // distance travelled toward the next chuff
     double _idle;   // s stood still since the last puff
@@ -20,7 +20,7 @@ public sealed class SteamBeat
     /// <summary>Advance one frame's worth of this engine. Returns how many puffs
     /// to raise, how strong they are, and whether this is a puff let off while
     /// standing.</summary>
-    public (int Extra, double Force, bool FirstOfFlurry) Step(Train train, double dt)
+    public (int Puffs, double Force, bool Standing) Step(Train train, double dt)
     {
         var s = Math.Abs(train.Speed);
         // Below speed 1 the engine counts as standing, and its distance toward the next chuff is
@@ -28,7 +28,7 @@ public sealed class SteamBeat
         if (s < 1)
         {
             _idle += dt;
-            if (_idle < IdleTeachUp)
+            if (_idle < IdlePuffEvery)
                 return (0, 0, false);
             // The counter is reset to zero rather than reduced by 0.9, so any time past 0.9 s is
             // lost.
