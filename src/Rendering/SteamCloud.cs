@@ -89,8 +89,8 @@ public sealed class SteamCloud
         // swells fast then slowly: most of the growth is in the first quarter of its life
         var bloom = 1 - Math.Pow(1 - f, 3);
         // fades in quickly at the start, and is fully gone by the end
-        var yield_ = p.Strength * Math.Min(1, f * 10) * Math.Pow(1 - f, 0.8);
-        p.Visual.Place(p.At, p.From + (p.To - p.From) * bloom, yield_);
+        var opacity = p.Strength * Math.Min(1, f * 10) * Math.Pow(1 - f, 0.8);
+        p.Visual.Place(p.At, p.From + (p.To - p.From) * bloom, opacity);
     }
 
     sealed class Puff
