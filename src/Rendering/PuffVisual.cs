@@ -90,9 +90,9 @@ public sealed class PuffVisual : FrameworkElement
                 var a = rnd.NextDouble() * Math.PI * 2;
                 // Blob centres sit between 0.30 and 0.55 of Radius out, and blob radii are 0.42 to
                 // 0.62 of Radius.
-                var pos = Radius * (0.30 + rnd.NextDouble() * 0.25);
+                var offset = Radius * (0.30 + rnd.NextDouble() * 0.25);
                 var rad = Radius * (0.42 + rnd.NextDouble() * 0.20);
-                dc.DrawEllipse(core, null, new Point(Math.Cos(a) * pos, Math.Sin(a) * pos), rad, rad);
+                dc.DrawEllipse(core, null, new Point(Math.Cos(a) * offset, Math.Sin(a) * offset), rad, rad);
             }
         }
         g.Freeze();
