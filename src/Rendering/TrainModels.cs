@@ -413,7 +413,7 @@ public static class TrainModels
 		var W = w / 2;
 		var floor = 1.0;
 		var bodyTop = 15.0;
-		// Only the last 6 units slope. The front face narrows to ch = W - 1.5 and drops to ct =
+		// Only the last 6 units slope. The front face narrows to tipHalf = W - 1.5 and drops to tipTop =
 		// bodyTop - 2.
 		var noseStart = H - 6;
 		Point3D A(double y, double z)
@@ -428,19 +428,19 @@ public static class TrainModels
 
 		var cream = m[0xEEF0F2];
 		cream.Block(-H, floor, -W, noseStart, bodyTop, W);
-		var ct = bodyTop - 2;
-		var ch = W - 1.5;
-		cream.Quad(A(bodyTop, -W), A(bodyTop, W), T(ct, ch), T(ct, -ch));
-		cream.Quad(A(floor, W), T(floor, ch), T(ct, ch), A(bodyTop, W));
-		cream.Quad(A(floor, -W), A(bodyTop, -W), T(ct, -ch), T(floor, -ch));
+		var tipTop = bodyTop - 2;
+		var tipHalf = W - 1.5;
+		cream.Quad(A(bodyTop, -W), A(bodyTop, W), T(tipTop, tipHalf), T(tipTop, -tipHalf));
+		cream.Quad(A(floor, W), T(floor, tipHalf), T(tipTop, tipHalf), A(bodyTop, W));
+		cream.Quad(A(floor, -W), A(bodyTop, -W), T(tipTop, -tipHalf), T(floor, -tipHalf));
 		// windscreen above the coloured lower front
-		m[0x1E2A38].Quad(T(5, -ch + 0.3), T(ct - 0.5, -ch + 0.3), T(ct - 0.5, ch - 0.3), T(5, ch - 0.3));
-		m[0x1F5FAF].Quad(T(floor, -ch), T(5, -ch), T(5, ch), T(floor, ch));
+		m[0x1E2A38].Quad(T(5, -tipHalf + 0.3), T(tipTop - 0.5, -tipHalf + 0.3), T(tipTop - 0.5, tipHalf - 0.3), T(5, tipHalf - 0.3));
+		m[0x1F5FAF].Quad(T(floor, -tipHalf), T(5, -tipHalf), T(5, tipHalf), T(floor, tipHalf));
 		m[0x1E2A38].Block(-H + 2, 7, -W - 0.2, noseStart - 1, 13, W + 0.2);
 		m[0x1F5FAF].Block(-H, floor, -W - 0.15, noseStart, 4, W + 0.15);
 		// headlight pair
-		m[0xFFF2B0, emissive: true].Block(H - 0.2, 3, -ch + 1, H + 0.2, 4.2, -ch + 3);
-		m[0xFFF2B0, emissive: true].Block(H - 0.2, 3, ch - 3, H + 0.2, 4.2, ch - 1);
+		m[0xFFF2B0, emissive: true].Block(H - 0.2, 3, -tipHalf + 1, H + 0.2, 4.2, -tipHalf + 3);
+		m[0xFFF2B0, emissive: true].Block(H - 0.2, 3, tipHalf - 3, H + 0.2, 4.2, tipHalf - 1);
 		m[0xC9CFD5].Block(-H + 5, bodyTop, -3, -H + 15, bodyTop + 2, 3);
 		m[0x3A3E42].Block(-H - 1, floor + 1, -W + 1, -H, bodyTop - 1, W - 1);
 	}
