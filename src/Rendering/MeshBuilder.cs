@@ -57,7 +57,7 @@ public sealed class MeshBuilder
         _tex.Add(tc);
     }
 
-    /// <summary>A textured triangle with normal points TO THE SIDE (+Y), whichever way it is wound.</summary>
+    /// <summary>A textured triangle with normal points UP (+Y), whichever way it is wound.</summary>
     public void TexTriUp(Point3D a, Point3D b, Point3D c, Point ta, Point tb, Point tc)
     {
         // If the triangle would face down, swap b and c and swap their uvs with them, so each uv
