@@ -143,11 +143,10 @@ namespace LocoSim.Rendering
         {
             // The colour runs from opaque black at V = 0 to clear at V = 1. ShowHorizon scales the
             // whole brush's opacity, not these stops.
-            var shadeBrush = new LinearGradientBrush(
+            return new LinearGradientBrush(
                 Color.FromArgb(255, 0, 0, 0),
                 Color.FromArgb(0, 0, 0, 0),
                 new Point(0, 0), new Point(0, 1));
-            return shadeBrush;
         }
 
         /// <summary>
@@ -677,26 +676,26 @@ namespace LocoSim.Rendering
             // The deck is built around its own origin and is 140 long. Whoever places the model
             // supplies its position and rotation.
             var half = 70.0;
-            var west = new Vector3D(1, 0, 0);
-            var north = new Vector3D(0, 0, 1);
+            var fwd = new Vector3D(1, 0, 0);
+            var right = new Vector3D(0, 0, 1);
             var up = MeshBuilder.Up;
 
             foreach (var side in new[] { -1, 1 })
             {
-                m[0x3E4348].Box(new Point3D(0, 1, side * 11), west, up, north, half * 2, 5, 4);
+                m[0x3E4348].Box(new Point3D(0, 1, side * 11), fwd, up, right, half * 2, 5, 4);
             }
-            m[0x62676C].Box(new Point3D(0, 0.3, 0), west, up, north, half * 2, 1, 19);
+            m[0x62676C].Box(new Point3D(0, 0.3, 0), fwd, up, right, half * 2, 1, 19);
 
             // This lays 15 sleepers 9 apart, from −65 to 61.
             for (double along = -half + 5; along < half - 2; along += 9)
-                m[0x5B3A22].Box(new Point3D(along, 1.2, 0), west, up, north, 3.6, 1.6, 20);
+                m[0x5B3A22].Box(new Point3D(along, 1.2, 0), fwd, up, right, 3.6, 1.6, 20);
 
             foreach (var side in new[] { -1, 1 })
-                m[0xA4A9AE].Box(new Point3D(0, 2.4, side * 5), west, up, north, half * 2, 1.2, 1.4);
+                m[0xA4A9AE].Box(new Point3D(0, 2.4, side * 5), fwd, up, right, half * 2, 1.2, 1.4);
 
             // The operator's cabin at one end of the deck.
-            m[0x8C3B2E].Box(new Point3D(half - 17, 6, -20), west, up, north, 14, 12, 10);
-            m[0x4F5459].Roof(new Point3D(half - 17, 12, -20), west, north, 14, 10, 4, 1.5);
+            m[0x8C3B2E].Box(new Point3D(half - 17, 6, -20), fwd, up, right, 14, 12, 10);
+            m[0x4F5459].Roof(new Point3D(half - 17, 12, -20), fwd, right, 14, 10, 4, 1.5);
             return m.Build();
         }
 
@@ -840,12 +839,12 @@ namespace LocoSim.Rendering
             if (!cursor.Move(-Reach)) cursor = new TrackCursor(piece, start, offset, 1);
 
             var (last, _, lastH) = cursor.Sample();
-            const double Minutes = 10;
+            const double Section = 10;
             // This walks sixteen 10-unit sections, covering 2 × Reach. It stops early where the
             // route ends.
-            for (double run = Minutes; run <= Reach * 2; run += Minutes)
+            for (double run = Section; run <= Reach * 2; run += Section)
             {
-                if (!cursor.Move(Minutes)) break;
+                if (!cursor.Move(Section)) break;
                 var (here, heading, hereH) = cursor.Sample();
 
                 var mid = new Point((last.X + here.X) / 2, (last.Y + here.Y) / 2);
@@ -869,7 +868,7 @@ namespace LocoSim.Rendering
                 }
 
                 // A lamp over the middle of the track every 30 units.
-                if (Math.Abs(run - Reach) % 30 < Minutes / 2)
+                if (Math.Abs(run - Reach) % 30 < Section / 2)
                     m[0xFFF6DA, emissive: true].Box(P(mid, h + 35), f, MeshBuilder.Up, r, 8, 0.6, 2);
 
                 last = here;
@@ -996,11 +995,11 @@ namespace LocoSim.Rendering
                                 // three.
                                 if ((variant + k * 7) % 3 == 0) continue;
                                 var t = -l / 2 + l * (i + 0.5) / n;
-                                var down = Math.Min(4.5, l / n * 0.6);
+                                var pane = Math.Min(4.5, l / n * 0.6);
                                 var at = axis == 0 ? At(x0 + t, y0 + side * (w / 2 + 0.3), z + h / 2)
                                                    : At(x0 + side * (w / 2 + 0.3), y0 + t, z + h / 2);
-                                if (axis == 0) night[0xFFD98A, emissive: true].Box(at, f, up, r, down, h * 0.8, 0.2);
-                                else night[0xFFD98A, emissive: true].Box(at, f, up, r, 0.2, h * 0.8, down);
+                                if (axis == 0) night[0xFFD98A, emissive: true].Box(at, f, up, r, pane, h * 0.8, 0.2);
+                                else night[0xFFD98A, emissive: true].Box(at, f, up, r, 0.2, h * 0.8, pane);
                             }
                     }
                 }
@@ -1250,13 +1249,13 @@ namespace LocoSim.Rendering
                 }
                 case SceneryKind.Terminal:
                 {
-                    var apronDepth = 82.0;
+                    var halfLength = 82.0;
                     var width = 32.0;
                     // This works out to 128 − 16 + 12 = 124 deep, in front of the landside face.
-                    var forecourt = 128 - width / 2 + 12;
+                    var apron = 128 - width / 2 + 12;
                     const double Length = 164;
-                    // The landside forecourt, and the apron edge on the airside.
-                    Row(snowy ? 0xD4D8DCu : 0xB4B5B1u, 0, width / 2 + forecourt / 2, 0.05, Length + 24, forecourt, 0.3);
+                    // The landside apron, and the apron edge on the airside.
+                    Row(snowy ? 0xD4D8DCu : 0xB4B5B1u, 0, width / 2 + apron / 2, 0.05, Length + 24, apron, 0.3);
                     Row(0x45484B, 0, -width / 2 - 10, 0.05, Length + 8, 12, 0.25);
                     Row(0xD0D3D6, 0, 0, 0, Length, width, 15);
                     Row(0x6FA0C0, 0, width / 2 + 0.1, 2, Length - 3, 0.3, 11); // glazing
@@ -1268,7 +1267,7 @@ namespace LocoSim.Rendering
                         Row(0x3A3F44, gz - 8, width / 2 + 14, 0, 1.5, 1.5, 5); // post
                     }
                     for (int i = 0; i < 5; i++)
-                        Row(0xF2C230, -apronDepth + 19 + i * 14 + variant % 6, -width / 2 - 5.5, 0.3, 9, 4.5, 3.4); // service vehicles
+                        Row(0xF2C230, -halfLength + 19 + i * 14 + variant % 6, -width / 2 - 5.5, 0.3, 9, 4.5, 3.4); // service vehicles
                     Helipad(-66, 17, false);
                     break;
                 }
