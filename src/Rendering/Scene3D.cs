@@ -297,14 +297,14 @@ namespace LocoSim.Rendering
             // The textured ground reaches 800 beyond the layout on each side. Its edges are then
             // snapped outward to a 160 grid, so tiles line up whatever the layout's bounds are.
             area.Inflate(800, 800);
-            var left = Math.Floor(area.Left / 160) * 160;
-            var top = Math.Floor(area.Top / 160) * 160;
-            var right = Math.Ceiling(area.Right / 160) * 160;
-            var bottom = Math.Ceiling(area.Bottom / 160) * 160;
+            var left = Math.Floor(area.Left / GroundRenderer.TextureTile) * GroundRenderer.TextureTile;
+            var top = Math.Floor(area.Top / GroundRenderer.TextureTile) * GroundRenderer.TextureTile;
+            var right = Math.Ceiling(area.Right / GroundRenderer.TextureTile) * GroundRenderer.TextureTile;
+            var bottom = Math.Ceiling(area.Bottom / GroundRenderer.TextureTile) * GroundRenderer.TextureTile;
 
             var textured = m.Textured(GroundRenderer.Texture(backdrop));
-            for (double x = left; x < right; x += 160)
-                for (double z = top; z < bottom; z += 160)
+            for (double x = left; x < right; x += GroundRenderer.TextureTile)
+                for (double z = top; z < bottom; z += GroundRenderer.TextureTile)
                     for (int i = 0; i < 4; i++)
                         for (int j = 0; j < 4; j++)
                         {
@@ -645,7 +645,7 @@ namespace LocoSim.Rendering
             var c = table.WorldCenter;
             // With R = 72, the coping covers 72–78, the wall stands at 72 from 0.6 to 1.8, and the
             // ledge covers 64–66.
-            var R = 72.0;
+            var R = TrackCatalog.TurntableRadius;
             // The pit sits at its level's height, not at the terrain.
             var y = Levels.HeightOf(table.Level);
             const int n = 48;
@@ -725,7 +725,7 @@ namespace LocoSim.Rendering
                 const double tile = 5.0 / 18;
                 // V covers the bed's width as a share of 36. For example, half 12 gives 24/36 ≈
                 // 0.67 of the texture, and anything 18 or wider uses all of it.
-                var v = Math.Min(1, 2 * half / 36);
+                var v = Math.Min(1, 2 * half / TrackRenderer.TextureTile);
                 var shift = step % 3 * tile;
                 m.Textured(texture).TexQuadUp(
                     P(a.P - a.Right * half, a.H + up), P(b.P - b.Right * half, b.H + up),
@@ -1011,8 +1011,8 @@ namespace LocoSim.Rendering
             {
                 // The deck top is 27 on a hospital and 20 elsewhere. The box runs from z up to it,
                 // so it is 1 thick on the hospital (z 26) and 3 on the terminal (z 17).
-                var deck = (medical ? 26.0 : 19.0) + 1;
-                const double size = 24;
+                var deck = (medical ? Heliports.HospitalHeight : Heliports.TerminalHeight) + Heliports.PadDeck;
+                const double size = Heliports.PadSize;
                 Row(0x464C50, x, 0, z, size, size, deck - z);
                 foreach (var i in Enumerable.Range(0, 16))
                 {
@@ -1104,7 +1104,7 @@ namespace LocoSim.Rendering
                 case SceneryKind.EngineShed:
                 {
                     // A long shed, open at both ends.
-                    const double L = 140, W = 46;
+                    const double L = SceneryRenderer.EngineShedLength, W = SceneryRenderer.EngineShedWidth;
                     foreach (var side in new[] { -1, 1 }) Row(0x8E4A34, 0, side * (W / 2 - 2), 0, L, 4, 40); // side walls
                     foreach (var end in new[] { -1, 1 })
                         foreach (var side in new[] { -1, 1 })
@@ -1194,7 +1194,7 @@ namespace LocoSim.Rendering
                 }
                 case SceneryKind.Hospital:
                 {
-                    const double L = 76, W = 50, Z = 26;
+                    const double L = Heliports.HospitalLength, W = Heliports.HospitalDepth, Z = Heliports.HospitalHeight;
                     Row(0xE6E3DC, 0, 0, 0, L, W, Z);
                     NightBand(L, W, 0, Z, 6.5, 10, 0, 0, 0x6E8FA8, true);
                     Row(Roof(0xB9BBB8), 0, 0, Z, L - 2, W - 2, 0.4);
@@ -1210,7 +1210,7 @@ namespace LocoSim.Rendering
                     // Casualty entrance.
                     Row(0xF4F4F2, -13, W / 2 + 7, 0, 14, 6.5, 7);
                     Row(0xC8202C, -13, W / 2 + 7, 3, 14.1, 6.6, 1.2);
-                    Helipad(20, Z, true);
+                    Helipad(Heliports.HospitalPadX, Z, true);
                     break;
                 }
                 case SceneryKind.SubwayStation:
@@ -1234,26 +1234,26 @@ namespace LocoSim.Rendering
                 case SceneryKind.Runway:
                 {
                     // Straight along its own axis and dead level.
-                    const double L = 180 * 2, W = 30;
+                    const double L = Airports.RunwayLength, W = Airports.RunwayWidth;
                     Row(0x6E7175, 0, 0, 0.05, L + 6, W + 6, 0.2); // shoulders either side
                     Row(0x3B3E41, 0, 0, 0.1, L, W, 0.25);    // tarmac
                     foreach (var side in new[] { -1, 1 })
                         Row(0xF2F2EE, 0, side * (W / 2 - 2), 0.3, L - 3, 0.9, 0.1); // edge lines
                     // Centreline dashes, then threshold stripes at each end.
-                    for (double x = -180 + 52; x < 180 - 52; x += 21)
+                    for (double x = -L / 2 + 52; x < L / 2 - 52; x += 21)
                         Row(0xF2F2EE, x + 6, 0, 0.3, 12, 1, 0.1);
                     foreach (var end in new[] { -1, 1 })
                         for (int i = 0; i < 8; i++)
-                            Row(0xF2F2EE, end * (180 - 7.5), -W / 2 + 4 + i * 3.6 + (i >= 4 ? 1.8 : 0), 0.3, 9, 2, 0.1);
+                            Row(0xF2F2EE, end * (L / 2 - 7.5), -W / 2 + 4 + i * 3.6 + (i >= 4 ? 1.8 : 0), 0.3, 9, 2, 0.1);
                     break;
                 }
                 case SceneryKind.Terminal:
                 {
                     var halfLength = 82.0;
-                    var width = 32.0;
+                    var width = Airports.TerminalDepth;
                     // This works out to 128 − 16 + 12 = 124 deep, in front of the landside face.
-                    var apron = 128 - width / 2 + 12;
-                    const double Length = 164;
+                    var apron = Airports.ApronDepth - width / 2 + 12;
+                    const double Length = Airports.TerminalLength;
                     // The landside apron, and the apron edge on the airside.
                     Row(snowy ? 0xD4D8DCu : 0xB4B5B1u, 0, width / 2 + apron / 2, 0.05, Length + 24, apron, 0.3);
                     Row(0x45484B, 0, -width / 2 - 10, 0.05, Length + 8, 12, 0.25);
@@ -1268,7 +1268,7 @@ namespace LocoSim.Rendering
                     }
                     for (int i = 0; i < 5; i++)
                         Row(0xF2C230, -halfLength + 19 + i * 14 + variant % 6, -width / 2 - 5.5, 0.3, 9, 4.5, 3.4); // service vehicles
-                    Helipad(-66, 17, false);
+                    Helipad(Heliports.TerminalPadX, 17, false);
                     break;
                 }
                 case SceneryKind.ControlTower:
@@ -1353,9 +1353,9 @@ namespace LocoSim.Rendering
         /// yellow centre line.</summary>
         private static void Taxiways(MeshSet m, AirportPlan plan, Layout layout)
         {
-            const double half = 180;
+            const double half = Airports.RunwayLength / 2;
             foreach (var (from, to) in new[] {
-                (plan.R(-half + 15, 48), plan.R(half - 15, 48)),
+                (plan.R(-half + 15, Airports.TaxiOffset), plan.R(half - 15, Airports.TaxiOffset)),
                 (plan.R(70, 13), plan.ExitOn),
                 (plan.Hold, plan.R(-half + 15, 13)),
                 (plan.Link, plan.ApronFront) })
