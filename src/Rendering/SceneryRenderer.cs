@@ -94,19 +94,19 @@ public static class SceneryRenderer
             (plan.Link, plan.ApronFront),            // the line out to the world
         ];
 
-        // The verge is narrower than the band drawn under it, so each band keeps a one-unit rim of
+        // The paving is narrower than the band drawn under it, so each band keeps a one-unit rim of
         // the lighter grey along both edges. The loop order below must stay as it is.
-        var verge = Paint.Pen(Paint.Rgb(0x4A4D50), 16, PenLineCap.Round);
-        var runway = Paint.Pen(Paint.Rgb(0x6E7175), 18, PenLineCap.Round);
+        var paving = Paint.Pen(Paint.Rgb(0x4A4D50), 16, PenLineCap.Round);
+        var rim = Paint.Pen(Paint.Rgb(0x6E7175), 18, PenLineCap.Round);
         // The wide light band goes down first and the darker narrow band over it. Swapping the two
         // loops would hide the rim.
-        foreach (var (a, b) in bands) dc.DrawLine(runway, a, b);
-        foreach (var (a, b) in bands) dc.DrawLine(verge, a, b);
+        foreach (var (a, b) in bands) dc.DrawLine(rim, a, b);
+        foreach (var (a, b) in bands) dc.DrawLine(paving, a, b);
 
         // The yellow centre line along each taxiway.
-        var edge = Paint.Pen(0xE8C547, 1.1);
+        var centreLine = Paint.Pen(0xE8C547, 1.1);
         // The centre line goes last so that it lies on top of both grey bands.
-        foreach (var (a, b) in bands) dc.DrawLine(edge, a, b);
+        foreach (var (a, b) in bands) dc.DrawLine(centreLine, a, b);
 
         // The hold-short bars across the main taxiway: two solid, two dashed.
         var across = Geo.Dir(plan.Runway.Rotation);
@@ -134,17 +134,17 @@ public static class SceneryRenderer
             NameFace, 9, Paint.Brush(0xF4F1E6), pixelsPerDip);
         // The board is 10 wider than the text and 14 high, centred on `at`. It grows with the
         // length of the name.
-        var padding = new Rect(at.X - content.Width / 2 - 5, at.Y - 7, content.Width + 10, 14);
+        var board = new Rect(at.X - content.Width / 2 - 5, at.Y - 7, content.Width + 10, 14);
 
         // The two legs hang 3 below the board, 4 in from each end, and are drawn before the board
         // so that the board covers their tops.
-        foreach (var leg in new[] { padding.Left + 4, padding.Right - 4 })
-            dc.DrawLine(Paint.Pen(0x3A3026, 1.6), new Point(leg, padding.Bottom), new Point(leg, padding.Bottom + 3));
+        foreach (var leg in new[] { board.Left + 4, board.Right - 4 })
+            dc.DrawLine(Paint.Pen(0x3A3026, 1.6), new Point(leg, board.Bottom), new Point(leg, board.Bottom + 3));
         // The board's drop shadow is offset by (1.5, 2) and drawn before the board itself.
         dc.DrawRoundedRectangle(Paint.Brush(0x000000, 60), null,
-            new Rect(padding.X + 1.5, padding.Y + 2, padding.Width, padding.Height), 2, 2);
+            new Rect(board.X + 1.5, board.Y + 2, board.Width, board.Height), 2, 2);
         dc.DrawRoundedRectangle(Paint.Brush(0x1F4A33), Paint.Pen(0xE8E2CC, 1),
-            padding, 2, 2);
+            board, 2, 2);
         // The text is centred on the same point as the board, using its measured width and height.
         dc.DrawText(content, new Point(at.X - content.Width / 2, at.Y - content.Height / 2));
     }
@@ -364,7 +364,7 @@ public static class SceneryRenderer
     /// platform with a count badge, and the walkers moving between platforms.</summary>
     public static void DrawWaiting(DrawingContext dc, Layout layout, Signalling signalling,
         double pixelsPerDip, IEnumerable<Walker> walkers,
-        IEnumerable<(SceneryItem Stop, bool Loco)>? orders = null)
+        IEnumerable<(SceneryItem Stop, bool Calls)>? orders = null)
     {
         // Order rings are drawn before the crowds and badges so that these stay on top of the
         // rings.
@@ -377,13 +377,13 @@ public static class SceneryRenderer
             if (waiting == 0) continue;
 
             // Passengers at a subway entrance are underground: only the badge shows.
-            var underTheSky = platform.Kind == SceneryKind.SubwayStation;
+            var underground = platform.Kind == SceneryKind.SubwayStation;
 
             dc.PushTransform(new TranslateTransform(platform.Pos.X, platform.Pos.Y));
             dc.PushTransform(new RotateTransform(platform.Rotation));
             // The loop bound is zero for a subway entrance. Otherwise at most MostDrawn figures
             // are drawn, while the badge still shows the full count.
-            for (var i = 0; i < (underTheSky ? 0 : Math.Min(MostDrawn, waiting)); i++)
+            for (var i = 0; i < (underground ? 0 : Math.Min(MostDrawn, waiting)); i++)
                 DrawPerson(dc, WaitingSpot(i), platform.Variant + i, CrowdScale, 90 + (i * 53) % 70 - 35, platform.Rotation);
             // These two Pops undo the rotation and the translation pushed above, so the badge
             // below is placed in scene coordinates.
@@ -392,13 +392,13 @@ public static class SceneryRenderer
 
             // The badge position is rotated by hand because it is drawn outside the platform's
             // transforms. This keeps the badge text upright.
-            var badgeAt = platform.Pos + (Vector)Geo.Rotate(underTheSky ? new Point(-24, 0) : new Point(-68, 16), platform.Rotation);
+            var badgeAt = platform.Pos + (Vector)Geo.Rotate(underground ? new Point(-24, 0) : new Point(-68, 16), platform.Rotation);
             var content = new FormattedText(waiting.ToString(), CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, BadgeFace, 9, Paint.Brush(0xFFE7A0), pixelsPerDip);
-            var padding = new Rect(badgeAt.X - content.Width / 2 - 4, badgeAt.Y - 6.5,
+            var badge = new Rect(badgeAt.X - content.Width / 2 - 4, badgeAt.Y - 6.5,
                 content.Width + 8, 13);
             dc.DrawRoundedRectangle(Paint.Brush(0x1A2430, 225), Paint.Pen(0xD9B65C, 1),
-                padding, 6.5, 6.5);
+                badge, 6.5, 6.5);
             dc.DrawText(content, new Point(badgeAt.X - content.Width / 2, badgeAt.Y - content.Height / 2));
         }
 
@@ -420,24 +420,24 @@ public static class SceneryRenderer
     /// <summary>A ring around each stop with an open order: solid green when the order's
     /// flag is set, dashed grey otherwise. A station's order rings all its platforms.</summary>
     private static void DrawOrders(DrawingContext dc, Layout layout,
-        IEnumerable<(SceneryItem Stop, bool Loco)> orders)
+        IEnumerable<(SceneryItem Stop, bool Calls)> orders)
     {
-        var buildings = layout.Scenery.Where(s => SceneryItem.IsStop(s.Kind)).ToList();
-        var waiting = Paint.Pen(0x6FCF7F, 3);
-        var ordered = Paint.Dashed(Paint.Rgb(0x9AA3AD), 2, 6, 4);
+        var platforms = layout.Scenery.Where(s => SceneryItem.IsStop(s.Kind)).ToList();
+        var callsAt = Paint.Pen(0x6FCF7F, 3);
+        var passes = Paint.Dashed(Paint.Rgb(0x9AA3AD), 2, 6, 4);
 
-        foreach (var (stop, loco) in orders)
+        foreach (var (stop, calls) in orders)
         {
             // A stop that is not a platform kind is ringed by itself. Otherwise the ring goes on
             // every platform whose resolved station is this same object, by reference.
             var stops = !SceneryItem.IsStop(stop.Kind)
                 ? new[] { stop }
-                : buildings.Where(b => ReferenceEquals(Signalling.StationOf(buildings, b), stop));
+                : platforms.Where(b => ReferenceEquals(Signalling.StationOf(platforms, b), stop));
             // A Station gets a fixed radius of 68, wide enough to enclose its 112-long platform.
             // Other kinds use their pick radius plus 14.
-            var lift = stop.Kind == SceneryKind.Station ? 68 : SceneryItem.RadiusOf(stop.Kind) + 14;
+            var radius = stop.Kind == SceneryKind.Station ? 68 : SceneryItem.RadiusOf(stop.Kind) + 14;
             foreach (var place in stops)
-                dc.DrawEllipse(null, loco ? waiting : ordered, place.Pos, lift, lift);
+                dc.DrawEllipse(null, calls ? callsAt : passes, place.Pos, radius, radius);
         }
     }
 
@@ -475,8 +475,8 @@ public static class SceneryRenderer
         dc.PushTransform(new RotateTransform(facing, at.X, at.Y));
         // The shoulders are drawn under a further rotation by facing, so the light vector is
         // turned back by that much as well.
-        var roundModel = Shoulders(variant % Clothes.Length, Rotated(light, -facing));
-        dc.DrawEllipse(roundModel, Paint.Pen(Paint.Shade(shirt, -0.45), 0.5, PenLineCap.Round), at, 2.2, 3.2);
+        var shoulderBrush = Shoulders(variant % Clothes.Length, Rotated(light, -facing));
+        dc.DrawEllipse(shoulderBrush, Paint.Pen(Paint.Shade(shirt, -0.45), 0.5, PenLineCap.Round), at, 2.2, 3.2);
         dc.Pop();
 
         // Indices that are multiples of 5 wear a hat. Among those, even ones get the dark hat and
@@ -896,10 +896,10 @@ public static class SceneryRenderer
             var step = Paint.Pen(Color.FromArgb(110, 150, 146, 138), 0.5, PenLineCap.Round);
             for (var x = -10.0; x < 9; x += 2.2) dc.DrawLine(step, new Point(x, -5.6), new Point(x, 5.6));
 
-            var glazing = Paint.Pen(0x24402E, 1.1);
-            dc.DrawLine(glazing, new Point(-11, -6.5), new Point(12, -6.5));
-            dc.DrawLine(glazing, new Point(-11, 6.5), new Point(12, 6.5));
-            dc.DrawLine(glazing, new Point(12, -6.5), new Point(12, 6.5));
+            var railing = Paint.Pen(0x24402E, 1.1);
+            dc.DrawLine(railing, new Point(-11, -6.5), new Point(12, -6.5));
+            dc.DrawLine(railing, new Point(-11, 6.5), new Point(12, 6.5));
+            dc.DrawLine(railing, new Point(12, -6.5), new Point(12, 6.5));
             foreach (var side in new[] { -6.5, 6.5 })
             {
                 dc.DrawEllipse(Paint.Brush(0x24402E), null, new Point(-11, side), 1.4, 1.4);   // the railings' ends
@@ -911,8 +911,8 @@ public static class SceneryRenderer
             // The red sign with its white "M".
             dc.DrawRoundedRectangle(Round(Paint.Rgb(SignRed), 0.25, -0.22), Paint.Pen(0xEEF0F2, 0.5),
                 new Rect(9.6, -4, 7, 8), 1, 1);
-            var bar = new StreamGeometry();
-            using (var context = bar.Open())
+            var letterM = new StreamGeometry();
+            using (var context = letterM.Open())
             {
                 // The "M" is drawn as an open polyline stroke, neither filled nor closed.
                 context.BeginFigure(new Point(11.2, 2.4), false, false);
@@ -921,8 +921,8 @@ public static class SceneryRenderer
                 context.LineTo(new Point(15, -2.4), true, false);
                 context.LineTo(new Point(15, 2.4), true, false);
             }
-            bar.Freeze();
-            dc.DrawGeometry(null, Paint.Pen(0xFFFFFF, 0.9), bar);
+            letterM.Freeze();
+            dc.DrawGeometry(null, Paint.Pen(0xFFFFFF, 0.9), letterM);
         }
 
         /// <summary>A hospital: the ambulance bay and gatehouse at the entrance, a canopy,
@@ -947,10 +947,10 @@ public static class SceneryRenderer
             FlatRoof(canopy, Paint.Rgb(0xD8DADC), Paint.Rgb(0xB8BCC0), 1);
 
             // The main block with the red cross on its roof.
-            var grounds = new Rect(-halfWidth, -halfDepth, 2 * halfWidth, 2 * halfDepth);
+            var block = new Rect(-halfWidth, -halfDepth, 2 * halfWidth, 2 * halfDepth);
             // The main block is drawn after the ambulance bay and canopy, so it covers whatever
             // part of them overlaps it.
-            FlatRoof(grounds, Paint.Rgb(snowy ? 0xF2F6FAu : 0xE6E3DCu), Paint.Rgb(snowy ? 0xE8ECF0u : 0xB9BBB8u), 2.6);
+            FlatRoof(block, Paint.Rgb(snowy ? 0xF2F6FAu : 0xE6E3DCu), Paint.Rgb(snowy ? 0xE8ECF0u : 0xB9BBB8u), 2.6);
             dc.DrawRectangle(Paint.Brush(0xF4F4F2), null, new Rect(-15, -11, 18, 22));
             dc.DrawRectangle(Paint.Brush(SignRed), null, new Rect(-8.5, -8, 5, 16));
             dc.DrawRectangle(Paint.Brush(SignRed), null, new Rect(-14, -2.5, 16, 5));
@@ -1015,9 +1015,9 @@ public static class SceneryRenderer
                 dc.DrawRectangle(ink, null, new Rect(x, -0.5, 12, 1.0));
 
             // Tyre marks near the touchdown end.
-            var paleChevron = Paint.Brush(0x1A1A1A, 70);
+            var tyreMark = Paint.Brush(0x1A1A1A, 70);
             for (var i = 0; i < 9; i++)
-                dc.DrawRectangle(paleChevron, null,
+                dc.DrawRectangle(tyreMark, null,
                     new Rect(-half + 37 + i * 7 + variant % 4, (i % 3 - 1) * 3.8 - 1.1, 20, 2.2));
 
             foreach (var end in new[] { -1, 1 })
@@ -1052,8 +1052,8 @@ public static class SceneryRenderer
                 // example, with rotation 0 the low end travels at 90° and shows "09", and the
                 // other end travels at 270° and shows "27". A heading of 355° gives
                 // Math.Round(35.5) = 36, and 36 % 36 = 0, which prints as "36".
-                var pair = (int)Math.Round(travel / 10) % 36;
-                var face = new FormattedText((pair == 0 ? 36 : pair).ToString("00"),
+                var number = (int)Math.Round(travel / 10) % 36;
+                var face = new FormattedText((number == 0 ? 36 : number).ToString("00"),
                     CultureInfo.InvariantCulture, FlowDirection.LeftToRight, RunwayFace,
                     10.5, ink, 1);
                 var at = new Point(end * (half - 27), 0);
@@ -1201,11 +1201,11 @@ public static class SceneryRenderer
                 FlatRoof(roof, Paint.Shade(glass, 0.1 - i * 0.04), Paint.Shade(steel, -0.12 + i * 0.05), i == 0 ? 3.0 : 2.4);
 
                 // Glazing bars on the parapets, so the tower reads as glass rather than a mirror.
-                var bands = Paint.Pen(Color.FromArgb(70, 255, 255, 255), 0.5, PenLineCap.Round);
+                var glazingBar = Paint.Pen(Color.FromArgb(70, 255, 255, 255), 0.5, PenLineCap.Round);
                 for (var x = roof.Left + 4.0; x < roof.Right - 2; x += 4)
                 {
-                    dc.DrawLine(bands, new Point(x, roof.Top), new Point(x, roof.Top + 2));
-                    dc.DrawLine(bands, new Point(x, roof.Bottom - 2), new Point(x, roof.Bottom));
+                    dc.DrawLine(glazingBar, new Point(x, roof.Top), new Point(x, roof.Top + 2));
+                    dc.DrawLine(glazingBar, new Point(x, roof.Bottom - 2), new Point(x, roof.Bottom));
                 }
             }
 
@@ -1213,20 +1213,20 @@ public static class SceneryRenderer
             if (variant % 2 == 0)
             {
                 // A rooftop helipad: a dark disc with its H.
-                var post = new Point(0, -2);
-                dc.DrawEllipse(Paint.Brush(0x3A3E42), Paint.Pen(0xE8C547, 0.8), post, 5.6, 5.6);
-                var legs = Paint.Pen(0xF2F2F2, 1.0);
-                dc.DrawLine(legs, new Point(-2, -4.6), new Point(-2, 0.6));
-                dc.DrawLine(legs, new Point(2, -4.6), new Point(2, 0.6));
-                dc.DrawLine(legs, new Point(-2, -2), new Point(2, -2));
+                var pad = new Point(0, -2);
+                dc.DrawEllipse(Paint.Brush(0x3A3E42), Paint.Pen(0xE8C547, 0.8), pad, 5.6, 5.6);
+                var letterH = Paint.Pen(0xF2F2F2, 1.0);
+                dc.DrawLine(letterH, new Point(-2, -4.6), new Point(-2, 0.6));
+                dc.DrawLine(letterH, new Point(2, -4.6), new Point(2, 0.6));
+                dc.DrawLine(letterH, new Point(-2, -2), new Point(2, -2));
             }
             else
             {
                 // A plant room and an antenna mast with its shadow and red warning light.
                 RoofBox(new Rect(-4, -6, 8, 8), Paint.Rgb(0x8A9096), 3);
                 // The mast's shadow runs along (10, 13) in scene axes, turned into the item frame.
-                var glow = (Vector)Geo.Rotate(new Point(10, 13), -rotation);
-                dc.DrawLine(Paint.Pen(Color.FromArgb(60, 0, 0, 0), 1.0, PenLineCap.Round), new Point(0, -2), new Point(0, -2) + glow);
+                var mastShadow = (Vector)Geo.Rotate(new Point(10, 13), -rotation);
+                dc.DrawLine(Paint.Pen(Color.FromArgb(60, 0, 0, 0), 1.0, PenLineCap.Round), new Point(0, -2), new Point(0, -2) + mastShadow);
                 dc.DrawEllipse(Paint.Brush(0xCFD3D6), Paint.Pen(0x55595D, 0.5),
                     new Point(0, -2), 1.4, 1.4);
                 dc.DrawEllipse(Paint.Brush(0xE53935), null, new Point(0, -2), 0.7, 0.7);
@@ -1365,11 +1365,11 @@ public static class SceneryRenderer
         {
             // The platform.
             dc.DrawRectangle(Paint.Brush(0xC4BDAE), Paint.Pen(0x8D8678, 1), new Rect(-56, 6, 112, 24));
-            var sleeper = Paint.Pen(Color.FromArgb(40, 0, 0, 0), 0.5, PenLineCap.Round);
+            var joint = Paint.Pen(Color.FromArgb(40, 0, 0, 0), 0.5, PenLineCap.Round);
             // Lines across the platform's outer 10 units, every 8 units, mark the paving joints.
             for (var x = -50.0; x < 56; x += 8)
-                dc.DrawLine(sleeper, new Point(x, 20), new Point(x, 30));
-            dc.DrawLine(sleeper, new Point(-56, 25), new Point(56, 25));
+                dc.DrawLine(joint, new Point(x, 20), new Point(x, 30));
+            dc.DrawLine(joint, new Point(-56, 25), new Point(56, 25));
             dc.DrawRectangle(Paint.Brush(0xE8D44A), null, new Rect(-55, 27.4, 110, 1.4));   // the yellow warning strip
             dc.DrawLine(Paint.Pen(0xEDE6D4, 1), new Point(-56, 29.6), new Point(56, 29.6));   // edge of the platform
 
@@ -1379,9 +1379,9 @@ public static class SceneryRenderer
             Chimney(new Point(22, -9));
 
             // The canopy along the platform, ribbed.
-            var house = Paint.Rgb(0x4F5D6B);
+            var canopy = Paint.Rgb(0x4F5D6B);
             // The canopy faces 90, so it takes its light together with the lower roof slopes.
-            Face(house, 90, new Point(-48, 7), new Point(48, 7), new Point(48, 20), new Point(-48, 20));
+            Face(canopy, 90, new Point(-48, 7), new Point(48, 7), new Point(48, 20), new Point(-48, 20));
             var batten = Paint.Pen(Color.FromArgb(snowy ? (byte)50 : (byte)90, 20, 28, 36), 0.7, PenLineCap.Round);
             for (var x = -44.0; x <= 44; x += 8)
                 dc.DrawLine(batten, new Point(x, 7.5), new Point(x, 19.5));
@@ -1423,14 +1423,14 @@ public static class SceneryRenderer
                 new Rect(18, -10, 20, 20));
 
             // The spire: four faces meeting at the apex, and its finial.
-            var chancel = snowy ? Paint.Rgb(0xDDE6EE) : Paint.Rgb(0x3F4A55);
+            var spire = snowy ? Paint.Rgb(0xDDE6EE) : Paint.Rgb(0x3F4A55);
             var apex = new Point(28, 0);
             // Each spire face is a triangle from two base corners to the apex, turned toward its
             // own side so that the four faces shade differently.
-            Face(chancel, -90, new Point(20, -8), new Point(36, -8), apex);
-            Face(chancel, 0, new Point(36, -8), new Point(36, 8), apex);
-            Face(chancel, 90, new Point(36, 8), new Point(20, 8), apex);
-            Face(chancel, 180, new Point(20, 8), new Point(20, -8), apex);
+            Face(spire, -90, new Point(20, -8), new Point(36, -8), apex);
+            Face(spire, 0, new Point(36, -8), new Point(36, 8), apex);
+            Face(spire, 90, new Point(36, 8), new Point(20, 8), apex);
+            Face(spire, 180, new Point(20, 8), new Point(20, -8), apex);
             dc.DrawEllipse(Paint.Brush(0xE0C060), Paint.Pen(0x8A6A20, 0.5), apex, 1.6, 1.6);
             dc.DrawLine(Paint.Pen(0xE0C060, 1.0), new Point(-29, -3), new Point(-29, 3));   // the cross on the far end
             dc.DrawLine(Paint.Pen(0xE0C060, 1.0), new Point(-31, -1), new Point(-27, -1));
@@ -1463,14 +1463,14 @@ public static class SceneryRenderer
             dc.DrawRectangle(null, Paint.Pen(0x5A3A2C, 1), body);
 
             // The chimney stack and its shadow.
-            var vent = new Point(24, 14);
+            var stack = new Point(24, 14);
             // The chimney's shadow of (6, 7.5) uses the same 0.8 : 1 slant as the ground shadows,
             // turned into the item frame.
             var shadow = Geo.Rotate(new Point(6, 7.5), -rotation);
-            dc.DrawEllipse(Paint.Brush(0x000000, 55), null, vent + (Vector)shadow, 6, 6);
-            dc.DrawEllipse(Round(Paint.Rgb(0x8A4A34), 0.25, -0.22), Paint.Pen(0x3A1F16, 1.2), vent, 6, 6);
-            dc.DrawEllipse(null, Paint.Pen(0x5A2E20, 0.8), vent, 4.8, 4.8);
-            dc.DrawEllipse(Paint.Brush(0x161616), null, vent, 3.4, 3.4);
+            dc.DrawEllipse(Paint.Brush(0x000000, 55), null, stack + (Vector)shadow, 6, 6);
+            dc.DrawEllipse(Round(Paint.Rgb(0x8A4A34), 0.25, -0.22), Paint.Pen(0x3A1F16, 1.2), stack, 6, 6);
+            dc.DrawEllipse(null, Paint.Pen(0x5A2E20, 0.8), stack, 4.8, 4.8);
+            dc.DrawEllipse(Paint.Brush(0x161616), null, stack, 3.4, 3.4);
         }
 
         private void WaterTower()
@@ -1558,12 +1558,12 @@ public static class SceneryRenderer
             var plume = Paint.Rgb(variant % 3 == 0 ? 0x2E5E34u : variant % 3 == 1 ? 0x285530u : 0x33603Au);
             // The light vector is turned into the item frame. Each higher tier moves 0.7 further
             // toward it and gets a little brighter.
-            var shade = Geo.Rotate(new Point(Math.Cos(Geo.Rad(LightFrom)), Math.Sin(Geo.Rad(LightFrom))), -rotation);
+            var light = Geo.Rotate(new Point(Math.Cos(Geo.Rad(LightFrom)), Math.Sin(Geo.Rad(LightFrom))), -rotation);
             for (var tier = 0; tier < 4; tier++)
             {
                 // Tier radii shrink by 2.7: 11.5, 8.8, 6.1, 3.4.
                 var outer = 11.5 - tier * 2.7;
-                var shelf = (Vector)shade * (tier * 0.7);
+                var shelf = (Vector)light * (tier * 0.7);
                 var colour = Paint.Shade(plume, -0.12 + tier * 0.10);
                 var whorl = Whorl(outer, outer * 0.74, 13 + tier * 2, rnd.NextDouble() * 40, rnd, shelf);
                 dc.DrawGeometry(Paint.Brush(colour), Paint.Pen(Paint.Shade(plume, -0.35), 0.6, PenLineCap.Round), whorl);
@@ -1572,11 +1572,11 @@ public static class SceneryRenderer
                     // Snow on the lit side of each tier.
                     dc.PushClip(whorl);
                     dc.DrawEllipse(SnowOf(220), null,
-                        new Point(shelf.X, shelf.Y) + (Vector)shade * (outer * 0.5), outer * 0.75, outer * 0.75);
+                        new Point(shelf.X, shelf.Y) + (Vector)light * (outer * 0.5), outer * 0.75, outer * 0.75);
                     dc.Pop();
                 }
             }
-            dc.DrawEllipse(Paint.Brush(snowy ? Snow : Paint.Rgb(0x5D8D50)), null, (Point)((Vector)shade * 2.6), 1.5, 1.5);
+            dc.DrawEllipse(Paint.Brush(snowy ? Snow : Paint.Rgb(0x5D8D50)), null, (Point)((Vector)light * 2.6), 1.5, 1.5);
         }
 
         private Geometry Whorl(double outer, double inner, int points, double turn, Random rnd, Vector shift)
@@ -1691,10 +1691,10 @@ public static class SceneryRenderer
             dc.DrawRoundedRectangle(Paint.Brush(Lit(coachwork, 0, 0.05)), Paint.Pen(Paint.Shade(coachwork, -0.45), 0.7, PenLineCap.Round),
                 new Rect(-8.5, -4, 17, 8), 2.6, 2.6);
 
-            var sky = new LinearGradientBrush(Paint.Shade(coachwork, 0.25), Paint.Shade(coachwork, -0.05), new Point(0, 0), new Point(1, 1));
-            sky.Freeze();
+            var roofPanel = new LinearGradientBrush(Paint.Shade(coachwork, 0.25), Paint.Shade(coachwork, -0.05), new Point(0, 0), new Point(1, 1));
+            roofPanel.Freeze();
             dc.DrawRoundedRectangle(Paint.Brush(0x24303C), null, new Rect(-5.4, -3.2, 9.6, 6.4), 1.4, 1.4);
-            dc.DrawRoundedRectangle(sky, null, new Rect(-3.6, -3, 5.6, 6), 1, 1);
+            dc.DrawRoundedRectangle(roofPanel, null, new Rect(-3.6, -3, 5.6, 6), 1, 1);
             if (snowy) dc.DrawRoundedRectangle(SnowOf(230), null, new Rect(-3.4, -2.8, 5.2, 5.6), 1, 1);
             dc.DrawLine(Paint.Pen(Color.FromArgb(120, 255, 255, 255), 0.5, PenLineCap.Round), new Point(2.8, -2.6), new Point(3.6, 2.6));   // windscreen glint
             foreach (var y in new[] { -2.9, 2.9 })
