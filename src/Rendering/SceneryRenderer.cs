@@ -86,9 +86,9 @@ public static class SceneryRenderer
     /// yellow centre line, plus the hold-short bars across the main taxiway.</summary>
     private static void DrawTaxiways(DrawingContext dc, AirportPlan plan)
     {
-        const double half = 180;
+        const double half = Airports.RunwayLength / 2;
         IReadOnlyList<(Point A, Point B)> bands = [
-            (plan.R(-half + 15, 48), plan.R(half - 15, 48)),
+            (plan.R(-half + 15, Airports.TaxiOffset), plan.R(half - 15, Airports.TaxiOffset)),
             (plan.R(70, 13), plan.ExitOn),
             (plan.Hold, plan.R(-half + 15, 13)),
             (plan.Link, plan.ApronFront),            // the line out to the world
@@ -328,12 +328,12 @@ public static class SceneryRenderer
         SceneryKind.Bench => (13, 4),
         SceneryKind.TramStop => (26, 10),
         SceneryKind.SubwayStation => (24, 14),
-        SceneryKind.Hospital => (76, 50),
+        SceneryKind.Hospital => (Heliports.HospitalLength, Heliports.HospitalDepth),
         SceneryKind.Skyscraper => (40, 40),
         SceneryKind.OfficeBlock => (52, 30),
         SceneryKind.Apartments => (46, 30),
         SceneryKind.DepartmentStore => (58, 36),
-        SceneryKind.Terminal => (164, 32),
+        SceneryKind.Terminal => (Airports.TerminalLength, Airports.TerminalDepth),
         SceneryKind.ControlTower => (17, 17),
         _ => (10, 10)
     };
@@ -929,8 +929,8 @@ public static class SceneryRenderer
         /// the main flat-roofed block with a red cross, roof plant and a medical helipad.</summary>
         private void Hospital()
         {
-            const double halfWidth = 38;
-            const double halfDepth = 25;
+            const double halfWidth = Heliports.HospitalLength / 2;
+            const double halfDepth = Heliports.HospitalDepth / 2;
 
             // The ambulance bay at the entrance, with an ambulance and the gatehouse.
             dc.DrawRectangle(Paint.Brush(0x55595D), null, new Rect(-24, halfDepth, 30, 14));
@@ -959,14 +959,14 @@ public static class SceneryRenderer
             RoofBox(new Rect(-halfWidth + 5, -halfDepth + 5, 12, 9), Paint.Rgb(0xB0B3B6), 4);
             RoofBox(new Rect(-halfWidth + 5, halfDepth - 13, 9, 8), Paint.Rgb(0x9DA2A6), 3);
 
-            Helipad(new Point(20, 0), true);
+            Helipad(new Point(Heliports.HospitalPadX, 0), true);
         }
 
         /// <summary>A square pad with its ring, its H, a red cross if medical, and
         /// marker lights around the edge.</summary>
         private void Helipad(Point c, bool medical)
         {
-            const double r = 12;
+            const double r = Heliports.PadSize / 2;
             var pad = new Rect(c.X - r, c.Y - r, r * 2, r * 2);
             // The pad's shadow lies under the pad. A lift of 1.5 keeps it small.
             RoofShadow(pad, 1.5);
@@ -996,8 +996,8 @@ public static class SceneryRenderer
         /// The number is worked out from the runway's heading, read along its direction.</summary>
         private void Runway()
         {
-            const double half = 180;
-            const double width = 30;
+            const double half = Airports.RunwayLength / 2;
+            const double width = Airports.RunwayWidth;
             var ink = Paint.Brush(snowy ? 0xFFFFFFu : 0xF2F2EEu);
 
             // The shoulder under the asphalt.
@@ -1069,11 +1069,11 @@ public static class SceneryRenderer
         /// bridges, the kerbside road with waiting taxis, the hall itself and a helipad.</summary>
         private void Terminal()
         {
-            const double half = 82;
-            const double depth = 32;
+            const double half = Airports.TerminalLength / 2;
+            const double depth = Airports.TerminalDepth;
 
             // The apron behind the hall, in concrete slabs.
-            var apron = new Rect(-94, depth / 2, 188, 128 - depth / 2 + 12);
+            var apron = new Rect(-Airports.ApronHalf, depth / 2, 2 * Airports.ApronHalf, Airports.ApronDepth - depth / 2 + 12);
             dc.DrawRectangle(Paint.Brush(snowy ? 0xD4D8DCu : 0xB4B5B1u), Paint.Pen(0x8A8B88, 1), apron);
             var joint = Paint.Pen(Color.FromArgb(40, 0, 0, 0), 0.5, PenLineCap.Round);
             for (var x = apron.Left + 18; x < apron.Right; x += 18)
@@ -1083,12 +1083,12 @@ public static class SceneryRenderer
 
             // The taxi line along the apron, and at each gate a lead-in line, a stop bar and a jet bridge.
             var taxi = Paint.Pen(0xE8C547, 1.1);
-            dc.DrawLine(taxi, new Point(-86, 104), new Point(86, 104));
+            dc.DrawLine(taxi, new Point(-86, Airports.LaneY), new Point(86, Airports.LaneY));
             // The gates come from Airports.GateX, so the lead-in lines line up with the gate
             // positions the airport model uses.
             foreach (var gate in Airports.GateX)
             {
-                dc.DrawLine(taxi, new Point(gate, 104), new Point(gate, depth / 2 + 9));
+                dc.DrawLine(taxi, new Point(gate, Airports.LaneY), new Point(gate, depth / 2 + 9));
                 dc.DrawLine(Paint.Pen(0xE8C547, 1.6), new Point(gate - 4.5, depth / 2 + 10.5), new Point(gate + 4.5, depth / 2 + 10.5));
                 var bridge = new Rect(gate - 10.5, depth / 2 - 1.5, 4.5, 15);
                 dc.DrawRectangle(Paint.Brush(0x000000, 50), null, new Rect(bridge.X + 2, bridge.Y + 2.3, bridge.Width, bridge.Height));
@@ -1127,7 +1127,7 @@ public static class SceneryRenderer
                 new Rect(hall.Left, hall.Bottom - 2.3, hall.Width, 2.3));
             dc.DrawRectangle(null, Paint.Pen(0x7A7F84, 0.8), hall);   // parapet
 
-            Helipad(new Point(-66, 0), false);
+            Helipad(new Point(Heliports.TerminalPadX, 0), false);
         }
 
         /// <summary>A control tower from above: an octagonal glazed cab around a flat roof,
