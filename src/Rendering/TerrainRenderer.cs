@@ -111,14 +111,14 @@ public static class TerrainRenderer
                   { GradientOrigin = new Point(0.38, 0.32), Center = new Point(0.45, 0.40) };
         top.Freeze();
         dc.DrawEllipse(top, Paint.Pen(Color.FromArgb(70, 30, 40, 20), 1.1, PenLineCap.Round), c, t.Rx, t.Ry);
-        var flower = Paint.Pen(Paint.Shade(land.Hill, -0.25), 1.0, PenLineCap.Round);
+        var tuft = Paint.Pen(Paint.Shade(land.Hill, -0.25), 1.0, PenLineCap.Round);
         // The number of tufts grows with area. For example, 60 × 40 / 700 gives 3.
-        int blooms = (int)(t.Rx * t.Ry / 700.0);
-        for (int i = 0; i < blooms; i++)
+        int tufts = (int)(t.Rx * t.Ry / 700.0);
+        for (int i = 0; i < tufts; i++)
         {
             Point b = Inside(c, t.Rx * 0.9, t.Ry * 0.9, rnd);
-            dc.DrawLine(flower, b, b + new Vector(-0.6, -3.2));
-            dc.DrawLine(flower, b + new Vector(1.4, 0), b + new Vector(1.8, -2.6));
+            dc.DrawLine(tuft, b, b + new Vector(-0.6, -3.2));
+            dc.DrawLine(tuft, b + new Vector(1.4, 0), b + new Vector(1.8, -2.6));
         }
     }
 
@@ -138,25 +138,25 @@ public static class TerrainRenderer
         // a six-to-eight-point star of ridge lines running out from a summit set a little up and to the left
         var focus = c + new Vector(-t.Rx * 0.08, -t.Ry * 0.10);
         int n = 6 + rnd.Next(3);
-        var tips = new List<double>(); var cells = new List<List<Point>>();
+        var ridgeAngles = new List<double>(); var ridges = new List<List<Point>>();
         double phase = rnd.NextDouble() * Math.PI * 2;
         for (int i = 0; i < n; i++)
         {
             // Angles are spread evenly around the star, with each one jittered by up to a quarter
             // of its share.
             double ang = phase + (i + (rnd.NextDouble() - 0.5) * 0.5) / n * Math.PI * 2;
-            tips.Add(ang);
-            var cell = Wander(focus, ang, t, 1.2, rnd);
-            // Wander always returns at least its start point, so cell[^1] exists. The len > 0
+            ridgeAngles.Add(ang);
+            var ridge = Wander(focus, ang, t, 1.2, rnd);
+            // Wander always returns at least its start point, so ridge[^1] exists. The len > 0
             // check avoids dividing by zero when the tip sits on the centre.
-            var tip = cell[^1]; double len = t.Reach(tip);                  // extend the ridge a little past the edge
-            if (len > 0) cell.Add(c + (tip - c) / len * 1.15);
-            cells.Add(cell);
+            var tip = ridge[^1]; double len = t.Reach(tip);                  // extend the ridge a little past the edge
+            if (len > 0) ridge.Add(c + (tip - c) / len * 1.15);
+            ridges.Add(ridge);
         }
 
         // faces between neighbouring ridges, shaded by how they face the light
         double sun = Math.Atan2(-1.3, -1);
-        var baseOrder = new List<(Geometry Geo, double Lit)>();
+        var faces = new List<(Geometry Geo, double Lit)>();
         var starFade = new RadialGradientBrush();
         starFade.GradientStops.Add(new GradientStop(Colors.Black, 0.72));
         starFade.GradientStops.Add(new GradientStop(Colors.Transparent, 0.98));
@@ -166,7 +166,7 @@ public static class TerrainRenderer
         dc.PushOpacityMask(starFade);                                   // faces fade out towards the edge
         for (int i = 0; i < n; i++)
         {
-            var line = cells[i]; var next = cells[(i + 1) % n];
+            var line = ridges[i]; var next = ridges[(i + 1) % n];
             // The angles are measured in the ellipse's normalised frame, so they match the arc
             // points built from Rx and Ry below.
             double a1 = Math.Atan2((line[^1].Y - c.Y) / t.Ry, (line[^1].X - c.X) / t.Rx);
@@ -192,17 +192,17 @@ public static class TerrainRenderer
             var shade = Paint.Shade(rock, cos > 0 ? cos * 0.22 : cos * 0.30);
             dc.DrawGeometry(Paint.Brush(shade), Paint.Pen(shade, 0.8, PenLineCap.Round), band);
             // Only the faces that point away from the light are reused later to tint the snow.
-            baseOrder.Add((band, cos));
+            faces.Add((band, cos));
         }
         var stroke = Paint.Shade(rock, 0.30);
-        var line2 = Paint.Pen(Color.FromArgb(150, stroke.R, stroke.G, stroke.B), 1.1, PenLineCap.Round);
-        foreach (var line in cells) Polyline(dc, line2, line, default);
+        var ridgePen = Paint.Pen(Color.FromArgb(150, stroke.R, stroke.G, stroke.B), 1.1, PenLineCap.Round);
+        foreach (var line in ridges) Polyline(dc, ridgePen, line, default);
         dc.Pop();
 
         // scattered boulders over the whole top
         {
-            int snows = 6 + (int)(t.Rx * t.Ry / 2500);
-            for (int i = 0; i < snows; i++)
+            int boulders = 6 + (int)(t.Rx * t.Ry / 2500);
+            for (int i = 0; i < boulders; i++)
             {
                 Point s = Inside(c, t.Rx * 0.85, t.Ry * 0.85, rnd);
                 double r = 2.5 + rnd.NextDouble() * 4;
@@ -219,18 +219,18 @@ public static class TerrainRenderer
         {
             double sx = t.Rx * 0.34, sy = t.Ry * 0.34;     // snow cap around the summit, reaching out along the ridges
             double ph = rnd.NextDouble() * 6, ph2 = rnd.NextDouble() * 6;
-            var depth = tips.Select(_ => 0.15 + rnd.NextDouble() * 0.55).ToList();
+            var depth = ridgeAngles.Select(_ => 0.15 + rnd.NextDouble() * 0.55).ToList();
             const int steps = 72;
             for (int s = 0; s < steps; s++)
             {
                 double ang = s / (double)steps * Math.PI * 2;
                 double rFrac = 1.0 + 0.16 * Math.Sin(2 * ang + ph) + 0.1 * Math.Sin(5 * ang + ph2) + 0.05 * Math.Sin(11 * ang + ph * 2);
-                for (int i = 0; i < tips.Count; i++)
+                for (int i = 0; i < ridgeAngles.Count; i++)
                 {
                     // The remainder keeps d within ±π, so a ridge near angle 0 still pushes out
                     // the snow on both sides of the wrap. At d ≈ 0.17 the bump has fallen to about
                     // 1/e.
-                    double d = Math.IEEERemainder(ang - tips[i], Math.PI * 2);
+                    double d = Math.IEEERemainder(ang - ridgeAngles[i], Math.PI * 2);
                     rFrac += depth[i] * Math.Exp(-d * d / 0.03);
                 }
                 // The cap is centred on the summit focus, not on the top's centre.
@@ -246,7 +246,7 @@ public static class TerrainRenderer
         // The clip limits the shadow tint to the snow itself. The alpha is -cos × 80, so it
         // reaches up to 80 on a face pointing straight away from the light.
         dc.PushClip(snowLine);
-        foreach (var (geo, cos) in baseOrder.Where(f => f.Lit < 0))
+        foreach (var (geo, cos) in faces.Where(f => f.Lit < 0))
             dc.DrawGeometry(Paint.Brush(Color.FromArgb((byte)(-cos * 80), 0x46, 0x5F, 0x82)), null, geo);
         dc.Pop();
         dc.DrawGeometry(null, Paint.Pen(Paint.Rgb(0x9FB0C2, 90), 0.8, PenLineCap.Round), snowLine);
@@ -340,11 +340,11 @@ public static class TerrainRenderer
         dc.DrawEllipse(water, null, c, t.Rx, t.Ry);
 
         // a shadow from the upper bank plus an outline
-        var light = new LinearGradientBrush { StartPoint = new Point(0.2, 0.1), EndPoint = new Point(0.6, 0.6) };
-        light.GradientStops.Add(new GradientStop(Color.FromArgb(70, 0, 20, 30), 0.0));
-        light.GradientStops.Add(new GradientStop(Color.FromArgb(0, 0, 20, 30), 0.45));
-        light.Freeze();
-        dc.DrawEllipse(light, null, c, t.Rx, t.Ry);
+        var bankShadow = new LinearGradientBrush { StartPoint = new Point(0.2, 0.1), EndPoint = new Point(0.6, 0.6) };
+        bankShadow.GradientStops.Add(new GradientStop(Color.FromArgb(70, 0, 20, 30), 0.0));
+        bankShadow.GradientStops.Add(new GradientStop(Color.FromArgb(0, 0, 20, 30), 0.45));
+        bankShadow.Freeze();
+        dc.DrawEllipse(bankShadow, null, c, t.Rx, t.Ry);
         dc.DrawEllipse(null, Paint.Pen(Paint.Shade(land.Water, -0.3), 1.2, PenLineCap.Round), c, t.Rx, t.Ry);
 
         // Winter returns here, so frozen lakes get no shimmer, reeds or pads.
@@ -385,11 +385,11 @@ public static class TerrainRenderer
         if (desert) return;
 
         // reeds along the shore, some with a small head
-        var pad = Paint.Pen(Paint.Rgb(0x4F6E2C, 255), 1.1, PenLineCap.Round);
-        var flower = Paint.Brush(0x6A4A2A, 255);
+        var reed = Paint.Pen(Paint.Rgb(0x4F6E2C, 255), 1.1, PenLineCap.Round);
+        var reedHead = Paint.Brush(0x6A4A2A, 255);
         {
-            int pads = 3 + rnd.Next(3);
-            for (int i = 0; i < pads; i++)
+            int reedClumps = 3 + rnd.Next(3);
+            for (int i = 0; i < reedClumps; i++)
             {
                 double a = rnd.NextDouble() * Math.PI * 2;
                 for (int strokes = 0; strokes < 9; strokes++)
@@ -398,19 +398,19 @@ public static class TerrainRenderer
                     double f = 0.9 + rnd.NextDouble() * 0.1;
                     var from = new Point(c.X + Math.Cos(ea) * t.Rx * f, c.Y + Math.Sin(ea) * t.Ry * f);
                     var to = from + new Vector(Spread(rnd) * 2 - 1, -5 - rnd.NextDouble() * 3);
-                    dc.DrawLine(pad, from, to);
+                    dc.DrawLine(reed, from, to);
                     // Every third stroke, which is 3 of the 9, carries a head.
-                    if (strokes % 3 == 0) dc.DrawEllipse(flower, null, to, 0.9, 1.6);
+                    if (strokes % 3 == 0) dc.DrawEllipse(reedHead, null, to, 0.9, 1.6);
                 }
             }
         }
 
         // a few clusters of lily pads, some with a pale flower
-        var petal = Paint.Brush(0x5E8E3A, 255);
-        var centre = Paint.Brush(0xF4D8E8, 255);
+        var lilyPad = Paint.Brush(0x5E8E3A, 255);
+        var lilyFlower = Paint.Brush(0xF4D8E8, 255);
         {
-            int lotuses = 2 + rnd.Next(3);
-            for (int i = 0; i < lotuses; i++)
+            int clusters = 2 + rnd.Next(3);
+            for (int i = 0; i < clusters; i++)
             {
                 double a = rnd.NextDouble() * Math.PI * 2;
                 var p = new Point(c.X + Math.Cos(a) * t.Rx * 0.75, c.Y + Math.Sin(a) * t.Ry * 0.75);
@@ -419,9 +419,9 @@ public static class TerrainRenderer
                     var q = p + new Vector(Spread(rnd) * 9, Spread(rnd) * 7);
                     double r = 2.4 + rnd.NextDouble() * 2;
                     dc.DrawEllipse(Paint.Brush(0x1E3A40, 60), null, q + new Vector(0.8, 1), r, r * 0.9);
-                    dc.DrawEllipse(petal, Paint.Pen(Paint.Rgb(0x3F6A28, 255), 0.6, PenLineCap.Round), q, r, r * 0.9);
+                    dc.DrawEllipse(lilyPad, Paint.Pen(Paint.Rgb(0x3F6A28, 255), 0.6, PenLineCap.Round), q, r, r * 0.9);
                     // Only the first pad of every other cluster gets a flower.
-                    if (k == 0 && i % 2 == 0) dc.DrawEllipse(centre, null, q + new Vector(0.5, -0.5), 1.3, 1.3);
+                    if (k == 0 && i % 2 == 0) dc.DrawEllipse(lilyFlower, null, q + new Vector(0.5, -0.5), 1.3, 1.3);
                 }
             }
         }
