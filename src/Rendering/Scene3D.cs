@@ -1252,10 +1252,10 @@ namespace LocoSim.Rendering
                     var halfLength = 82.0;
                     var width = Airports.TerminalDepth;
                     // This works out to 128 − 16 + 12 = 124 deep, in front of the landside face.
-                    var apron = Airports.ApronDepth - width / 2 + 12;
+                    var forecourt = Airports.ApronDepth - width / 2 + 12;
                     const double Length = Airports.TerminalLength;
-                    // The landside apron, and the apron edge on the airside.
-                    Row(snowy ? 0xD4D8DCu : 0xB4B5B1u, 0, width / 2 + apron / 2, 0.05, Length + 24, apron, 0.3);
+                    // The landside forecourt, and the apron edge on the airside.
+                    Row(snowy ? 0xD4D8DCu : 0xB4B5B1u, 0, width / 2 + forecourt / 2, 0.05, Length + 24, forecourt, 0.3);
                     Row(0x45484B, 0, -width / 2 - 10, 0.05, Length + 8, 12, 0.25);
                     Row(0xD0D3D6, 0, 0, 0, Length, width, 15);
                     Row(0x6FA0C0, 0, width / 2 + 0.1, 2, Length - 3, 0.3, 11); // glazing
